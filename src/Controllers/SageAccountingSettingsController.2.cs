@@ -1,0 +1,142 @@
+using MelveVo.Plugin.Misc.SageAccounting.Api;
+using MelveVo.Plugin.Misc.SageAccounting.Api.Models;
+using MelveVo.Plugin.Misc.SageAccounting.Domain;
+using MelveVo.Plugin.Misc.SageAccounting.Logger;
+using MelveVo.Plugin.Misc.SageAccounting.Services;
+using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Rendering;
+using Nop.Core;
+using Nop.Core.Infrastructure;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Security;
+using Nop.Services.Stores;
+using Nop.Web.Areas.Admin.Models.Orders;
+using Nop.Web.Framework.Mvc.Filters;
+using Nop.Web.Areas.Admin.Controllers;
+using Nop.Web.Areas.Admin.Models.Stores;
+
+namespace MelveVo.Plugin.Misc.SageAccounting.Controllers
+{
+    public partial class SageAccountingSettingsController : BaseAdminController
+    {
+        #region Methods
+
+        [HttpPost]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public async Task<IActionResult> ManualRunTask(int taskid)
+        {
+            try
+            {
+                if(taskid==0)
+                {
+                    SageRunResult runResult = await _sageAccountingService.ExportOrdersAsync(tryBreakLock: true);
+
+                    string msg;
+                    if (runResult.IsBusy && runResult.Processed == 0)
+                    {
+                        msg = await _localizationService.GetResourceAsync("Plugins.Misc.SageAccounting.AWorkIsCurrentlyInProgress");
+                    }
+                    else
+                    {
+                       
+                        msg = string.Format(await _localizationService.GetResourceAsync("Admin.System.ScheduleTasks.RunNow.Done"),
+                            runResult.Processed, runResult.Succeeded, runResult.Failed, runResult.Skipped, runResult.PaymentsCreated, runResult.RefundsCreated);
+
+                        if (runResult.IsBusy)
+                            msg += "<br /><br />" + await _localizationService.GetResourceAsync("Plugins.Misc.SageAccounting.AWorkIsCurrentlyInProgress");
+                    }
+
+                    if (runResult.RateLimitReached)
+                        msg += "<br /><br />" + await _localizationService.GetResourceAsync("Plugins.Misc.SageAccounting.RateLimitReached");
+
+                    if (runResult.Errors.Any())
+                        msg += "<br /><br />" + string.Join("<br /><br />", runResult.Errors);
+
+                    return Json(new { success = !runResult.Errors.Any(), message = msg });
+                }
+
+                var r = await _sageAccountingService.DownloadStockAsync();
+                return Json(new { success = true, message = r });
+            }
+            catch (Exception ex)
+            {
+                return Json(new { success = false, message = $"Task failed: {ex.Message}" });
+            }
+        }
+
+        [HttpPost]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public async Task<IActionResult> RestoreDefaultResources()
+        {
+            try
+            {
+                await InstallLocaleResources.InstallAsync();
+
+                _notificationService.SuccessNotification(
+                    await _localizationService.GetResourceAsync("Plugins.Misc.SageAccounting.DefaultResourcesSuccessfullyRestored"),
+                    true);
+            }
+            catch (Exception exception)
+            {
+                await _notificationService.ErrorNotificationAsync(exception);
+            }
+
+            return Configure();
+        }
+
+        [HttpPost]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public IActionResult ClearLogFile()
+        {
+            _logger.ClearLogFile();
+            return Configure();
+        }
+
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public async Task<IActionResult> GetLogFile()
+        {
+            byte[] fileBytes = await _logger.ReadAllBytesAsync();
+
+            if (fileBytes == null)
+            {
+                return Configure();
+            }
+
+            return File(fileBytes, MimeTypes.TextPlain, _fileProvider.GetFileName(_logger.GetLogFilePath()));
+        }
+
+        /// <summary>
+        /// Sends licence request and updates trial perio if it is successful.
+        /// </summary>
+        /// <returns>A response.</returns>
+        [HttpPost]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public async Task<IActionResult> ExtendTrial()
+        {
+            if (!await _testDataPlugin.RenewTrialPeriodAsync())
+            {
+                if (_testDataPlugin.HasErrors())
+                {
+                    foreach (var item in _testDataPlugin.GetErrors())
+                    {
+                        _notificationService.ErrorNotification(item);
+                    }
+                }
+            }
+            else
+            {
+                _notificationService.SuccessNotification("Plugins.ZENDATRA.SageAccounting.TrialPeriodSuccessfullyRenewed");
+            }
+
+            return Configure();
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MelveVo.Plugin.Misc.SageAccounting.Api;
+
+namespace MelveVo.Plugin.Misc.SageAccounting;
+
+/// <summary>
+/// Represents plugin constants
+/// </summary>
+public static class SageAccountingDefaults
+{
+    #region Scheduled tasks
+
+    /// <summary>Task type used to run scheduled exports.</summary>
+    public const string TaskType = "MelveVo.Plugin.Misc.SageAccounting.SageAccountingTask";
+
+    /// <summary>Name shown for exports in the nopCommerce schedule admin area.</summary>
+    public const string TaskName = "Sage Accounting (export orders)";
+
+    /// <summary>Task type used to download the current stock quantity from Sage.</summary>
+    public const string StockTaskType = "MelveVo.Plugin.Misc.SageAccounting.SageStockTask";
+
+    /// <summary>Name shown for the stock download in the nopCommerce schedule admin area.</summary>
+    public const string StockTaskName = "Sage Accounting (download stock quantities)";
+
+    #endregion
+
+    #region Sage endpoints
+
+    public const string AuthorizeUrl = "https://www.sageone.com/oauth2/auth/central";
+    public const string TokenUrl = "https://oauth.accounting.sage.com/token";
+    public const string RevocationUrl = "https://oauth.accounting.sage.com/revoke";
+    public const string ApiBaseUrl = "https://api.accounting.sage.com/v3.1/";
+
+    /// <summary>Host of the Sage API.</summary>
+    public const string ApiHost = "api.accounting.sage.com";
+
+    public const string BusinessHeader = "X-Business";
+    public const string Scope = "full_access";
+    public const string AuthorizationFilter = "apiv3.1";
+    public const string DefaultAuthorizationCountry = "gb";
+
+    public const string UserAgent = "MelveVo-nopCommerce-SageAccounting/1.00";
+
+    /// <summary>Per request.</summary>
+    public const int RequestTimeoutSeconds = 60;
+    public const int MaxAttemptsPerRequest = 3;
+    public const int ItemsPerPage = 200;
+
+    /// <summary>Hard ceiling on pages walked in a single listing call.</summary>
+    public const int MaxPages = 50;
+
+    #endregion
+
+    #region Limits
+
+    /// <summary>Length limits of the fields sent to Sage.</summary>
+    public const int MaxItemCodeLength = 50;
+    public const int MaxItemDescriptionLength = 255;
+    public const int MaxLineDescriptionLength = 500;
+    public const int MaxReferenceLength = 25;
+    public const int MaxNotesLength = 2000;
+    public const int MaxContactNameLength = 255;
+    public const int MaxInvoiceNumberLength = 255;
+    public const int MaxUrlLength = 500;
+
+    public const int MaxRedemptionIdsLength = 400;
+
+    #endregion
+
+    #region Sage type ids
+
+    public const string CustomerContactType = "CUSTOMER";
+    public const string DeliveryAddressType = "DELIVERY";
+
+    public const string CustomerReceipt = "CUSTOMER_RECEIPT";
+
+    public const string CustomerRefund = "CUSTOMER_REFUND";
+    public const string CustomerAllocation = "CUSTOMER_ALLOCATION";
+
+    public const string StatusDraft = "DRAFT";
+    public const string StatusUnpaid = "UNPAID";
+    public const string StatusPartPaid = "PART_PAID";
+    public const string StatusPaid = "PAID";
+    public const string StatusVoid = "VOID";
+
+    public const string VoidReason = "Cancelled in the web store";
+
+    public const string CanadaCountryCode = "CA";
+    public const string GermanyCountryCode = "DE";
+
+    #endregion
+
+    #region Upload tuning
+
+    /// <summary>The window in which unreconciled uploads are re-checked.</summary>
+    public const int UploadRecoveryDays = 30;
+
+    /// <summary>Orders fetched per scan.</summary>
+    public const int ScanPageSize = 200;
+
+    /// <summary>Orders fetched per batch while queueing or exporting.</summary>
+    public const int QueueBatchSize = 50;
+
+    /// <summary>Longest of any Sage-assigned identifier accepted into the database.</summary>
+    public const int MaxIdLength = 100;
+
+    /// <summary>Longest request or response content written to the export log.</summary>
+    public const int MaxLoggedDetailsLength = 100000;
+
+    public const string PaymentNotRequired = "n/a";
+
+    /// <summary>Prefix of administrator notes written back to orders.</summary>
+    public const string OrderNotePrefix = "Sage.";
+
+    #endregion
+
+    #region Cache keys
+
+    /// <summary>Lifetime of cached Sage list results.</summary>
+    public const int ListCacheMinutes = 10;
+
+    #endregion
+
+    #region State and setting names
+
+    /// <summary>Name of the stored refresh token state.</summary>
+    public const string RefreshTokenStateName = "RefreshToken";
+
+    /// <summary>Legacy setting prefix of the stored state.</summary>
+    public const string LegacyStateSettingPrefix = "SageAccountingSettings.";
+
+    public const int MaxStateNameLength = 200;
+
+    /// <summary>Key under which the OAuth state value is stored.</summary>
+    public const string OAuthStateAttribute = "ZENDATRASageAccountingPage.OAuthState";
+
+    public const string HideOrderBlockAttribute = "ZENDATRASageAccountingPage.HideOrderBlock";
+    public const string HideSyncSearchBlockAttribute = "ZENDATRASageAccountingPage.HideSyncSearchBlock";
+    public const string HideLogSearchBlockAttribute = "ZENDATRASageAccountingPage.HideLogSearchBlock";
+
+    /// <summary>Shared prefix of every per-page attribute.</summary>
+    public const string AdminPageAttributePrefix = "ZENDATRASageAccountingPage";
+
+    public const string PaymentAccountSettingPrefix = "SageAccountingSettings.PaymentAccount.";
+
+    #endregion
+
+    #region Timeouts and retry policy
+
+    /// <summary>Longest retry delay honoured.</summary>
+    public static TimeSpan MaxRetryDelay => TimeSpan.FromSeconds(65);
+
+    /// <summary>Delays between retries.</summary>
+    public static TimeSpan[] RetryDelays { get; } =
+    {
+        TimeSpan.FromMinutes(5),
+        TimeSpan.FromMinutes(15),
+        TimeSpan.FromMinutes(30),
+        TimeSpan.FromHours(1),
+        TimeSpan.FromHours(2),
+        TimeSpan.FromHours(4),
+        TimeSpan.FromHours(8),
+        TimeSpan.FromHours(12),
+        TimeSpan.FromHours(24),
+    };
+
+    /// <summary>Fallback delay after a rate limited request.</summary>
+    public static TimeSpan RateLimitFallback => TimeSpan.FromMinutes(5);
+
+    /// <summary>An access token is renewed once it is within this margin of expiry.</summary>
+    public static TimeSpan AccessTokenRenewalMargin => TimeSpan.FromMinutes(1);
+
+    /// <summary>Window in which a token counts as recently issued.</summary>
+    public static TimeSpan RecentTokenWindow => TimeSpan.FromMinutes(2);
+
+    /// <summary>How long the admin UI waits for a manually started run before rendering the results.</summary>
+    public static TimeSpan ManualRunWait => TimeSpan.FromSeconds(60);
+
+    #endregion
+
+    #region Amount handling
+
+    public const decimal RoundingTolerance = 1.00M;
+
+    public const decimal BaseTotalTolerance = 0.05M;
+
+    public const decimal RefundRoundingTolerance = 0.05M;
+
+    #endregion
+
+    #region Payment methods
+
+    /// <summary>Preference order used when working out which Sage bank account a payment belongs in.</summary>
+    public static string[] PreferredPaymentMethods { get; } =
+    {
+        StripePaymentPlugin.SystemName,
+        PayPalPlugin.SystemName,
+        SafeCashCounterPaymentPlugin.SystemName,
+    };
+
+    /// <summary>Picks the HTTPS web link from a list of Sage links.</summary>
+    public static string GetWebLink(IEnumerable<SageLink> links)
+    {
+        var link = links?
+            .Where(item => !string.IsNullOrWhiteSpace(item?.Href))
+            .OrderBy(item => string.Equals(item.Rel, "= web", StringComparison.InvariantCultureIgnoreCase) ? 0 : 1)
+            .ThenBy(item => string.Equals(item.Type, "text/html", StringComparison.InvariantCultureIgnoreCase) ? 0 : 1)
+            .FirstOrDefault(item => string.Equals(item.Rel, "web", StringComparison.InvariantCultureIgnoreCase)
+                || string.Equals(item.Type, "text/html", StringComparison.InvariantCultureIgnoreCase));
+
+        if (link == null || !Uri.TryCreate(link.Href.Trim(), UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps)
+            return null;
+
+        return link.Href.Trim().Length <= MaxUrlLength ? link.Href.Trim() : null;
+    }
+
+    /// <summary>Response headers that may carry a request identifier, in the order they are checked.</summary>
+    public static string[] RequestIdHeaders { get; } =
+    {
+        "X-Sage-Request-Id",
+        "X-Request-Id",
+        "Request-Id",
+    };
+
+    #endregion
+
+    #region Authorization countries
+
+    /// <summary>
+    /// Regional versions of Sage accounting, offered on the connect page's country selector.
+    /// </summary>
+    public static System.Collections.Generic.IReadOnlyList<(string Code, string Name)> AuthorizationCountries { get; } = new List<(string Code, string Name)>
+    {
+        ("ca", "Canada (qc.accounting.sage.com)"),
+        ("de", "Deutschland (de.accounting.sage.com)"),
+        ("fr", "France (fr.accounting.sage.com)"),
+        ("gb", "UK (accounting.sage.com)"),
+        ("ie", "Ireland (accounting.sage.com/ie)"),
+        ("au", "Australia (au.accounting.sage.com)"),
+        ("us", "United States (us.accounting.sage.com)"),
+    };
+
+    #endregion
+}

@@ -1,0 +1,194 @@
+using MelveVo.Plugin.Misc.SageAccounting.Api;
+using MelveVo.Plugin.Misc.SageAccounting.Domain;
+using Nop.Core;
+using Nop.Core.Domain.Orders;
+
+namespace MelveVo.Plugin.Misc.SageAccounting.Services;
+
+/// <summary>
+/// Core implementation: export, delete, customer/order find-or-create, data migration.
+/// </summary>
+public partial class SageAccountingService : ISageAccountingService
+{
+    protected virtual async Task ApplyPaymentOutcomeAsync(SageOrderSync record, Order order,
+        SageAccountingSettings settings, PaymentOutcome outcome, SageUploadResult result)
+    {
+        var number = GetOrderNumber(order, record);
+
+        switch (outcome.Status)
+        {
+            case SagePaymentStatus.Created:
+                record.PaymentStatus = SagePaymentStatus.Created;
+                record.PaymentId = outcome.PaymentId;
+                record.PaymentCreatedOnUtc = DateTime.UtcNow;
+                record.Attempts = 0;
+                record.LastError = null;
+                record.NextAttemptOnUtc = null;
+                await _syncService.UpdateAsync(record);
+
+                await _sageLogService.LogAsync(settings, record.StoreId, SageLogType.SyncOrder, SageLogLevel.Information,
+                    $"Created Sage payment (receipt) {record.InvoiceNumber} for order {number}: {outcome.PaymentId}",
+                    outcome.Details, record.OrderId);
+
+                await AddOrderNoteAsync(record.OrderId,
+                    $"Sage receipt {record.InvoiceNumber} created ({outcome.PaymentId}).");
+                break;
+
+            case SagePaymentStatus.Skipped:
+                // Not retryable.
+                record.PaymentStatus = SagePaymentStatus.Skipped;
+                record.LastError = CommonHelper.EnsureMaximumLength(outcome.Error, 4000);
+                record.NextAttemptOnUtc = null;
+                await _syncService.UpdateAsync(record);
+
+                await _sageLogService.LogAsync(settings, record.StoreId, SageLogType.SyncOrder, SageLogLevel.Warning,
+                    $"Skipped Sage payment for order {number}: {outcome.Error}.", storeOrderId: record.OrderId);
+                break;
+
+            default:
+                if (outcome.StopRun)
+                {
+                    // Sage itself is in trouble: postpone the record so a later run retries, and stop the run.
+                    record.PaymentStatus = SagePaymentStatus.Pending;
+                    record.LastError = CommonHelper.EnsureMaximumLength(outcome.Error, 4000);
+                    record.NextAttemptOnUtc = GetPostponeUntilUtc(outcome.RetryAtUtc);
+                    await _syncService.UpdateAsync(record);
+
+                    result.StopRun = true;
+                    result.ErrorMessage ??= outcome.Error;
+                }
+                else
+                {
+                    var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
+                    var abandoned = RegisterFailedAttempt(record, settings, outcome.Error, postponeRetry: true);
+                    record.PaymentStatus = abandoned ? SagePaymentStatus.Abandoned : SagePaymentStatus.Failed;
+                    await _syncService.UpdateAsync(record);
+
+                    await _sageLogService.LogAsync(settings, record.StoreId, SageLogType.SyncOrder, SageLogLevel.Error,
+                        $"Failed to create Sage payment {record.InvoiceNumber} for order {number} (attempt {record.Attempts} of {maxAttempts}): {outcome.Error}",
+                        outcome.Details, record.OrderId);
+
+                    var noteText = $"Sage receipt {record.InvoiceNumber} attempt {record.Attempts} of {maxAttempts} failed: {outcome.Error})." +
+                        (abandoned ? " (no further automatic retries)." : $" Retry scheduled for {record.NextAttemptOnUtc:G} UTC.");
+                    await AddOrderNoteAsync(record.OrderId, noteText);
+                }
+
+                break;
+        }
+
+        result.PaymentStatus = record.PaymentStatus;
+        result.PaymentId = record.PaymentId;
+        result.PaymentError = outcome.Status == SagePaymentStatus.Created ? null : outcome.Error;
+        result.PaymentErrorDetails = outcome.Details;
+    }
+
+    protected virtual async Task ApplyPaymentAfterExportAsync(SageOrderSync record, Order order,
+        SageAccountingSettings settings, SageConnection connection, SageSalesInvoice invoice, SageUploadResult result)
+    {
+        // The redemption mapping applies whether or not a payment follows below: a stored code is
+        // a money event and must never be silently dropped.
+        var redemptions = await GetPendingRedemptionsAsync(order, settings, record);
+
+        // 2. A resolved invoice with nothing owed needs no receipt; and with no payment asked for
+        //    there is nothing else to do.
+        var outstanding = invoice.OutstandingAmount ?? invoice.TotalAmount ?? 0;
+        var receiptOwed = settings.CreatePayments && IsPaid(order);
+        if (invoice.StatusId == "1")
+        {
+            if (receiptOwed && outstanding > 0 || redemptions.Any())
+                await ApplyPaymentOutcomeAsync(record, order, settings, new PaymentOutcome
+                {
+                    Status = SagePaymentStatus.Skipped,
+                    Error = $"Payment for invoice {record.InvoiceNumber} was not processed as the invoice is already locked."
+                }, result);
+            return;
+        }
+
+        // 3. Promotion redemptions and the payment method's bank account may route to different
+        //    trusts, so the two do not share a single receipt (which would carry the wrong trust
+        //    and split the payment records).
+        if (redemptions.Any())
+        {
+            var done = ParseRedemptionIds(record.RedemptionPaymentIds);
+            foreach (var redemption in redemptions)
+            {
+                var amount = Math.Min(redemption.Amount, outstanding);
+                if (amount <= 0)
+                {
+                    done[redemption.Key] = "skipped";
+                    continue;
+                }
+
+                var outcome = await CreateReceiptAsync(order, settings, connection, record, invoice,
+                    redemption.BankAccountId, amount, redemption.Reference, _builder.ToStoreDate(order.CreatedOnUtc));
+                if (outcome.Status != SagePaymentStatus.Created)
+                {
+                    record.RedemptionPaymentIds = CommonHelper.EnsureMaximumLength(FormatRedemptionIds(done), 400);
+                    outcome.Error = $"{redemption.Reference}: {outcome.Error}";
+                    await ApplyPaymentOutcomeAsync(record, order, settings, outcome, result);
+                    return;
+                }
+
+                done[redemption.Key] = outcome.PaymentId!;
+                outstanding -= amount;
+                record.RedemptionPaymentIds = CommonHelper.EnsureMaximumLength(FormatRedemptionIds(done), 400);
+                await _syncService.UpdateAsync(record);
+
+                await _sageLogService.LogAsync(settings, record.StoreId, SageLogType.SyncOrder, SageLogLevel.Information,
+                    $"Created Sage promotion receipt for {redemption.Reference} ({amount} {record.CurrencyCode}) on {record.InvoiceNumber} for order {GetOrderNumber(order, record)}: {outcome.PaymentId}",
+                    outcome.Details, record.OrderId);
+                await AddOrderNoteAsync(record.OrderId,
+                    $"Sage promotion receipt for {redemption.Reference} created against {record.InvoiceNumber} ({outcome.PaymentId}).");
+            }
+
+            record.RedemptionPaymentIds = CommonHelper.EnsureMaximumLength(FormatRedemptionIds(done), 400);
+            await _syncService.UpdateAsync(record);
+        }
+
+        // 4. Nothing left to pay, or the admin asked for no payment writes: settle the status from
+        //    what the record already holds.
+        if (!receiptOwed || outstanding <= 0)
+        {
+            var paid = !string.IsNullOrWhiteSpace(record.PaymentId) && record.PaymentId != "skipped";
+            record.PaymentStatus = paid ? SagePaymentStatus.Created : SagePaymentStatus.NotRequired;
+            // Store the sentinel rather than clearing it: the order-level check above cannot see the
+            // redemption receipts, so on a later export a blank would read as never attempted.
+            record.PaymentId = paid ? record.PaymentId
+                : IsPaid(order) && outstanding <= 0 ? "skipped" : null;
+            if (record.PaymentStatus == SagePaymentStatus.NotRequired)
+            {
+                record.Attempts = 0;
+                record.LastError = null;
+                record.NextAttemptOnUtc = null;
+            }
+
+            await _syncService.UpdateAsync(record);
+            result.PaymentStatus = record.PaymentStatus;
+            result.PaymentId = record.PaymentId;
+            return;
+        }
+
+        // 5. The payment itself. With no paying account configured it is skipped.
+        var bankAccountId = await GetPaymentBankAccountIdAsync(order, settings);
+        if (string.IsNullOrWhiteSpace(bankAccountId))
+        {
+            await ApplyPaymentOutcomeAsync(record, order, settings, new PaymentOutcome
+            {
+                Status = SagePaymentStatus.Skipped,
+                Error = $"No Sage paying account is configured for payment method '{await _builder.GetPaymentMethodNameAsync(order)}'."
+            }, result);
+            return;
+        }
+
+        // The reference is the gateway transaction id when there is one.
+        var reference = !string.IsNullOrWhiteSpace(order.CaptureTransactionId)
+            ? order.CaptureTransactionId.Trim()
+            : !string.IsNullOrWhiteSpace(order.AuthorizationTransactionId)
+                ? order.AuthorizationTransactionId.Trim()
+                : "WEB" + order.CustomOrderNumber;
+
+        var outcome = await CreateReceiptAsync(order, settings, connection, record, invoice, bankAccountId, outstanding,
+            reference, _builder.ToStoreDate(order.PaidDateUtc ?? DateTime.UtcNow));
+        await ApplyPaymentOutcomeAsync(record, order, settings, outcome, result);
+    }
+}
