@@ -1,0 +1,4 @@
+// Stands in for the Sage Business Cloud Accounting servers: placeholder until the stand-in server is written.
+namespace SageApi;
+
+public static class SageApiServer { }
