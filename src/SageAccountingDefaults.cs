@@ -243,4 +243,31 @@ public static class SageAccountingDefaults
     };
 
     #endregion
+
+    #region Admin UI
+
+    /// <summary>Folder of the plug-in's views.</summary>
+    public const string PluginViewsPath = "~/Plugins/Misc.SageAccounting/Views/";
+
+    /// <summary>Prefix of the admin screens' locale resources.</summary>
+    public const string LocaleKeyPrefix = "Admin.MelveVo.Plugin.Misc.SageAccounting.";
+
+    public static class Views
+    {
+        public const string ComponentsOrderListButtons = PluginViewsPath + "Components/OrderListButtons.cshtml";
+        public const string ComponentsOrderDetailsButtons = PluginViewsPath + "Components/OrderDetailsButtons.cshtml";
+        public const string ComponentsOrderDetailsBlock = PluginViewsPath + "Components/OrderDetailsBlock.cshtml";
+    }
+
+    public static class Numbers
+    {
+        public const string FormatString = "0.00";
+    }
+
+    public static class Preferences
+    {
+        public const string AutoFocusOrderNumberAttribute = AdminPageAttributePrefix + ".AutoFocusOrderNumber";
+    }
+
+    #endregion
 }
