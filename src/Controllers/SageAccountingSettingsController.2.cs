@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Misc.SageAccounting.Api;
-using MelveVo.Plugin.Misc.SageAccounting.Api.Models;
 using MelveVo.Plugin.Misc.SageAccounting.Domain;
 using MelveVo.Plugin.Misc.SageAccounting.Logger;
 using MelveVo.Plugin.Misc.SageAccounting.Services;
@@ -35,25 +34,25 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Controllers
             {
                 if(taskid==0)
                 {
-                    SageRunResult runResult = await _sageAccountingService.ExportOrdersAsync(tryBreakLock: true);
+                    SageRunResult runResult = await sageAccountingService.ExportOrdersAsync(waitForRun: true);
 
                     string msg;
                     if (runResult.IsBusy && runResult.Processed == 0)
                     {
-                        msg = await _localizationService.GetResourceAsync("Plugins.Misc.SageAccounting.AWorkIsCurrentlyInProgress");
+                        msg = await localizationService.GetResourceAsync("Plugins.Misc.SageAccounting.AWorkIsCurrentlyInProgress");
                     }
                     else
                     {
                        
-                        msg = string.Format(await _localizationService.GetResourceAsync("Admin.System.ScheduleTasks.RunNow.Done"),
+                        msg = string.Format(await localizationService.GetResourceAsync("Admin.System.ScheduleTasks.RunNow.Done"),
                             runResult.Processed, runResult.Succeeded, runResult.Failed, runResult.Skipped, runResult.PaymentsCreated, runResult.RefundsCreated);
 
                         if (runResult.IsBusy)
-                            msg += "<br /><br />" + await _localizationService.GetResourceAsync("Plugins.Misc.SageAccounting.AWorkIsCurrentlyInProgress");
+                            msg += "<br /><br />" + await localizationService.GetResourceAsync("Plugins.Misc.SageAccounting.AWorkIsCurrentlyInProgress");
                     }
 
                     if (runResult.RateLimitReached)
-                        msg += "<br /><br />" + await _localizationService.GetResourceAsync("Plugins.Misc.SageAccounting.RateLimitReached");
+                        msg += "<br /><br />" + await localizationService.GetResourceAsync("Plugins.Misc.SageAccounting.RateLimitReached");
 
                     if (runResult.Errors.Any())
                         msg += "<br /><br />" + string.Join("<br /><br />", runResult.Errors);
@@ -61,7 +60,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Controllers
                     return Json(new { success = !runResult.Errors.Any(), message = msg });
                 }
 
-                var r = await _sageAccountingService.DownloadStockAsync();
+                var r = await sageAccountingService.DownloadStockAsync();
                 return Json(new { success = true, message = r });
             }
             catch (Exception ex)
@@ -78,37 +77,37 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Controllers
             {
                 await InstallLocaleResources.InstallAsync();
 
-                _notificationService.SuccessNotification(
-                    await _localizationService.GetResourceAsync("Plugins.Misc.SageAccounting.DefaultResourcesSuccessfullyRestored"),
+                notificationService.SuccessNotification(
+                    await localizationService.GetResourceAsync("Plugins.Misc.SageAccounting.DefaultResourcesSuccessfullyRestored"),
                     true);
             }
             catch (Exception exception)
             {
-                await _notificationService.ErrorNotificationAsync(exception);
+                await notificationService.ErrorNotificationAsync(exception);
             }
 
-            return Configure();
+            return RedirectToAction(nameof(Configure));
         }
 
         [HttpPost]
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
         public IActionResult ClearLogFile()
         {
-            _logger.ClearLogFile();
-            return Configure();
+            zendatraLogger.ClearLogFile();
+            return RedirectToAction(nameof(Configure));
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
         public async Task<IActionResult> GetLogFile()
         {
-            byte[] fileBytes = await _logger.ReadAllBytesAsync();
+            byte[] fileBytes = await zendatraLogger.ReadAllBytesAsync();
 
             if (fileBytes == null)
             {
-                return Configure();
+                return RedirectToAction(nameof(Configure));
             }
 
-            return File(fileBytes, MimeTypes.TextPlain, _fileProvider.GetFileName(_logger.GetLogFilePath()));
+            return File(fileBytes, MimeTypes.TextPlain, fileProvider.GetFileName(zendatraLogger.GetLogFilePath()));
         }
 
         /// <summary>
@@ -119,22 +118,22 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
         public async Task<IActionResult> ExtendTrial()
         {
-            if (!await _testDataPlugin.RenewTrialPeriodAsync())
+            if (!await vsn.RenewTrialPeriodAsync())
             {
-                if (_testDataPlugin.HasErrors())
+                if (vsn.HasErrors())
                 {
-                    foreach (var item in _testDataPlugin.GetErrors())
+                    foreach (var item in vsn.GetErrors())
                     {
-                        _notificationService.ErrorNotification(item);
+                        notificationService.ErrorNotification(item);
                     }
                 }
             }
             else
             {
-                _notificationService.SuccessNotification("Plugins.ZENDATRA.SageAccounting.TrialPeriodSuccessfullyRenewed");
+                notificationService.SuccessNotification(await localizationService.GetResourceAsync("Plugins.ZENDATRA.SageAccounting.TrialPeriodSuccessfullyRenewed"));
             }
 
-            return Configure();
+            return RedirectToAction(nameof(Configure));
         }
 
         #endregion

@@ -34,10 +34,10 @@ public partial class SageAccountingSettingsController : BaseAdminController
     protected async Task<ConfigurationModel> PrepareConfigurationModelAsync(int storeScope, Store store)
     {
         //load settings for a chosen store scope
-        var settings = await _sageAccountingService.LoadSettingsAsync(storeScope);
-        var globalSettings = storeScope > 0 ? await _settingService.LoadSettingAsync<SageAccountingSettings>() : settings;
+        var settings = await sageAccountingService.LoadSettingsAsync(storeScope);
+        var globalSettings = storeScope > 0 ? await settingService.LoadSettingAsync<SageAccountingSettings>() : settings;
 
-        var lists_error = await _localizationService.GetResourceAsync("Plugins.MelveVo.SageAccounting.Config.ListsError");
+        var lists_error = await localizationService.GetResourceAsync("Plugins.MelveVo.SageAccounting.Config.ListsError");
 
         //prepare model
         var model = new ConfigurationModel
@@ -47,9 +47,9 @@ public partial class SageAccountingSettingsController : BaseAdminController
             ClientId = settings.ClientId,
             ClientSecret = settings.ClientSecret,
             AuthorizationCountry = SageHttpClient.NormalizeCountry(settings.AuthorizationCountry),
-            RedirectUri = _sageAccountingService.GetRedirectUri(store),
+            RedirectUri = sageAccountingService.GetRedirectUri(store),
             Scopes = "auth openid email profile user offline_access",
-            IsConnected = _sageAccountingService.IsConnected(settings),
+            IsConnected = sageAccountingService.IsConnected(settings),
             HasAuthorization = !string.IsNullOrWhiteSpace(settings.ClientId) &&
                 !string.IsNullOrWhiteSpace(settings.ClientSecret) && !string.IsNullOrWhiteSpace(settings.RefreshToken),
             BusinessId = settings.BusinessId,
@@ -93,9 +93,9 @@ public partial class SageAccountingSettingsController : BaseAdminController
             showDebugInfo = globalSettings.showDebugInfo,
             SerialNumber = globalSettings.SerialNumber,
             LogModeId = (int)settings.LogMode,
-            LicenseStatus = await _licensingService.GetLicenseStatusAsync(),
-            StoreUrl = await _licensingService.GetStoreUrlAsync(),
-            TrialPeriodEnd = _licensingService.GetTrialPeriodEnd()
+            LicenseStatus = await vsn.GetLicenseStatusAsync(),
+            StoreUrl = await vsn.GetStoreUrlAsync(),
+            TrialPeriodEnd = vsn.GetTrialPeriodEnd()
         };
 
         model.AvailableAuthorizationCountries = SageAccountingDefaults.AuthorizationCountries
@@ -115,7 +115,7 @@ public partial class SageAccountingSettingsController : BaseAdminController
         //load remote lists only when Sage already authorized
         if (model.HasAuthorization)
         {
-            var (businesses, error) = await _sageAccountingService.GetBusinessesAsync(storeScope);
+            var (businesses, error) = await sageAccountingService.GetBusinessesAsync(storeScope);
             
             if (!string.IsNullOrEmpty(error))
                 loadErrors.Add(error);
@@ -131,14 +131,14 @@ public partial class SageAccountingSettingsController : BaseAdminController
         List<SelectListItem> availableAccounts = [];
         if (model.IsConnected)
         {
-            var (ledgerAccounts, ledgerAccountsError) = await _sageAccountingService.GetSalesLedgerAccountsAsync(settings, storeScope);
+            var (ledgerAccounts, ledgerAccountsError) = await sageAccountingService.GetSalesLedgerAccountsAsync(settings, storeScope);
             if (!string.IsNullOrEmpty(ledgerAccountsError))
                 loadErrors.Add(ledgerAccountsError);
             
             availableLedgerAccounts = ledgerAccounts.Where(account => !string.IsNullOrWhiteSpace(account.Id))
                 .OrderBy(account => account.NominalCode).ThenBy(account => account.ListText).Select(account => new SelectListItem(account.ListText, account.Id)).ToList();
 
-            var (ledgers, ledgerError) = await _sageAccountingService.GetLedgerAccountsAsync(settings, storeScope);
+            var (ledgers, ledgerError) = await sageAccountingService.GetLedgerAccountsAsync(settings, storeScope);
             
             if (!string.IsNullOrEmpty(ledgerError))
                 loadErrors.Add(ledgerError);
@@ -146,7 +146,7 @@ public partial class SageAccountingSettingsController : BaseAdminController
             availableAccounts = ledgers.Where(account => !string.IsNullOrWhiteSpace(account.Id))
                 .OrderBy(account => account.NominalCode).ThenBy(account => account.ListText).Select(account => new SelectListItem(account.ListText, account.Id)).ToList();
             
-            var (bankAccounts, bankError) = await _sageAccountingService.GetBankAccountsAsync(settings, storeScope);
+            var (bankAccounts, bankError) = await sageAccountingService.GetBankAccountsAsync(settings, storeScope);
             
             if (!string.IsNullOrEmpty(bankError))
                 loadErrors.Add(bankError);
@@ -158,7 +158,7 @@ public partial class SageAccountingSettingsController : BaseAdminController
                     return new SelectListItem(accountText, account.Id);
                 }).ToList();
             
-            var (taxRates, taxError) = await _sageAccountingService.GetTaxRatesAsync(settings, storeScope);
+            var (taxRates, taxError) = await sageAccountingService.GetTaxRatesAsync(settings, storeScope);
             
             if (!string.IsNullOrEmpty(taxError))
                 loadErrors.Add(taxError);
@@ -190,13 +190,13 @@ public partial class SageAccountingSettingsController : BaseAdminController
         var bankAccountOptions = model.AvailableBankAccounts
             .ToList();
         
-        var paymentMethods = await _paymentPluginManager.LoadAllPluginsAsync();
+        var paymentMethods = await paymentPluginManager.LoadAllPluginsAsync();
         
         foreach (var paymentMethod in paymentMethods)
         {
             var systemName = paymentMethod.PluginDescriptor.SystemName;
             
-            var selectedBankAccountId = await _settingService.GetSettingByKeyAsync($"SageAccounting.payment.{systemName}", string.Empty, storeScope, true);
+            var selectedBankAccountId = await settingService.GetSettingByKeyAsync(SageAccountingDefaults.PaymentAccountSettingPrefix + systemName, string.Empty, storeScope, true);
             
             EnsureSelectedAccounts(bankAccountOptions, selectedBankAccountId);
             model.PaymentMethods.Add(new ConfigurationModel.PaymentMethodModel
@@ -214,41 +214,41 @@ public partial class SageAccountingSettingsController : BaseAdminController
 
         if (storeScope > 0)
         {
-            model.Enabled_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.Enabled, storeScope);
-            model.ClientId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ClientId, storeScope);
-            model.ClientSecret_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ClientSecret, storeScope);
-            model.AuthorizationCountry_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.AuthorizationCountry, storeScope);
-            model.ExportTriggerId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ExportTrigger, storeScope);
-            model.ExportFromDateUtc_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ExportFromDateUtc, storeScope);
-            model.InvoiceStatusId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.InvoiceStatus, storeScope);
-            model.InvoiceReferenceTemplate_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.InvoiceReferenceTemplate, storeScope);
-            model.InvoiceNotesTemplate_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.InvoiceNotesTemplate, storeScope);
-            model.InvoiceDateSourceId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.InvoiceDateSource, storeScope);
-            model.DueDays_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.DueDays, storeScope);
-            model.LineAmountModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.LineAmountMode, storeScope);
-            model.UseOrderCurrency_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.UseOrderCurrency, storeScope);
-            model.MaxUploadAttempts_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.MaxUploadAttempts, storeScope);
-            model.ContactModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ContactMode, storeScope);
-            model.SingleContactName_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SingleContactName, storeScope);
-            model.UseCompanyAsContactName_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.UseCompanyAsContactName, storeScope);
-            model.ItemSyncModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ItemSyncMode, storeScope);
-            model.ProductKeyId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ProductKey, storeScope);
-            model.SalesAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SalesAccountId, storeScope);
-            model.ShippingAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ShippingAccountId, storeScope);
-            model.PaymentFeeAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.PaymentFeeAccountId, storeScope);
-            model.RoundingAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.RoundingAccountId, storeScope);
-            model.RefundAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.RefundAccountId, storeScope);
-            model.ProductPurchaseAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ProductPurchaseAccountId, storeScope);
-            model.DefaultTaxRateId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.DefaultTaxRateId, storeScope);
-            model.ShippingTaxRateId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ShippingTaxRateId, storeScope);
-            model.ZeroTaxRateId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ZeroTaxRateId, storeScope);
-            model.CreatePayments_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.CreatePayments, storeScope);
-            model.DefaultPaymentBankAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.DefaultPaymentBankAccountId, storeScope);
-            model.GiftCardBankAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.GiftCardBankAccountId, storeScope);
-            model.RewardPointsBankAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.RewardPointsBankAccountId, storeScope);
-            model.SyncRefunds_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SyncRefunds, storeScope);
-            model.VoidCancelledOrders_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.VoidCancelledOrders, storeScope);
-            model.LogModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.LogMode, storeScope);
+            model.Enabled_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.Enabled, storeScope);
+            model.ClientId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ClientId, storeScope);
+            model.ClientSecret_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ClientSecret, storeScope);
+            model.AuthorizationCountry_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.AuthorizationCountry, storeScope);
+            model.ExportTriggerId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ExportTrigger, storeScope);
+            model.ExportFromDateUtc_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ExportFromDateUtc, storeScope);
+            model.InvoiceStatusId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.InvoiceStatus, storeScope);
+            model.InvoiceReferenceTemplate_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.InvoiceReferenceTemplate, storeScope);
+            model.InvoiceNotesTemplate_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.InvoiceNotesTemplate, storeScope);
+            model.InvoiceDateSourceId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.InvoiceDateSource, storeScope);
+            model.DueDays_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.DueDays, storeScope);
+            model.LineAmountModeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.LineAmountMode, storeScope);
+            model.UseOrderCurrency_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.UseOrderCurrency, storeScope);
+            model.MaxUploadAttempts_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.MaxUploadAttempts, storeScope);
+            model.ContactModeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ContactMode, storeScope);
+            model.SingleContactName_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.SingleContactName, storeScope);
+            model.UseCompanyAsContactName_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.UseCompanyAsContactName, storeScope);
+            model.ItemSyncModeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ItemSyncMode, storeScope);
+            model.ProductKeyId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ProductKey, storeScope);
+            model.SalesAccountId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.SalesAccountId, storeScope);
+            model.ShippingAccountId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ShippingAccountId, storeScope);
+            model.PaymentFeeAccountId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.PaymentFeeAccountId, storeScope);
+            model.RoundingAccountId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.RoundingAccountId, storeScope);
+            model.RefundAccountId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.RefundAccountId, storeScope);
+            model.ProductPurchaseAccountId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ProductPurchaseAccountId, storeScope);
+            model.DefaultTaxRateId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.DefaultTaxRateId, storeScope);
+            model.ShippingTaxRateId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ShippingTaxRateId, storeScope);
+            model.ZeroTaxRateId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ZeroTaxRateId, storeScope);
+            model.CreatePayments_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.CreatePayments, storeScope);
+            model.DefaultPaymentBankAccountId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.DefaultPaymentBankAccountId, storeScope);
+            model.GiftCardBankAccountId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.GiftCardBankAccountId, storeScope);
+            model.RewardPointsBankAccountId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.RewardPointsBankAccountId, storeScope);
+            model.SyncRefunds_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.SyncRefunds, storeScope);
+            model.VoidCancelledOrders_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.VoidCancelledOrders, storeScope);
+            model.LogModeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.LogMode, storeScope);
         }
 
         return model;

@@ -17,20 +17,16 @@ using Nop.Web.Framework.Mvc.Filters;
 namespace MelveVo.Plugin.Misc.SageAccounting.Controllers;
 
 [AuthorizeAdmin, AutoValidateAntiforgeryToken, Area(AreaNames.ADMIN)]
-public partial class SageAccountingSettingsController(
-    ILocalizationService localizationService,
-    INotificationService notificationService,
-    IPaymentPluginManager paymentPluginManager,
-    ISageAccountingCompanyService sageAccountingCompanyService,
-    ISettingService settingService,
-    IStaticCacheManager staticCacheManager) : BaseAdminController
+public partial class SageAccountingSettingsController : BaseAdminController
 {
+    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Configure()
     {
         return View("~/Plugins/Misc.SageAccounting/Views/Configure.cshtml", await PrepareConfigureModelAsync());
     }
 
     [HttpPost]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Configure(ConfigurationModel model, IFormCollection form)
     {
         if (ModelState.IsValid)
@@ -139,8 +135,8 @@ public partial class SageAccountingSettingsController(
 
         foreach (var paymentMethod in await paymentPluginManager.LoadAllPluginsAsync())
         {
-            var key = $"PaymentSettings.EnableDemoMode.{paymentMethod.PluginDescriptor.SystemName}";
-            var values = form[$"EnableDemoMode_{paymentMethod.PluginDescriptor.SystemName}"];
+            var key = SageAccountingDefaults.PaymentAccountSettingPrefix + paymentMethod.PluginDescriptor.SystemName;
+            var values = form[$"PaymentBankAccount_{paymentMethod.PluginDescriptor.SystemName}"];
             var value = (values.ToString()?.Trim() ?? string.Empty);
 
             if (storeScope > 0)
@@ -164,7 +160,7 @@ public partial class SageAccountingSettingsController(
         if (!string.IsNullOrWhiteSpace(model.BusinessId)
             && !string.Equals(model.BusinessId, settings.BusinessId, StringComparison.InvariantCultureIgnoreCase))
         {
-            var error = await sageAccountingCompanyService.SelectBusinessAsync(storeScope, model.BusinessId);
+            var error = await sageAccountingService.SelectBusinessAsync(storeScope, model.BusinessId);
             if (!string.IsNullOrEmpty(error))
                 notificationService.ErrorNotification(error, true);
         }

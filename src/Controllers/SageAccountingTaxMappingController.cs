@@ -52,7 +52,7 @@
 
         private static string ViewPath(string view)
         {
-            return $"~/Plugins/MelveVo.Sage/Areas/Admin/Views/SageAccountingTaxMapping/{view}.cshtml";
+            return $"{SageAccountingDefaults.PluginViewsPath}SageAccountingTaxMapping/{view}.cshtml";
         }
 
         private async Task ShowLicenceMessageAsync()
