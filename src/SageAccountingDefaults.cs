@@ -36,6 +36,18 @@ public static class SageAccountingDefaults
     /// <summary>Host of the Sage API.</summary>
     public const string ApiHost = "api.accounting.sage.com";
 
+    /// <summary>Address the API paths (<see cref="Version"/>/resource) are relative to.</summary>
+    public const string BaseUrl = "https://" + ApiHost + "/";
+    public const string Version = "v3.1";
+
+    public const string GrantTypeAuthorizationCode = "authorization_code";
+    public const string GrantTypeRefreshToken = "refresh_token";
+    public const string InvalidClientErrorCode = "invalid_client";
+    public const string InvalidGrantErrorCode = "invalid_grant";
+
+    /// <summary>$dataCode of a request refused by the rate limit.</summary>
+    public const string RateLimitErrorCode = "RateLimitExceeded";
+
     public const string BusinessHeader = "X-Business";
     public const string Scope = "full_access";
     public const string AuthorizationFilter = "apiv3.1";
@@ -50,6 +62,30 @@ public static class SageAccountingDefaults
 
     /// <summary>Hard ceiling on pages walked in a single listing call.</summary>
     public const int MaxPages = 50;
+
+    #endregion
+
+    #region API resources
+
+    public const string BusinessesResource = "businesses";
+    public const string FinancialSettingsResource = "financial_settings";
+    public const string BusinessSettingsResource = "business_settings";
+    public const string LedgerAccountsResource = "ledger_accounts";
+    public const string BankAccountsResource = "bank_accounts";
+    public const string TaxRatesResource = "tax_rates";
+    public const string CurrenciesResource = "currencies";
+    public const string CountriesResource = "countries";
+    public const string AddressTypesResource = "address_types";
+    public const string PaymentMethodsResource = "payment_methods";
+    public const string ProductSalesPriceTypesResource = "product_sales_price_types";
+    public const string AddressRegionsResource = "address_regions";
+    public const string ContactsResource = "contacts";
+    public const string ProductsResource = "products";
+    public const string StockItemsResource = "stock_items";
+    public const string SalesInvoicesResource = "sales_invoices";
+    public const string SalesCreditNotesResource = "sales_credit_notes";
+    public const string ContactPaymentsResource = "contact_payments";
+    public const string ContactAllocationsResource = "contact_allocations";
 
     #endregion
 
@@ -205,7 +241,7 @@ public static class SageAccountingDefaults
     {
         var link = links?
             .Where(item => !string.IsNullOrWhiteSpace(item?.Href))
-            .OrderBy(item => string.Equals(item.Rel, "= web", StringComparison.InvariantCultureIgnoreCase) ? 0 : 1)
+            .OrderBy(item => string.Equals(item.Rel, "web", StringComparison.InvariantCultureIgnoreCase) ? 0 : 1)
             .ThenBy(item => string.Equals(item.Type, "text/html", StringComparison.InvariantCultureIgnoreCase) ? 0 : 1)
             .FirstOrDefault(item => string.Equals(item.Rel, "web", StringComparison.InvariantCultureIgnoreCase)
                 || string.Equals(item.Type, "text/html", StringComparison.InvariantCultureIgnoreCase));

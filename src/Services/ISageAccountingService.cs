@@ -30,7 +30,7 @@ public interface ISageAccountingService
     Task<(IList<SageBusiness>? Businesses, string? Message)> GetBusinessesAsync(int storeScope);
     Task<string?> SelectBusinessAsync(int storeScope, string businessId);
     Task<(bool Success, string Message)> DisconnectAsync(int storeScope);
-    Task<(SageBusiness? Business, string? BaseUrl, string? Message)> TestConnectionAsync(int storeScope);
+    Task<(SageBusiness? Business, string? Currency, string? Message)> TestConnectionAsync(int storeScope);
 
     Task<(IList<SageLedgerAccount>? Accounts, string? Message)> GetSalesLedgerAccountsAsync(SageAccountingSettings settings, int storeId);
     Task<(IList<SageLedgerAccount>? Accounts, string? Message)> GetLedgerAccountsAsync(SageAccountingSettings settings, int storeId);

@@ -57,10 +57,10 @@ public partial class SageAccountingService : ISageAccountingService
             {
                 IdempotencyId = SageHttpClient.NewIdempotencyId(),
                 ContactId = contactId,
-                Date = SageHttpClient.FormatDate(_dateTimeHelper.ToStoreDate(DateTime.UtcNow)),
+                Date = SageHttpClient.FormatDate(_sageInvoiceBuilder.ToStoreDate(DateTime.UtcNow)),
                 OriginalInvoiceDate = invoice.Date,
                 Reference = GetCreditNoteReference(refund, order, record),
-                Notes = CommonHelper.EnsureMaximumLength($"Refund for nopCommerce order {order.CustomOrderNumber} ({record.InvoiceNumber}", 2000),
+                Notes = CommonHelper.EnsureMaximumLength($"Refund for nopCommerce order {order.CustomOrderNumber} ({record.InvoiceNumber})", 2000),
                 CurrencyId = foreign ? currencyCode : null,
                 ExchangeRate = foreign ? invoice.ExchangeRate ?? (record.ExchangeRate > 0 ? record.ExchangeRate : null) : null,
                 InverseExchangeRate = foreign && (invoice.ExchangeRate ?? record.ExchangeRate) > 0
@@ -70,7 +70,7 @@ public partial class SageAccountingService : ISageAccountingService
 
             if (SageInvoiceBuilder.IsCanada(settings))
             {
-                var regionDraft = await _invoiceBuilder.PrepareTaxAddressDraftAsync(order);
+                var regionDraft = await _sageInvoiceBuilder.PrepareTaxAddressDraftAsync(order);
                 await ResolveTaxRegionAsync(regionDraft, settings, order.StoreId);
                 creditNote.TaxAddressRegionId = regionDraft.Invoice.TaxAddressRegionId;
             }
@@ -91,13 +91,13 @@ public partial class SageAccountingService : ISageAccountingService
             else
             {
                 var (taxRateId, grossRate) = await GetPartialRefundTaxRateAsync(invoice, settings, order.StoreId);
-                creditNote.CreditNoteLines = new List<SageLineRequest> { _invoiceBuilder.PreparePartialRefundLine(order, settings, refund.Amount * rate, taxRateId, grossRate) };
+                creditNote.CreditNoteLines = new List<SageLineRequest> { _sageInvoiceBuilder.PreparePartialRefundLine(order, settings, refund.Amount * rate, taxRateId, grossRate) };
             }
 
             SageSalesCreditNote created = null;
             if (refund.Attempts > 0 || !string.IsNullOrWhiteSpace(refund.LastError))
             {
-                var existing = await _apiClient.FindSalesCreditNotesAsync(connection, creditNote.Reference, contactId);
+                var existing = await _sageHttpClient.FindSalesCreditNotesAsync(connection, creditNote.Reference, contactId);
                 if (!existing.IsSuccess)
                 {
                     if (existing.IsConnectionProblem)
@@ -110,14 +110,14 @@ public partial class SageAccountingService : ISageAccountingService
                     return (false, false);
                 }
 
-                created = existing.Data?.FirstOrDefault(item => item.StatusId != "VOIDED" && string.Equals(item.Reference?.Trim(), creditNote.Reference, StringComparison.InvariantCulture));
+                created = existing.Data?.FirstOrDefault(item => item.StatusId != SageAccountingDefaults.StatusVoid && string.Equals(item.Reference?.Trim(), creditNote.Reference, StringComparison.InvariantCulture));
                 if (created != null)
                     details.Add($"Reused existing Sage credit note {created.Number} before retrying the payment steps.");
             }
 
             if (created == null)
             {
-                var createdResponse = await _apiClient.CreateSalesCreditNoteAsync(connection, creditNote);
+                var createdResponse = await _sageHttpClient.CreateSalesCreditNoteAsync(connection, creditNote);
                 details.Add(createdResponse.FormatDetails());
                 if (!createdResponse.IsSuccess || string.IsNullOrWhiteSpace(createdResponse.Data?.Id))
                 {
@@ -138,13 +138,13 @@ public partial class SageAccountingService : ISageAccountingService
             refund.CreditNoteNumber = CommonHelper.EnsureMaximumLength(created.Number, 255);
             refund.CreditNoteUrl = SageAccountingDefaults.GetWebLink(created.Links);
             refund.BusinessId = connection.BusinessId;
-            await _refundService.UpdateRefundAsync(refund);
+            await _orderSyncService.UpdateRefundAsync(refund);
             creditNoteTotal = created.TotalAmount ?? 0;
             remainingCredit = created.OutstandingAmount ?? creditNoteTotal;
         }
         else
         {
-            var existingCredit = await _apiClient.GetSalesCreditNoteAsync(connection, refund.CreditNoteId);
+            var existingCredit = await _sageHttpClient.GetSalesCreditNoteAsync(connection, refund.CreditNoteId);
             var existing = existingCredit.Data;
             if (!existingCredit.IsSuccess || string.IsNullOrWhiteSpace(existing?.Id))
             {
@@ -163,7 +163,7 @@ public partial class SageAccountingService : ISageAccountingService
             refund.CreditNoteUrl ??= SageAccountingDefaults.GetWebLink(existing.Links);
         }
 
-        var date = SageHttpClient.FormatDate(_dateTimeHelper.ToStoreDate(DateTime.UtcNow));
+        var date = SageHttpClient.FormatDate(_sageInvoiceBuilder.ToStoreDate(DateTime.UtcNow));
         var warnings = new List<string>();
 
         var allocation = string.IsNullOrWhiteSpace(refund.AllocationId)
@@ -171,10 +171,10 @@ public partial class SageAccountingService : ISageAccountingService
             : 0;
         if (allocation > 0)
         {
-            var allocated = await _apiClient.CreateContactAllocationAsync(connection, new SageContactAllocationRequest
+            var allocated = await _sageHttpClient.CreateContactAllocationAsync(connection, new SageContactAllocationRequest
             {
                 IdempotencyId = SageHttpClient.NewIdempotencyId(),
-                TransactionTypeId = "CONTACT_ALLOCATION",
+                TransactionTypeId = SageAccountingDefaults.CustomerAllocation,
                 ContactId = contactId,
                 Date = date,
                 AllocatedArtefacts = new List<SageAllocatedArtefactRequest>
@@ -187,7 +187,7 @@ public partial class SageAccountingService : ISageAccountingService
             if (allocated.IsSuccess)
             {
                 refund.AllocationId = CommonHelper.EnsureMaximumLength(allocated.Data?.Id ?? "LEGACY-ALLOCATED", 100);
-                await _refundService.UpdateRefundAsync(refund);
+                await _orderSyncService.UpdateRefundAsync(refund);
                 remainingCredit -= allocation;
             }
             else if (allocated.IsFeatureUnavailable)
@@ -224,10 +224,10 @@ public partial class SageAccountingService : ISageAccountingService
             {
                 var foreign = !string.IsNullOrWhiteSpace(currencyCode) &&
                               !string.Equals(currencyCode, settings.BusinessCurrency, StringComparison.InvariantCultureIgnoreCase);
-                var paid = await _apiClient.CreateContactPaymentAsync(connection, new SageContactPaymentRequest
+                var paid = await _sageHttpClient.CreateContactPaymentAsync(connection, new SageContactPaymentRequest
                 {
                     IdempotencyId = SageHttpClient.NewIdempotencyId(),
-                    TransactionTypeId = "CUSTOMER_PAYMENT",
+                    TransactionTypeId = SageAccountingDefaults.CustomerRefund,
                     ContactId = contactId,
                     BankAccountId = bankAccountId,
                     PaymentMethodId = await GetPaymentMethodIdAsync(settings, order.StoreId),

@@ -16,21 +16,21 @@ public partial class SageAccountingService : ISageAccountingService
     protected virtual async Task<(bool? Succeeded, bool Deferred)> SendRefundAsync(SageRefundSync refund,
         SageAccountingSettings settings, SageConnection connection, UploadSource source)
     {
-        var order = await orderService.GetOrderByIdAsync(refund.OrderId);
+        var order = await _orderService.GetOrderByIdAsync(refund.OrderId);
         if (order is null)
         {
             await SkipRefundAsync(refund, null, settings, "Skipped: Nop order was not found for the requested Sage refund action.");
             return (null, false);
         }
 
-        var record = await sageOrderSyncService.GetByOrderIdAsync(refund.OrderId);
+        var record = await _orderSyncService.GetByOrderIdAsync(refund.OrderId);
         if (record == null || string.IsNullOrWhiteSpace(record.InvoiceId) || record.Status != SageSyncStatus.Uploaded)
         {
             if (record != null && (record.Status == SageSyncStatus.Pending || record.Status == SageSyncStatus.Failed))
             {
                 refund.LastError = "Waiting for the original Nop invoice to be uploaded to Sage.";
                 refund.NextAttemptOnUtc = DateTime.UtcNow.AddMinutes(10);
-                await sageOrderSyncService.UpdateRefundAsync(refund);
+                await _orderSyncService.UpdateRefundAsync(refund);
                 return (null, false);
             }
 
@@ -56,7 +56,7 @@ public partial class SageAccountingService : ISageAccountingService
             return (null, false);
         }
 
-        var invoiceResult = await sageHttpClient.GetSalesInvoiceAsync(connection, record.InvoiceId);
+        var invoiceResult = await _sageHttpClient.GetSalesInvoiceAsync(connection, record.InvoiceId);
         var invoice = invoiceResult.Data;
         if (!invoiceResult.IsSuccess || string.IsNullOrWhiteSpace(invoice?.Id))
         {
@@ -84,20 +84,20 @@ public partial class SageAccountingService : ISageAccountingService
 
         try
         {
-            var settings = await settingService.LoadSettingAsync<SageAccountingSettings>(order.StoreId);
+            var settings = await _settingService.LoadSettingAsync<SageAccountingSettings>(order.StoreId);
             if (!settings.Enabled || !settings.SyncRefunds)
                 return;
 
-            var existingRefunds = await sageOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
+            var existingRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
             var isFullRefund = !existingRefunds.Any(refund => refund.RefundType != SageRefundType.Void)
                 && amount >= order.OrderTotal - 0.005m;
             var now = DateTime.UtcNow;
 
-            await sageOrderSyncService.InsertRefundAsync(new SageRefundSync
+            await _orderSyncService.InsertRefundAsync(new SageRefundSync
             {
                 OrderId = order.Id,
                 StoreId = order.StoreId,
-                RefundType = isFullRefund ? SageRefundType.Void : SageRefundType.CreditNote,
+                RefundType = isFullRefund ? SageRefundType.Full : SageRefundType.Partial,
                 Status = SageRefundStatus.Pending,
                 Amount = System.Math.Round(amount, 4),
                 CreatedOnUtc = now,
@@ -117,20 +117,20 @@ public partial class SageAccountingService : ISageAccountingService
 
         try
         {
-            var settings = await settingService.LoadSettingAsync<SageAccountingSettings>(order.StoreId);
+            var settings = await _settingService.LoadSettingAsync<SageAccountingSettings>(order.StoreId);
             if (!settings.Enabled || !settings.VoidCancelledOrders)
                 return;
 
-            var record = await sageOrderSyncService.GetByOrderIdAsync(order.Id);
+            var record = await _orderSyncService.GetByOrderIdAsync(order.Id);
             if (record?.Status != SageSyncStatus.Uploaded || string.IsNullOrWhiteSpace(record.InvoiceId))
                 return;
 
-            var existingRefunds = await sageOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
+            var existingRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
             if (existingRefunds.Any(refund => refund.RefundType == SageRefundType.Void && refund.Status != SageRefundStatus.Skipped))
                 return;
 
             var now = DateTime.UtcNow;
-            await sageOrderSyncService.InsertRefundAsync(new SageRefundSync
+            await _orderSyncService.InsertRefundAsync(new SageRefundSync
             {
                 OrderId = order.Id,
                 StoreId = order.StoreId,
@@ -157,7 +157,7 @@ public partial class SageAccountingService : ISageAccountingService
         var quantity = 0;
         foreach (var line in productQuantities)
         {
-            var lineCombination = await productAttributeParser.FindProductAttributeCombinationAsync(product, line.Code, true);
+            var lineCombination = await _productAttributeParser.FindProductAttributeCombinationAsync(product, line.Code, true);
             if (lineCombination?.Id == combination.Id)
                 quantity += line.Quantity;
         }

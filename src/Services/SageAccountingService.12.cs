@@ -58,14 +58,6 @@ public partial class SageAccountingService : ISageAccountingService
             return "Sage Accounting is not enabled";
 
         var downloadStock = globalSettings.DownloadStock;
-        if (downloadStock && settings.ItemSyncMode == SageItemSyncMode.StockPaSaPr)
-        {
-            downloadStock = false;
-            await _logService.LogAsync(settings, storeId, SageLogType.Stock, SageLogLevel.Warning,
-                "PrStockPA price list is not valid X3 stock resource, PRICELIST parameter can not be defined together with STOCK. Stock quantities were not updated, choose 'Stocks+Prices (PrPaSaSt)' for stock sync.");
-            if (!globalSettings.DownloadPrices)
-                return "Stock sync is disabled by PrStockPA price list sync mode";
-        }
 
         if (businesses.Count > 1)
             await _logService.LogAsync(settings, storeId, SageLogType.Stock, SageLogLevel.Warning,
@@ -76,7 +68,7 @@ public partial class SageAccountingService : ISageAccountingService
         var items = new List<SageItem>();
         var details = new List<string>();
 
-        var stockResponse = await _apiService.GetStockItemsAsync(connection);
+        var stockResponse = await _sageHttpClient.GetStockItemsAsync(connection);
         if (stockResponse.IsSuccess)
         {
             foreach (var item in stockResponse.Data ?? new())
@@ -102,7 +94,7 @@ public partial class SageAccountingService : ISageAccountingService
 
         if (globalSettings.DownloadPrices)
         {
-            var pricesResponse = await _apiService.GetProductsAsync(connection);
+            var pricesResponse = await _sageHttpClient.GetProductsAsync(connection);
             if (pricesResponse.IsSuccess)
                 items.AddRange(pricesResponse.Data ?? new());
             else
@@ -121,7 +113,7 @@ public partial class SageAccountingService : ISageAccountingService
         foreach (var item in items.Where(item => !string.IsNullOrWhiteSpace(item.ItemCode) && item.Active != false))
         {
             var code = item.ItemCode.Trim();
-            var (product, combination) = await FindProductAsync(settings.ProductKey, code);
+            var (product, combination) = await GetProductByCodeAsync(code, settings.ProductKey);
             if (product == null)
             {
                 notFound.Add(code);

@@ -15,10 +15,10 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services;
 public partial class SageAccountingService : ISageAccountingService
 {
     /// <inheritdoc />
-    public async Task<(bool IsSuccess, string Message)> CompleteConnectionAsync(string code, int storeScope, Store store)
+    public async Task<(bool Success, string Message)> CompleteAuthorizationAsync(int storeScope, Store store, string code)
     {
         var settings = await LoadSettingsAsync(storeScope);
-        var tokenResult = await _sageApi.ExchangeCodeAsync(
+        var tokenResult = await _sageHttpClient.ExchangeCodeAsync(
             settings.ClientId,
             settings.ClientSecret,
             code,
@@ -33,22 +33,22 @@ public partial class SageAccountingService : ISageAccountingService
                 storeScope,
                 SageLogType.Connection,
                 SageLogLevel.Error,
-                $"Token exchange failed: {tokenResult.Error}");
+                $"Token exchange failed: {tokenResult.ErrorMessage}");
 
-            return (false, tokenResult.Error);
+            return (false, tokenResult.ErrorMessage);
         }
 
         SageHttpClient.ClearAccessTokens();
         await ClearCacheAsync();
 
         settings.RefreshToken = tokenResponse.RefreshToken.Trim();
-        await _settingService.SetValueAsync(SageAccountingDefaults.Settings.RefreshTokenSettingKey, settings.RefreshToken, storeScope);
+        await _stateService.SetValueAsync(SageStateKeys.RefreshToken, settings.RefreshToken, storeScope);
 
         //Remember the freshly issued tokens so the first Sage calls don't hit OAuth.
         var connection = CreateConnection(settings, storeScope);
         SageHttpClient.RememberAccessToken(connection, tokenResponse);
 
-        var businessesResponse = await _sageApi.GetBusinessesAsync(connection);
+        var businessesResponse = await _sageHttpClient.GetBusinessesAsync(connection);
         var businesses = (businessesResponse.Data ?? []).Where(item => !string.IsNullOrWhiteSpace(item.Id)).ToList() ?? [];
 
         if (!businessesResponse.IsSuccess || businesses.Count == 0)
@@ -65,20 +65,20 @@ public partial class SageAccountingService : ISageAccountingService
             return (false, error);
         }
 
-        var selectedBusiness = businesses.FirstOrDefault(item => settings.RegionLabel.Equals(item.Country?.DisplayedAs?.Name, StringComparison.OrdinalIgnoreCase))
+        var selectedBusiness = businesses.FirstOrDefault(item => string.Equals(settings.AuthorizationCountry, item.Country?.Id, StringComparison.OrdinalIgnoreCase))
             ?? businesses.First();
 
         connection.BusinessId = selectedBusiness.Id.Trim();
 
-        var businessResponse = await _sageApi.GetBusinessAsync(connection);
+        var businessResponse = await _sageHttpClient.GetBusinessAsync(connection);
 
         if (businessResponse.IsSuccess && businessResponse.Data is not null && !string.IsNullOrWhiteSpace(businessResponse.Data.Id))
             selectedBusiness = businessResponse.Data;
 
-        var financialSettingsResponse = await _sageApi.GetFinancialSettingsAsync(connection);
+        var financialSettingsResponse = await _sageHttpClient.GetFinancialSettingsAsync(connection);
         var baseCurrency = financialSettingsResponse.Data?.BaseCurrency?.Id;
 
-        await SaveBusinessAsync(storeScope, selectedBusiness, baseCurrency, saveToSageSettings: true);
+        await SaveBusinessAsync(storeScope, selectedBusiness, baseCurrency, ownConnection: true);
 
         await ClearCacheAsync();
         await SuggestZeroTaxRateAsync(storeScope);
@@ -90,7 +90,7 @@ public partial class SageAccountingService : ISageAccountingService
             settings,
             storeScope,
             SageLogType.Connection,
-            SageLogLevel.Info,
+            SageLogLevel.Success,
             $"Connected to {details} | Businesses visible: {businesses.Count} | Scope: {tokenResponse.Scope}");
 
         return (true, businesses.Count > 1

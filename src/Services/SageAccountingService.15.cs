@@ -7,7 +7,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services;
 
 public partial class SageAccountingService : ISageAccountingService
 {
-    public async Task<(bool Success, string Message)> RevokeAccessTokenAsync(int storeScope)
+    public async Task<(bool Success, string Message)> DisconnectAsync(int storeScope)
     {
         var settings = await LoadSettingsAsync(storeScope);
 
@@ -23,7 +23,7 @@ public partial class SageAccountingService : ISageAccountingService
             try
             {
                 var connection = CreateConnection(settings, storeScope);
-                var result = await _sageClient.RevokeRefreshTokenAsync(settings.ClientId, settings.ClientSecret, SageHttpClient.GetCurrentRefreshToken(connection));
+                var result = await _sageHttpClient.RevokeRefreshTokenAsync(settings.ClientId, settings.ClientSecret, SageHttpClient.GetCurrentRefreshToken(connection));
                 if (!string.IsNullOrEmpty(result))
                     revocationError = result;
             }
@@ -41,7 +41,7 @@ public partial class SageAccountingService : ISageAccountingService
             settings.BusinessCountryCode = string.Empty;
             settings.BusinessCurrency = string.Empty;
             settings.IsDemoBusiness = false;
-            await _tokenStore.SetValueAsync("sageaccounting.accesstoken.{0}", string.Empty, 0);
+            await _stateService.SetValueAsync(SageStateKeys.RefreshToken, string.Empty, 0);
             await _settingService.SaveSettingAsync(settings, x => x.BusinessId, 0, false);
             await _settingService.SaveSettingAsync(settings, x => x.BusinessName, 0, false);
             await _settingService.SaveSettingAsync(settings, x => x.BusinessCountryCode, 0, false);
@@ -51,7 +51,7 @@ public partial class SageAccountingService : ISageAccountingService
         else
         {
             if (revokeRefreshToken)
-                await _tokenStore.RemoveValueAsync("sageaccounting.accesstoken.{0}", storeScope);
+                await _stateService.RemoveValueAsync(SageStateKeys.RefreshToken, storeScope);
             await _settingService.DeleteSettingAsync(settings, x => x.BusinessId, storeScope);
             await _settingService.DeleteSettingAsync(settings, x => x.BusinessName, storeScope);
             await _settingService.DeleteSettingAsync(settings, x => x.BusinessCountryCode, storeScope);
@@ -63,7 +63,7 @@ public partial class SageAccountingService : ISageAccountingService
         SageHttpClient.ClearAccessTokens();
         await ClearCacheAsync();
 
-        await _sageLogger.LogAsync(settings, storeScope, SageLogType.Connection, string.IsNullOrEmpty(revocationError) ? SageLogLevel.Information : SageLogLevel.Error, $"{(storeScope == 0 ? "Revoked token for all stores" : "Revoked token for the store")}{(string.IsNullOrEmpty(revocationError) ? string.Empty : $", revocation error is: {revocationError}")}");
+        await _logService.LogAsync(settings, storeScope, SageLogType.Connection, string.IsNullOrEmpty(revocationError) ? SageLogLevel.Success : SageLogLevel.Error, $"{(storeScope == 0 ? "Revoked token for all stores" : "Revoked token for the store")}{(string.IsNullOrEmpty(revocationError) ? string.Empty : $", revocation error is: {revocationError}")}");
 
         return (true, revocationError);
     }

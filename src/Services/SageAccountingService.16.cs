@@ -20,7 +20,7 @@ public partial class SageAccountingService : ISageAccountingService
         switch (productKey)
         {
             case ProductKey.Gtin:
-                combination = await _productAttributeCombinationRepository.Table
+                combination = await _combinationRepository.Table
                     .FirstOrDefaultAsync(combination => combination.Gtin == code);
 
                 if (combination is null)
@@ -29,7 +29,7 @@ public partial class SageAccountingService : ISageAccountingService
                 break;
 
             case ProductKey.ManufacturerPartNumber:
-                combination = await _productAttributeCombinationRepository.Table
+                combination = await _combinationRepository.Table
                     .FirstOrDefaultAsync(combination => combination.ManufacturerPartNumber == code);
 
                 if (combination is null)
@@ -43,7 +43,7 @@ public partial class SageAccountingService : ISageAccountingService
                 break;
 
             default:
-                combination = await _productAttributeCombinationService.GetProductAttributeCombinationBySkuAsync(code);
+                combination = await _productAttributeService.GetProductAttributeCombinationBySkuAsync(code);
 
                 if (combination is null)
                     product = await _productService.GetProductBySkuAsync(code);
@@ -56,14 +56,14 @@ public partial class SageAccountingService : ISageAccountingService
         return product is not { Deleted: false } ? (null, null) : (product, combination);
     }
 
-    public async Task<(IList<SageBusiness> Businesses, string Error)> GetBusinessesAsync(int storeScope = 0)
+    public async Task<(IList<SageBusiness> Businesses, string Message)> GetBusinessesAsync(int storeScope = 0)
     {
         var settings = await LoadSettingsAsync(storeScope);
         var connection = CreateConnection(settings, storeScope);
         if (!connection.CanAuthorize)
             return (new List<SageBusiness>(), null);
 
-        var response = await _sageApiClient.GetBusinessesAsync(connection);
+        var response = await _sageHttpClient.GetBusinessesAsync(connection);
         if (!response.IsSuccess)
             return (new List<SageBusiness>(), response.Error);
 
@@ -75,7 +75,7 @@ public partial class SageAccountingService : ISageAccountingService
         return (businesses ?? new List<SageBusiness>(), null);
     }
 
-    public async Task<(string TaxRateId, decimal? Percentage)> GetInvoiceTaxRateAsync(SageSalesInvoice invoice, SageAccountingSettings settings, int storeId)
+    public async Task<(string TaxRateId, decimal? Percentage)> GetPartialRefundTaxRateAsync(SageSalesInvoice invoice, SageAccountingSettings settings, int storeId)
     {
         var taxedLine = invoice.InvoiceLines?
             .Where(line => line.TaxAmount.GetValueOrDefault() != 0 && !string.IsNullOrWhiteSpace(line.TaxRate?.Id))
@@ -86,7 +86,7 @@ public partial class SageAccountingService : ISageAccountingService
             return (SageInvoiceBuilder.GetZeroTaxRateId(settings), null);
 
         var taxRates = await GetTaxRatesAsync(settings, storeId);
-        var taxRate = taxRates.taxRates.FirstOrDefault(taxRate => string.Equals(taxRate.Id, taxedLine.TaxRate.Id, StringComparison.OrdinalIgnoreCase));
+        var taxRate = taxRates.Rates.FirstOrDefault(taxRate => string.Equals(taxRate.Id, taxedLine.TaxRate.Id, StringComparison.OrdinalIgnoreCase));
         if (taxRate?.Percentage is not null)
             return (taxedLine.TaxRate.Id, taxRate.Percentage);
 

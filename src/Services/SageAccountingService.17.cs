@@ -22,10 +22,10 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services;
 
 public partial class SageAccountingService : ISageAccountingService
 {
-    public async Task<Dictionary<int, List<(string AttributesXml, int Quantity)>>> GetRecentOrderProductMapAsync()
+    public async Task<Dictionary<int, List<(string AttributesXml, int Quantity)>>> GetQuantitiesNotInSageAsync()
     {
         var cancelledId = (int)OrderStatus.Cancelled;
-        var uploadedId = (int)StatusOrder.Uploaded;
+        var uploadedId = (int)SageSyncStatus.Uploaded;
         var createdFromUtc = DateTime.UtcNow.AddDays(-30);
 
         var orderLines = await _orderItemRepository.Table
@@ -36,11 +36,11 @@ public partial class SageAccountingService : ISageAccountingService
             .Where(x => !x.order.Deleted
                         && x.order.OrderStatusId != cancelledId
                         && x.order.CreatedOnUtc >= createdFromUtc
-                        && !_sageOrderSyncRepository.Table.Any(sync => sync.OrderId == x.order.Id
+                        && !_orderSyncRepository.Table.Any(sync => sync.OrderId == x.order.Id
                                                                        && sync.StatusId == uploadedId
-                                                                       && (sync.InvoiceStatus == "Success"
-                                                                           || sync.InvoiceStatus == "Sent"
-                                                                           || sync.InvoiceStatus == "Paid")))
+                                                                       && (sync.InvoiceStatus == SageAccountingDefaults.StatusUnpaid
+                                                                           || sync.InvoiceStatus == SageAccountingDefaults.StatusPartPaid
+                                                                           || sync.InvoiceStatus == SageAccountingDefaults.StatusPaid)))
             .Select(x => new { x.orderItem.ProductId, x.orderItem.AttributesXml, x.orderItem.Quantity })
             .ToListAsync();
 

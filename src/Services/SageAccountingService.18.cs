@@ -13,12 +13,12 @@ public partial class SageAccountingService : ISageAccountingService
 {
     #region Private methods
 
-    private async Task<CurrencyOutcome> ResolveInvoiceCurrencyAsync(Order order, SageAccountingSettings settings, int storeId)
+    private async Task<CurrencyOutcome> ResolveCurrencyAsync(Order order, SageAccountingSettings settings, int storeId)
     {
         var outcome = new CurrencyOutcome();
 
         //the store primary currency is mandatory for resolving the invoice currency
-        var primaryCurrency = await _currencyService.GetPrimaryCurrencyCodeAsync();
+        var primaryCurrency = await _sageInvoiceBuilder.GetPrimaryCurrencyCodeAsync();
         if (string.IsNullOrWhiteSpace(primaryCurrency))
         {
             outcome.Error = "The primary store currency is not configured.";
@@ -26,7 +26,7 @@ public partial class SageAccountingService : ISageAccountingService
             return outcome;
         }
 
-        var (orderCurrency, orderRate) = await _currencyService.GetCurrencyAsync(order, settings);
+        var (orderCurrency, orderRate) = await _sageInvoiceBuilder.GetCurrencyAsync(order, settings);
 
         var businessCurrency = settings.BusinessCurrency?.Trim().ToUpperInvariant();
         if (string.IsNullOrWhiteSpace(businessCurrency) || string.Equals(orderCurrency, businessCurrency, StringComparison.InvariantCultureIgnoreCase))
@@ -96,7 +96,7 @@ public partial class SageAccountingService : ISageAccountingService
         decimal? exchangeRate = null;
 
         //the exchange rate between the order currency and the business currency, the rates table holds it against the store primary currency
-        var businessPerPrimary = await _currencyService.GetRateToPrimaryAsync(businessCurrency);
+        var businessPerPrimary = await _sageInvoiceBuilder.GetRateToPrimaryAsync(businessCurrency);
         if (businessPerPrimary != null && businessPerPrimary.Value > 0)
             exchangeRate = Math.Round(orderRate / businessPerPrimary.Value, 6);
         else

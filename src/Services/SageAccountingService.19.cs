@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.SageAccounting.Api;
 using MelveVo.Plugin.Misc.SageAccounting.Domain;
-using MelveVo.Plugin.Misc.SageAccounting.Export;
 using Newtonsoft.Json;
 using Nop.Core;
 using Nop.Core.Domain.Common;
@@ -33,7 +32,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services;
 
 public partial class SageAccountingService : ISageAccountingService
 {
-    public async Task RegisterBusinessAsync(int storeScope, bool ownConnection, SageBusiness business, string? currency)
+    public async Task SaveBusinessAsync(int storeScope, SageBusiness business, string? currency, bool ownConnection)
     {
         var settings = await _settingService.LoadSettingAsync<SageAccountingSettings>(storeScope);
 
@@ -69,18 +68,18 @@ public partial class SageAccountingService : ISageAccountingService
     /// <remarks>
     /// The status and attempt counter are reset before uploading so that a record that previously reached its retry limit can be retried.
     /// </remarks>
-    public async Task<(SageRefundSync? Refund, string? Error)> UploadRefundAsync(int refundId)
+    public async Task<(SageRefundSync? refund, string? message)> SendRefundManuallyAsync(int refundId)
     {
-        var refund = await _syncRepository.GetRefundByIdAsync(refundId);
+        var refund = await _orderSyncService.GetRefundByIdAsync(refundId);
         if (refund == null)
-            return (null, "Plugins.Misc.SageAccounting.RefundNotFound");
+            return (null, Tbc._("Plugins.Misc.SageAccounting.RefundNotFound"));
         if (refund.Status == SageRefundStatus.Created)
-            return (refund, "Plugins.Misc.SageAccounting.RefundIncomplete");
+            return (refund, Tbc._("Plugins.Misc.SageAccounting.RefundIncomplete"));
 
         //the store the refund was recorded against determines which settings apply
         var settings = await LoadSettingsAsync(refund.StoreId);
         if (!IsEnabledAndConfigured(settings))
-            return (refund, "Plugins.Misc.SageAccounting.NotConfigured");
+            return (refund, Tbc._("Plugins.Misc.SageAccounting.NotConfigured"));
 
         //make sure the plugin is licensed for use before attempting to post to Sage
         var licenseError = await CheckLicenseAsync();
@@ -90,7 +89,7 @@ public partial class SageAccountingService : ISageAccountingService
         //only one upload per store at a time
         var uploadLock = GetStoreLock(refund.StoreId);
         if (!await uploadLock.WaitAsync(SageAccountingDefaults.ManualRunWait))
-            return (refund, "Plugins.Misc.SageAccounting.UploadInProgress");
+            return (refund, Tbc._("Plugins.Misc.SageAccounting.UploadInProgress"));
 
         try
         {
@@ -99,7 +98,7 @@ public partial class SageAccountingService : ISageAccountingService
             refund.Status = SageRefundStatus.Pending;
 
             var ok = (await SendRefundAsync(refund, settings, CreateConnection(settings, refund.StoreId), UploadSource.Manual)).Item1;
-            return (refund, ok == true ? null : refund.LastError ?? "Plugins.Misc.SageAccounting.UploadFailed");
+            return (refund, ok == true ? null : refund.LastError ?? Tbc._("Plugins.Misc.SageAccounting.UploadFailed"));
         }
         finally
         {

@@ -30,35 +30,35 @@ public partial class SageAccountingService : ISageAccountingService
 {
     #region Cached references
 
-    public virtual async Task<(IList<SageLedgerAccount> Accounts, string Error)> GetSalesLedgerAccountsAsync(
+    public virtual async Task<(IList<SageLedgerAccount> Accounts, string Message)> GetSalesLedgerAccountsAsync(
         SageAccountingSettings settings, int storeId)
     {
         var (accounts, error, _) = await GetCachedListAsync(settings, storeId,
-            SageCacheKeys.SalesLedgerAccountsCacheKey, c => _http.GetLedgerAccountsAsync(c, requirePostable: true));
+            SageCacheKeys.SalesLedgerAccountsCacheKey, c => _sageHttpClient.GetLedgerAccountsAsync(c, salesOnly: true));
         return (accounts, error);
     }
 
-    public virtual async Task<(IList<SageLedgerAccount> Accounts, string Error)> GetLedgerAccountsAsync(
+    public virtual async Task<(IList<SageLedgerAccount> Accounts, string Message)> GetLedgerAccountsAsync(
         SageAccountingSettings settings, int storeId)
     {
         var (accounts, error, _) = await GetCachedListAsync(settings, storeId,
-            SageCacheKeys.LedgerAccountsCacheKey, c => _http.GetLedgerAccountsAsync(c, requirePostable: false));
+            SageCacheKeys.LedgerAccountsCacheKey, c => _sageHttpClient.GetLedgerAccountsAsync(c, salesOnly: false));
         return (accounts, error);
     }
 
-    public virtual async Task<(IList<SageBankAccount> Accounts, string Error)> GetBankAccountsAsync(
+    public virtual async Task<(IList<SageBankAccount> Accounts, string Message)> GetBankAccountsAsync(
         SageAccountingSettings settings, int storeId)
     {
         var (accounts, error, _) = await GetCachedListAsync(settings, storeId,
-            SageCacheKeys.BankAccountsCacheKey, c => _http.GetBankAccountsAsync(c));
+            SageCacheKeys.BankAccountsCacheKey, c => _sageHttpClient.GetBankAccountsAsync(c));
         return (accounts, error);
     }
 
-    public virtual async Task<(IList<SageTaxRate> TaxRates, string Error)> GetTaxRatesAsync(
+    public virtual async Task<(IList<SageTaxRate> Rates, string Message)> GetTaxRatesAsync(
         SageAccountingSettings settings, int storeId)
     {
         var (taxRates, error, _) = await GetCachedListAsync(settings, storeId,
-            SageCacheKeys.TaxRatesCacheKey, c => _http.GetTaxRatesAsync(c));
+            SageCacheKeys.TaxRatesCacheKey, c => _sageHttpClient.GetTaxRatesAsync(c));
         return (taxRates, error);
     }
 
@@ -90,7 +90,7 @@ public partial class SageAccountingService : ISageAccountingService
 
     protected static bool BelongsToOrder(SageSalesInvoice invoice, SageInvoiceDraft draft)
     {
-        if (invoice == null || invoice.StatusId == SageAccountingDefaults.InvoiceStatusDeleted ||
+        if (invoice == null || invoice.StatusId == SageAccountingDefaults.StatusVoid ||
             !string.Equals(invoice.Contact?.Id, draft.Invoice.ContactId, StringComparison.InvariantCultureIgnoreCase))
             return false;
 
@@ -199,7 +199,7 @@ public partial class SageAccountingService : ISageAccountingService
 
     protected virtual async Task<decimal> GetInvoiceRateAsync(Order order, string invoiceCurrencyCode)
     {
-        var primaryCurrency = await _builder.GetPrimaryCurrencyCodeAsync();
+        var primaryCurrency = await _sageInvoiceBuilder.GetPrimaryCurrencyCodeAsync();
 
         return !string.IsNullOrWhiteSpace(invoiceCurrencyCode) &&
                !string.Equals(invoiceCurrencyCode, primaryCurrency, StringComparison.InvariantCultureIgnoreCase) &&
@@ -215,7 +215,7 @@ public partial class SageAccountingService : ISageAccountingService
         var done = ParseRedemptionIds(record.RedemptionPaymentIds);
         var rate = await GetInvoiceRateAsync(order, record.CurrencyCode);
 
-        return (await _builder.GetRedemptionsAsync(order, settings, rate))
+        return (await _sageInvoiceBuilder.GetRedemptionsAsync(order, settings, rate))
             .Where(redemption => !string.IsNullOrWhiteSpace(redemption.BankAccountId) &&
                                  !done.ContainsKey(redemption.Key)).ToList();
     }

@@ -12,28 +12,28 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services;
 /// </summary>
 public partial class SageAccountingService : ISageAccountingService
 {
-    public async Task<(SageBusiness Business, string Currency, string ErrorMessage)> GetBusinessAsync(int storeScope)
+    public async Task<(SageBusiness Business, string Currency, string Message)> TestConnectionAsync(int storeScope)
     {
         var settings = await LoadSettingsAsync(storeScope);
         if (!IsConnected(settings))
-            return (null, null, "Plugins.MelveVo.SageAccounting.Error.PluginNotConfigured");
+            return (null, null, Tbc._("Plugins.MelveVo.SageAccounting.Error.PluginNotConfigured"));
 
         var connection = CreateConnection(settings, storeScope);
-        var businessResponse = await _sageApiClient.GetBusinessAsync(connection);
+        var businessResponse = await _sageHttpClient.GetBusinessAsync(connection);
         var business = businessResponse.Data;
         if (!businessResponse.IsSuccess || string.IsNullOrWhiteSpace(business?.Id))
         {
-            var error = businessResponse.IsSuccess ? "MelveVo.SageAccounting.Sync.BusinessSummary.Empty" : businessResponse.Error;
-            await _sageLogService.LogAsync(settings, storeScope, SageLogType.Connection, SageLogLevel.Error, $"Sage API error: {error}",
+            var error = businessResponse.IsSuccess ? Tbc._("MelveVo.SageAccounting.Sync.BusinessSummary.Empty") : businessResponse.Error;
+            await _logService.LogAsync(settings, storeScope, SageLogType.Connection, SageLogLevel.Error, $"Sage API error: {error}",
                 businessResponse.FormatDetails());
 
             return (null, null, error);
         }
 
-        var financialSettingsResponse = await _sageApiClient.GetFinancialSettingsAsync(connection);
+        var financialSettingsResponse = await _sageHttpClient.GetFinancialSettingsAsync(connection);
         if (!financialSettingsResponse.IsSuccess)
         {
-            await _sageLogService.LogAsync(settings, storeScope, SageLogType.Connection, SageLogLevel.Error, $"Sage API error: {financialSettingsResponse.Error}",
+            await _logService.LogAsync(settings, storeScope, SageLogType.Connection, SageLogLevel.Error, $"Sage API error: {financialSettingsResponse.Error}",
                 financialSettingsResponse.FormatDetails());
 
             return (null, null, financialSettingsResponse.Error);
@@ -49,7 +49,7 @@ public partial class SageAccountingService : ISageAccountingService
             await SaveBusinessAsync(storeScope, business, businessCurrency, false);
         }
 
-        await _sageLogService.LogAsync(settings, storeScope, SageLogType.Connection, SageLogLevel.Information,
+        await _logService.LogAsync(settings, storeScope, SageLogType.Connection, SageLogLevel.Success,
             $"Business '{business.DisplayName}' ({business.Country?.Id?.ToUpperInvariant()}), currency: {businessCurrency}" +
             $"{(business.IsDemo == true ? ", Sample business" : string.Empty)}" +
             $"{(financialSettingsResponse.Data?.MultiCurrencyEnabled == true ? ", Multi-currency enabled" : string.Empty)}.",
@@ -59,7 +59,7 @@ public partial class SageAccountingService : ISageAccountingService
     }
 
 
-    public async Task RefreshTaxSettingsAsync(int storeScope)
+    public async Task SuggestZeroTaxRateAsync(int storeScope)
     {
         var settings = await LoadSettingsAsync(storeScope);
         if (!string.IsNullOrWhiteSpace(settings.ZeroTaxRateId) || !IsConnected(settings))
@@ -80,7 +80,7 @@ public partial class SageAccountingService : ISageAccountingService
         await _settingService.SaveSettingAsync(settings, x => x.ZeroTaxRateId, businessId, false);
         await _settingService.ClearCacheAsync();
 
-        await _sageLogService.LogAsync(settings, storeScope, SageLogType.Taxes, SageLogLevel.Information,
+        await _logService.LogAsync(settings, storeScope, SageLogType.Tax, SageLogLevel.Success,
             $"Zero tax rate '{taxRate.ListText}' ({taxRate.Id}) saved as default.");
     }
 }

@@ -44,11 +44,11 @@ public partial class SageAccountingService : ISageAccountingService
             SageCacheKeys.ItemsCacheKey,
             async connection =>
             {
-                var products = await s.GetProductsAsync(connection);
+                var products = await _sageHttpClient.GetProductsAsync(connection);
                 if (!products.IsSuccess)
                     return products;
 
-                var stockItems = await s.GetStockItemsAsync(connection);
+                var stockItems = await _sageHttpClient.GetStockItemsAsync(connection);
                 var catalogItems = products.Data ?? new List<SageItem>();
                 if (stockItems.IsSuccess)
                 {
@@ -72,13 +72,13 @@ public partial class SageAccountingService : ISageAccountingService
     }
     protected virtual async Task ResolveItemsAsync(SageInvoiceDraft draft, SageAccountingSettings settings, SageConnection connection, Order order)
     {
-        if (settings.ItemSyncMode == ItemSyncMode.CreateDocumentLines || !draft.ItemCandidates.Any() || w)
+        if (settings.ItemSyncMode == ItemSyncMode.DescriptionOnly || !draft.ItemCandidates.Any() || _itemCatalogUnavailable)
             return;
 
         var (itemsByCode, loadError, catalog) = await GetItemsByCodeAsync(settings, order.StoreId);
         if (catalog?.IsFeatureUnavailable == true)
         {
-            w = true;
+            _itemCatalogUnavailable = true;
             draft.Warnings.Add(Loc("Misc.SageAccounting.Items.CatalogUnavailable") + loadError);
             return;
         }
@@ -129,7 +129,7 @@ public partial class SageAccountingService : ISageAccountingService
         foreach (var group in missing.GroupBy(candidate => candidate.Code, StringComparer.InvariantCultureIgnoreCase))
         {
             var candidate = group.First();
-            var response = await s.CreateProductAsync(connection, new SageProductRequest
+            var response = await _sageHttpClient.CreateProductAsync(connection, new SageProductRequest
             {
                 IdempotencyId = SageHttpClient.NewIdempotencyId(),
                 ItemCode = candidate.Code,
@@ -155,20 +155,20 @@ public partial class SageAccountingService : ISageAccountingService
                 created.Add(candidate.Code);
                 foreach (var matchingCandidate in group)
                     matchingCandidate.Line.ProductId = response.Data.Id;
-                await n.LogAsync(settings, order.StoreId, SageLogType.Item, SageLogLevel.Success,
+                await _logService.LogAsync(settings, order.StoreId, SageLogType.Item, SageLogLevel.Success,
                     Loc("Misc.SageAccounting.Items.Created") + candidate.Code + Loc("Misc.SageAccounting.Items.CreatedForOrder") + order.CustomOrderNumber,
                     response.FormatDetails(), order.Id, candidate.Code);
             }
             else
             {
                 draft.Warnings.Add(Loc("Misc.SageAccounting.Items.CreateFailed") + candidate.Code + Loc("Misc.SageAccounting.Items.InvoiceItemFallbackShort") + response.Error);
-                await n.LogAsync(settings, order.StoreId, SageLogType.Item, SageLogLevel.Warning,
+                await _logService.LogAsync(settings, order.StoreId, SageLogType.Item, SageLogLevel.Warning,
                     $"{Loc("Misc.SageAccounting.Items.CreateFailed")}{candidate.Code}{Loc("Misc.SageAccounting.Items.CreateSelectedFallback")}{order.CustomOrderNumber}{Loc("Misc.SageAccounting.Items.OrderFallback")}{response.Error}",
                     response.FormatDetails(), order.Id, candidate.Code);
 
                 if (response.IsFeatureUnavailable)
                 {
-                    w = true;
+                    _itemCatalogUnavailable = true;
                     break;
                 }
 
@@ -178,6 +178,6 @@ public partial class SageAccountingService : ISageAccountingService
         }
 
         if (created.Any())
-            await q.RemoveAsync(SageCacheKeys.ItemsCacheKey, connection.BusinessId);
+            await _staticCacheManager.RemoveAsync(SageCacheKeys.ItemsCacheKey, connection.BusinessId);
     }
 }

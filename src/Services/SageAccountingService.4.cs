@@ -13,7 +13,7 @@ public partial class SageAccountingService : ISageAccountingService
 
     protected virtual async Task<ContactOutcome> ResolveContactAsync(Order order, SageAccountingSettings settings, SageConnection connection)
     {
-        var prepared = await _invoiceBuilder.PrepareContactAsync(order, settings);
+        var prepared = await _sageInvoiceBuilder.PrepareContactAsync(order, settings);
         var single = settings.ContactMode == ContactMode.SingleContact || string.IsNullOrWhiteSpace(prepared.Email);
 
         var outcome = new ContactOutcome();
@@ -34,9 +34,9 @@ public partial class SageAccountingService : ISageAccountingService
             outcome.CacheKey = $"email:{prepared.Email.ToLowerInvariant()}";
         }
 
-        var cacheKey = _cacheManager.PrepareKeyForDefaultCache(SageCacheKeys.ContactIdCacheKey, connection.BusinessId, outcome.CacheKey!);
+        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(SageCacheKeys.ContactIdCacheKey, connection.BusinessId, outcome.CacheKey!);
 
-        var cached = await _cacheManager.GetAsync<string>(cacheKey);
+        var cached = await _staticCacheManager.GetAsync<string>(cacheKey);
         if (!string.IsNullOrEmpty(cached))
         {
             var parts = cached.Split('|', 2);
@@ -71,7 +71,7 @@ public partial class SageAccountingService : ISageAccountingService
         {
             outcome.ContactId = existing.Id!;
             outcome.ContactUrl = SageAccountingDefaults.GetWebLink(existing.Links);
-            await _cacheManager.SetAsync(cacheKey, $"{outcome.ContactId}|{outcome.ContactUrl}");
+            await _staticCacheManager.SetAsync(cacheKey, $"{outcome.ContactId}|{outcome.ContactUrl}");
             return outcome;
         }
 
@@ -88,8 +88,8 @@ public partial class SageAccountingService : ISageAccountingService
             {
                 outcome.ContactId = created.Id;
                 outcome.ContactUrl = SageAccountingDefaults.GetWebLink(created.Links);
-                await _cacheManager.SetAsync(cacheKey, $"{outcome.ContactId}|{outcome.ContactUrl}");
-                await _sageLogService.LogAsync(settings, order.StoreId, SageLogType.Contact, SageLogLevel.Success,
+                await _staticCacheManager.SetAsync(cacheKey, $"{outcome.ContactId}|{outcome.ContactUrl}");
+                await _logService.LogAsync(settings, order.StoreId, SageLogType.Contact, SageLogLevel.Success,
                     $"Created contact '{created.Name ?? prepared.Name}' for order #{order.CustomOrderNumber}", response.FormatDetails(), order.Id);
                 return outcome;
             }
@@ -97,7 +97,7 @@ public partial class SageAccountingService : ISageAccountingService
             if (attempt == 1 && response.IsValidationError && !string.IsNullOrWhiteSpace(prepared.TaxNumber) &&
                 (response.Error?.Contains("tax", StringComparison.InvariantCultureIgnoreCase) ?? false))
             {
-                await _sageLogService.LogAsync(settings, order.StoreId, SageLogType.Contact, SageLogLevel.Warning,
+                await _logService.LogAsync(settings, order.StoreId, SageLogType.Contact, SageLogLevel.Warning,
                     $"Sage rejected tax number '{prepared.TaxNumber}' for order #{order.CustomOrderNumber}, retrying without it", response.FormatDetails(), order.Id);
                 prepared.TaxNumber = null;
                 prepared.IdempotencyId = SageHttpClient.NewIdempotencyId();
@@ -149,7 +149,7 @@ public partial class SageAccountingService : ISageAccountingService
         // Duplicate-receipt prevention: never create a second receipt while a previous run may already have.
         if (record.Attempts > 0 || !string.IsNullOrWhiteSpace(record.LastError))
         {
-            var existing = await _sageHttpClient.FindContactPaymentsAsync(connection, contactId!, SageAccountingDefaults.ReceiptTransactionType, date.AddDays(-1));
+            var existing = await _sageHttpClient.FindContactPaymentsAsync(connection, contactId!, SageAccountingDefaults.CustomerReceipt, date.AddDays(-1));
             var artifact = existing.Data?.FirstOrDefault(payment =>
                 string.Equals(payment.Reference?.Trim(), reference, StringComparison.InvariantCulture) &&
                 payment.TotalAmount == amount &&
@@ -172,7 +172,7 @@ public partial class SageAccountingService : ISageAccountingService
         var request = new SageContactPaymentRequest
         {
             IdempotencyId = SageHttpClient.NewIdempotencyId(),
-            TransactionTypeId = SageAccountingDefaults.ReceiptTransactionType,
+            TransactionTypeId = SageAccountingDefaults.CustomerReceipt,
             ContactId = contactId,
             BankAccountId = bankAccountId,
             PaymentMethodId = await GetPaymentMethodIdAsync(settings, order.StoreId),

@@ -24,9 +24,9 @@ public partial class SageAccountingService : ISageAccountingService
                 record.Attempts = 0;
                 record.LastError = null;
                 record.NextAttemptOnUtc = null;
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
-                await _sageLogService.LogAsync(settings, record.StoreId, SageLogType.SyncOrder, SageLogLevel.Information,
+                await _logService.LogAsync(settings, record.StoreId, SageLogType.Payment, SageLogLevel.Success,
                     $"Created Sage payment (receipt) {record.InvoiceNumber} for order {number}: {outcome.PaymentId}",
                     outcome.Details, record.OrderId);
 
@@ -39,10 +39,10 @@ public partial class SageAccountingService : ISageAccountingService
                 record.PaymentStatus = SagePaymentStatus.Skipped;
                 record.LastError = CommonHelper.EnsureMaximumLength(outcome.Error, 4000);
                 record.NextAttemptOnUtc = null;
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
-                await _sageLogService.LogAsync(settings, record.StoreId, SageLogType.SyncOrder, SageLogLevel.Warning,
-                    $"Skipped Sage payment for order {number}: {outcome.Error}.", storeOrderId: record.OrderId);
+                await _logService.LogAsync(settings, record.StoreId, SageLogType.Payment, SageLogLevel.Warning,
+                    $"Skipped Sage payment for order {number}: {outcome.Error}.", orderId: record.OrderId);
                 break;
 
             default:
@@ -52,7 +52,7 @@ public partial class SageAccountingService : ISageAccountingService
                     record.PaymentStatus = SagePaymentStatus.Pending;
                     record.LastError = CommonHelper.EnsureMaximumLength(outcome.Error, 4000);
                     record.NextAttemptOnUtc = GetPostponeUntilUtc(outcome.RetryAtUtc);
-                    await _syncService.UpdateAsync(record);
+                    await _orderSyncService.UpdateAsync(record);
 
                     result.StopRun = true;
                     result.ErrorMessage ??= outcome.Error;
@@ -60,15 +60,15 @@ public partial class SageAccountingService : ISageAccountingService
                 else
                 {
                     var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
-                    var abandoned = RegisterFailedAttempt(record, settings, outcome.Error, postponeRetry: true);
+                    var abandoned = RegisterFailedAttempt(record, settings, outcome.Error, retryable: true);
                     record.PaymentStatus = abandoned ? SagePaymentStatus.Abandoned : SagePaymentStatus.Failed;
-                    await _syncService.UpdateAsync(record);
+                    await _orderSyncService.UpdateAsync(record);
 
-                    await _sageLogService.LogAsync(settings, record.StoreId, SageLogType.SyncOrder, SageLogLevel.Error,
+                    await _logService.LogAsync(settings, record.StoreId, SageLogType.Payment, SageLogLevel.Error,
                         $"Failed to create Sage payment {record.InvoiceNumber} for order {number} (attempt {record.Attempts} of {maxAttempts}): {outcome.Error}",
                         outcome.Details, record.OrderId);
 
-                    var noteText = $"Sage receipt {record.InvoiceNumber} attempt {record.Attempts} of {maxAttempts} failed: {outcome.Error})." +
+                    var noteText = $"Sage receipt {record.InvoiceNumber} attempt {record.Attempts} of {maxAttempts} failed: {outcome.Error}." +
                         (abandoned ? " (no further automatic retries)." : $" Retry scheduled for {record.NextAttemptOnUtc:G} UTC.");
                     await AddOrderNoteAsync(record.OrderId, noteText);
                 }
@@ -93,7 +93,7 @@ public partial class SageAccountingService : ISageAccountingService
         //    there is nothing else to do.
         var outstanding = invoice.OutstandingAmount ?? invoice.TotalAmount ?? 0;
         var receiptOwed = settings.CreatePayments && IsPaid(order);
-        if (invoice.StatusId == "1")
+        if (invoice.StatusId is SageAccountingDefaults.StatusPaid or SageAccountingDefaults.StatusVoid)
         {
             if (receiptOwed && outstanding > 0 || redemptions.Any())
                 await ApplyPaymentOutcomeAsync(record, order, settings, new PaymentOutcome
@@ -120,7 +120,7 @@ public partial class SageAccountingService : ISageAccountingService
                 }
 
                 var outcome = await CreateReceiptAsync(order, settings, connection, record, invoice,
-                    redemption.BankAccountId, amount, redemption.Reference, _builder.ToStoreDate(order.CreatedOnUtc));
+                    redemption.BankAccountId, amount, redemption.Reference, _sageInvoiceBuilder.ToStoreDate(order.CreatedOnUtc));
                 if (outcome.Status != SagePaymentStatus.Created)
                 {
                     record.RedemptionPaymentIds = CommonHelper.EnsureMaximumLength(FormatRedemptionIds(done), 400);
@@ -132,9 +132,9 @@ public partial class SageAccountingService : ISageAccountingService
                 done[redemption.Key] = outcome.PaymentId!;
                 outstanding -= amount;
                 record.RedemptionPaymentIds = CommonHelper.EnsureMaximumLength(FormatRedemptionIds(done), 400);
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
-                await _sageLogService.LogAsync(settings, record.StoreId, SageLogType.SyncOrder, SageLogLevel.Information,
+                await _logService.LogAsync(settings, record.StoreId, SageLogType.Payment, SageLogLevel.Success,
                     $"Created Sage promotion receipt for {redemption.Reference} ({amount} {record.CurrencyCode}) on {record.InvoiceNumber} for order {GetOrderNumber(order, record)}: {outcome.PaymentId}",
                     outcome.Details, record.OrderId);
                 await AddOrderNoteAsync(record.OrderId,
@@ -142,27 +142,27 @@ public partial class SageAccountingService : ISageAccountingService
             }
 
             record.RedemptionPaymentIds = CommonHelper.EnsureMaximumLength(FormatRedemptionIds(done), 400);
-            await _syncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
         }
 
         // 4. Nothing left to pay, or the admin asked for no payment writes: settle the status from
         //    what the record already holds.
         if (!receiptOwed || outstanding <= 0)
         {
-            var paid = !string.IsNullOrWhiteSpace(record.PaymentId) && record.PaymentId != "skipped";
-            record.PaymentStatus = paid ? SagePaymentStatus.Created : SagePaymentStatus.NotRequired;
+            var paid = !string.IsNullOrWhiteSpace(record.PaymentId) && record.PaymentId != SageAccountingDefaults.PaymentNotRequired;
+            record.PaymentStatus = paid ? SagePaymentStatus.Created : SagePaymentStatus.None;
             // Store the sentinel rather than clearing it: the order-level check above cannot see the
             // redemption receipts, so on a later export a blank would read as never attempted.
             record.PaymentId = paid ? record.PaymentId
-                : IsPaid(order) && outstanding <= 0 ? "skipped" : null;
-            if (record.PaymentStatus == SagePaymentStatus.NotRequired)
+                : IsPaid(order) && outstanding <= 0 ? SageAccountingDefaults.PaymentNotRequired : null;
+            if (record.PaymentStatus == SagePaymentStatus.None)
             {
                 record.Attempts = 0;
                 record.LastError = null;
                 record.NextAttemptOnUtc = null;
             }
 
-            await _syncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
             result.PaymentStatus = record.PaymentStatus;
             result.PaymentId = record.PaymentId;
             return;
@@ -175,7 +175,7 @@ public partial class SageAccountingService : ISageAccountingService
             await ApplyPaymentOutcomeAsync(record, order, settings, new PaymentOutcome
             {
                 Status = SagePaymentStatus.Skipped,
-                Error = $"No Sage paying account is configured for payment method '{await _builder.GetPaymentMethodNameAsync(order)}'."
+                Error = $"No Sage paying account is configured for payment method '{await _sageInvoiceBuilder.GetPaymentMethodNameAsync(order)}'."
             }, result);
             return;
         }
@@ -188,7 +188,7 @@ public partial class SageAccountingService : ISageAccountingService
                 : "WEB" + order.CustomOrderNumber;
 
         var outcome = await CreateReceiptAsync(order, settings, connection, record, invoice, bankAccountId, outstanding,
-            reference, _builder.ToStoreDate(order.PaidDateUtc ?? DateTime.UtcNow));
+            reference, _sageInvoiceBuilder.ToStoreDate(order.PaidDateUtc ?? DateTime.UtcNow));
         await ApplyPaymentOutcomeAsync(record, order, settings, outcome, result);
     }
 }

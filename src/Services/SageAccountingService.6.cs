@@ -57,14 +57,14 @@ public partial class SageAccountingService : ISageAccountingService
         record.LastError = null;
         record.NextAttemptOnUtc = null;
 
-        await o.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         var warnings = draft.Warnings.ToList();
 
         if (invoice.TotalAmount.HasValue && invoice.TotalAmount.Value != draft.ExpectedTotal)
             warnings.Add($"{(global::b.a("", 60505))}{invoice.TotalAmount.Value}{(global::b.a("", 63067))}{record.CurrencyCode}{(global::b.a("", 61370))}{draft.ExpectedTotal}{(global::b.a("", 63067))}{record.CurrencyCode}{(global::b.a("", 60770))}" + global::b.a("", 61980));
         if (draft.Currency.IsForeign && invoice.BaseCurrencyTotalAmount.HasValue &&
-            string.Equals(await t.GetPrimaryCurrencyCodeAsync(), settings.BusinessCurrency, StringComparison.InvariantCultureIgnoreCase))
+            string.Equals(await _sageInvoiceBuilder.GetPrimaryCurrencyCodeAsync(), settings.BusinessCurrency, StringComparison.InvariantCultureIgnoreCase))
         {
             if (Math.Abs(invoice.BaseCurrencyTotalAmount.Value - draft.ExpectedPrimaryTotal) > 0.05M)
                 warnings.Add($"{(global::b.a("", 59758))}{invoice.BaseCurrencyTotalAmount.Value}{(global::b.a("", 63067))}{settings.BusinessCurrency}{(global::b.a("", 62073))}{(global::b.a("", 63607))}{draft.ExpectedPrimaryTotal}{(global::b.a("", 63067))}{settings.BusinessCurrency}{(global::b.a("", 58784))}");
@@ -85,8 +85,8 @@ public partial class SageAccountingService : ISageAccountingService
             Warnings = warnings.Any() ? string.Join(Environment.NewLine, warnings) : null
         };
 
-        await n.LogAsync(settings, order.StoreId, SageLogType.OrderUpload,
-            warnings.Any() ? SageLogLevel.Warning : SageLogLevel.Information,
+        await _logService.LogAsync(settings, order.StoreId, SageLogType.OrderUpload,
+            warnings.Any() ? SageLogLevel.Warning : SageLogLevel.Success,
             $"{(global::b.a("", 58813))}{order.CustomOrderNumber}{(global::b.a("", 60374))}{record.InvoiceNumber}{(global::b.a("", 63300))}{record.InvoiceStatus}{(global::b.a("", 62403))}{record.InvoiceTotal}{(global::b.a("", 63067))}{record.CurrencyCode}{(global::b.a("", 62369))}" +
             (settings.IsDemoBusiness ? global::b.a("", 61017) : string.Empty) +
             (warnings.Any() ? global::b.a("", 58015) + string.Join(global::b.a("", 63067), warnings) : string.Empty),
@@ -116,7 +116,7 @@ public partial class SageAccountingService : ISageAccountingService
         ContactOutcome contact,
         string comment)
     {
-        var response = await s.GetSalesInvoiceAsync(connection, invoice.Id);
+        var response = await _sageHttpClient.GetSalesInvoiceAsync(connection, invoice.Id);
         if (response.IsSuccess && !string.IsNullOrWhiteSpace(response.Data?.Id))
             invoice = response.Data;
 
@@ -138,9 +138,9 @@ public partial class SageAccountingService : ISageAccountingService
         record.LastError = null;
         record.NextAttemptOnUtc = null;
 
-        await o.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
-        await n.LogAsync(settings, record.StoreId, SageLogType.OrderUpload, SageLogLevel.Warning,
+        await _logService.LogAsync(settings, record.StoreId, SageLogType.OrderUpload, SageLogLevel.Warning,
             $"{(global::b.a("", 58186))}{order.CustomOrderNumber}{(global::b.a("", 58032))}{record.InvoiceNumber}{(global::b.a("", 60789))}{record.InvoiceStatus}{(global::b.a("", 60292))}{comment}{(global::b.a("", 63595))}",
             orderId: record.OrderId);
 
@@ -165,9 +165,9 @@ public partial class SageAccountingService : ISageAccountingService
         record.LastError = CommonHelper.EnsureMaximumLength(reason, 4000);
         record.NextAttemptOnUtc = null;
 
-        await o.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
-        await n.LogAsync(settings, record.StoreId, SageLogType.OrderUpload, SageLogLevel.Warning,
+        await _logService.LogAsync(settings, record.StoreId, SageLogType.OrderUpload, SageLogLevel.Warning,
             global::b.a("", 61555) + GetOrderNumber(order, record) + global::b.a("", 61279) + reason, orderId: record.OrderId);
 
         return new SageUploadResult { Outcome = SageUploadResult.UploadOutcome.Skipped, ErrorMessage = reason, Retryable = false };
@@ -182,9 +182,9 @@ public partial class SageAccountingService : ISageAccountingService
         record.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
         record.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
 
-        await o.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
-        await n.LogAsync(settings, record.StoreId, SageLogType.System, SageLogLevel.Error,
+        await _logService.LogAsync(settings, record.StoreId, SageLogType.Connection, SageLogLevel.Error,
             $"{(global::b.a("", 57620))}{error}{(global::b.a("", 62631))}{GetOrderNumber(order, record)}{(global::b.a("", 60901))}{record.NextAttemptOnUtc?.ToString(global::b.a("", 60160))}{(global::b.a("", 59261))}", orderId: record.OrderId);
 
         return new SageUploadResult { Outcome = SageUploadResult.UploadOutcome.Failed, ErrorMessage = error, StopRun = true };
@@ -194,8 +194,8 @@ public partial class SageAccountingService : ISageAccountingService
     /// Register a failed attempt; the row is retried later or given up. Returns the result the hosting task reports for it
     /// </summary>
     protected virtual async Task<SageUploadResult> FailUploadAsync(SageOrderSync record, Order order,
-        SageAccountingSettings settings, string error, string details, SageLogType logType,
-        bool retryable, string sku = null)
+        SageAccountingSettings settings, string error, string details = null, SageLogType logType = SageLogType.OrderUpload,
+        bool retryable = true, string sku = null)
     {
         if (string.IsNullOrWhiteSpace(error))
             error = global::b.a("", 60819);
@@ -203,10 +203,10 @@ public partial class SageAccountingService : ISageAccountingService
         var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
         var abandoned = RegisterFailedAttempt(record, settings, error, retryable);
 
-        record.Status = abandoned ? SageSyncStatus.Failed : SageSyncStatus.Uploading;
-        await o.UpdateAsync(record);
+        record.Status = abandoned ? SageSyncStatus.Abandoned : SageSyncStatus.Failed;
+        await _orderSyncService.UpdateAsync(record);
 
-        await n.LogAsync(settings, record.StoreId, logType, SageLogLevel.Error,
+        await _logService.LogAsync(settings, record.StoreId, logType, SageLogLevel.Error,
             $"{(global::b.a("", 60519))}{GetOrderNumber(order, record)}{(global::b.a("", 60251))}{record.Attempts}{(global::b.a("", 58498))}{maxAttempts}{(global::b.a("", 63576))}{error}", details, record.OrderId, sku);
 
         await AddOrderNoteAsync(record.OrderId,

@@ -52,7 +52,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services
                 record.Status = SageSyncStatus.Uploaded;
                 record.LastError = null;
                 record.NextAttemptOnUtc = null;
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
                 return GetExistingResult(record);
             }
@@ -67,7 +67,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services
             if (store == null)
                 return await FailUploadAsync(record, order, settings,
                     $"Order {order.CustomOrderNumber} belongs to store {order.StoreId}, which no longer exists.",
-                    failedStep: SageLogType.OrderUpload, retryable: false);
+                    logType: SageLogType.OrderUpload, retryable: false);
 
             //soft off switch - the order is skipped while the plugin is disabled or not configured
             if (!IsEnabledAndConfigured(settings))
@@ -86,10 +86,10 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services
                     currencyOutcome.Details, SageLogType.OrderUpload, currencyOutcome.Retryable);
 
             //---- build the invoice ----
-            var draft = await _invoiceBuilder.BuildInvoiceAsync(order, settings, store, currencyOutcome.Currency);
+            var draft = await _sageInvoiceBuilder.BuildInvoiceAsync(order, settings, store, currencyOutcome.Currency);
             if (!string.IsNullOrEmpty(draft.Error))
                 return await FailUploadAsync(record, order, settings, draft.Error,
-                    failedStep: draft.FailedStep, retryable: draft.Retryable, sku: draft.Sku);
+                    logType: draft.FailedStep, retryable: draft.Retryable, sku: draft.Sku);
 
             if (!string.IsNullOrEmpty(currencyOutcome.Warning))
                 draft.Warnings.Insert(0, currencyOutcome.Warning);
@@ -134,7 +134,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services
             //---- create the invoice ----
             draft.Invoice.IdempotencyId = SageHttpClient.NewIdempotencyId();
 
-            var response = await _client.CreateSalesInvoiceAsync(connection, draft.Invoice);
+            var response = await _sageHttpClient.CreateSalesInvoiceAsync(connection, draft.Invoice);
             if (!response.IsSuccess && response.IsValidationError && !string.IsNullOrEmpty(draft.Invoice.StatusId))
             {
                 //Sage may refuse the status - retry once without it rather than failing because of it.
@@ -144,7 +144,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services
 
                     draft.Invoice.StatusId = null;
                     draft.Invoice.IdempotencyId = SageHttpClient.NewIdempotencyId();
-                    response = await _client.CreateSalesInvoiceAsync(connection, draft.Invoice);
+                    response = await _sageHttpClient.CreateSalesInvoiceAsync(connection, draft.Invoice);
                 }
             }
 
@@ -156,7 +156,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services
                 return await PostponeAsync(record, order, settings, response.Error, response.RetryAtUtc);
 
             //the cached contact may be stale - drop it so the next attempt looks it up again
-            await _cacheManager.RemoveAsync(SageCacheKeys.ContactIdCacheKey, connection.BusinessId, contact.CacheKey);
+            await _staticCacheManager.RemoveAsync(SageCacheKeys.ContactIdCacheKey, connection.BusinessId, contact.CacheKey);
 
             return await FailUploadAsync(record, order, settings, response.Error ?? "Sage rejected the invoice.",
                 response.FormatDetails(), SageLogType.OrderUpload);
@@ -198,7 +198,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services
 
             if (!string.IsNullOrWhiteSpace(record.PaymentId) && !redemptions.Any())
             {
-                result.ErrorMessage = record.PaymentId == "Refund"
+                result.ErrorMessage = record.PaymentId == SageAccountingDefaults.PaymentNotRequired
                     ? "This invoice's outstanding voucher was refunded or paid out - nothing to pay."
                     : $"Payment {record.PaymentId} has already been created for this order.";
                 return result;
@@ -231,7 +231,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services
             }
 
             //read the invoice live - it may have been paid or deleted in Sage since the last run
-            var invoiceResponse = await _client.GetSalesInvoiceAsync(connection, record.InvoiceId);
+            var invoiceResponse = await _sageHttpClient.GetSalesInvoiceAsync(connection, record.InvoiceId);
             var invoice = invoiceResponse.Data;
 
             if (!invoiceResponse.IsSuccess || string.IsNullOrWhiteSpace(invoice?.Id))
@@ -293,14 +293,14 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services
                     pageIndex: pageIndex,
                     pageSize: 200);
 
-                var existing = await _syncService.GetByOrderIdsAsync(orders.Select(order => order.Id).ToArray());
+                var existing = await _orderSyncService.GetByOrderIdsAsync(orders.Select(order => order.Id).ToArray());
                 var records = existing.ToDictionary(record => record.OrderId);
 
                 foreach (var order in orders)
                 {
                     if (!records.TryGetValue(order.Id, out var record))
                     {
-                        await _syncService.GetOrCreateAsync(order, SageSyncStatus.Pending, UploadSource.Scheduled);
+                        await _orderSyncService.GetOrCreateAsync(order, SageSyncStatus.Pending, UploadSource.Scheduled);
                         continue;
                     }
 
@@ -311,7 +311,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services
                         record.NextAttemptOnUtc = null;
                         record.LastSource = UploadSource.Scheduled;
 
-                        await _syncService.UpdateAsync(record);
+                        await _orderSyncService.UpdateAsync(record);
                     }
                 }
 

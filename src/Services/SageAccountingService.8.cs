@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Misc.SageAccounting.Domain;
-using MelveVo.Plugin.Misc.SageAccounting.Factories;
 using MelveVo.Plugin.Misc.SageAccounting.Logger;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
@@ -42,7 +41,7 @@ public partial class SageAccountingService : ISageAccountingService
 
         try
         {
-            if (settings.ExportTrigger != SageExportTrigger.Manual)
+            if (settings.ExportTrigger != ExportTrigger.Manual)
                 await ScanOrdersAsync(store, settings);
 
             if (settings.CreatePayments)
@@ -168,7 +167,7 @@ public partial class SageAccountingService : ISageAccountingService
                     exception);
 
                 var settings = await _settingService.LoadSettingAsync<SageAccountingSettings>(store.Id);
-                await _sageLogService.LogAsync(settings, store.Id, SageLogType.Connection, SageLogLevel.Error,
+                await _logService.LogAsync(settings, store.Id, SageLogType.Connection, SageLogLevel.Error,
                     $"Export run failed for store {store.Name}: {exception.Message}", exception.ToString());
             }
         }
@@ -177,7 +176,7 @@ public partial class SageAccountingService : ISageAccountingService
     }
 
     /// <inheritdoc />
-    public virtual async Task<(SageOrderSync Record, SageUploadResult Result)> ExportOrderManuallyAsync(int orderId)
+    public virtual async Task<(SageOrderSync record, SageUploadResult result)> ExportOrderManuallyAsync(int orderId)
     {
         var order = await _orderService.GetOrderByIdAsync(orderId);
         if (order == null || order.Deleted)
@@ -219,7 +218,7 @@ public partial class SageAccountingService : ISageAccountingService
     }
 
     /// <inheritdoc />
-    public virtual async Task<(SageOrderSync Record, SageUploadResult Result)> CreatePaymentManuallyAsync(int orderId)
+    public virtual async Task<(SageOrderSync record, SageUploadResult result)> CreatePaymentManuallyAsync(int orderId)
     {
         var order = await _orderService.GetOrderByIdAsync(orderId);
         if (order == null || order.Deleted)
@@ -268,7 +267,7 @@ public partial class SageAccountingService : ISageAccountingService
     }
 
     /// <inheritdoc />
-    public virtual async Task<(int Queued, int Skipped)> QueueOrdersAsync(IList<int> orderIds, UploadSource source)
+    public virtual async Task<(int queued, int skipped)> QueueOrdersAsync(IList<int> orderIds, UploadSource source)
     {
         var ids = (orderIds ?? new List<int>()).Where(id => id > 0).Distinct().ToArray();
         if (!ids.Any())

@@ -47,7 +47,7 @@ public partial class SageAccountingService : ISageAccountingService
             if (order.CreatedOnUtc < settings.ExportFromDateUtc)
                 return;
 
-            await o.GetOrCreateAsync(order, SageSyncStatus.Pending, UploadSource.Event);
+            await _orderSyncService.GetOrCreateAsync(order, SageSyncStatus.Pending, UploadSource.Event);
         }
         catch (Exception exception)
         {
@@ -73,7 +73,7 @@ public partial class SageAccountingService : ISageAccountingService
             if (!IsEnabledAndConfigured(settings))
                 return;
 
-            var orderSync = await o.GetByOrderIdAsync(order.Id);
+            var orderSync = await _orderSyncService.GetByOrderIdAsync(order.Id);
 
             // A paid order that was already uploaded only gets a payment record.
             if (orderSync?.Status == SageSyncStatus.Uploaded && !string.IsNullOrWhiteSpace(orderSync.InvoiceId))
@@ -87,7 +87,7 @@ public partial class SageAccountingService : ISageAccountingService
                     orderSync.NextAttemptOnUtc = null;
                     orderSync.LastSource = UploadSource.Event;
 
-                    await o.UpdateAsync(orderSync);
+                    await _orderSyncService.UpdateAsync(orderSync);
                 }
 
                 return;
@@ -98,7 +98,7 @@ public partial class SageAccountingService : ISageAccountingService
 
             if (orderSync is null)
             {
-                await o.GetOrCreateAsync(order, SageSyncStatus.Pending, UploadSource.Event);
+                await _orderSyncService.GetOrCreateAsync(order, SageSyncStatus.Pending, UploadSource.Event);
             }
             else if (orderSync.Status == SageSyncStatus.Skipped)
             {
@@ -107,7 +107,7 @@ public partial class SageAccountingService : ISageAccountingService
                 orderSync.NextAttemptOnUtc = null;
                 orderSync.LastSource = UploadSource.Event;
 
-                await o.UpdateAsync(orderSync);
+                await _orderSyncService.UpdateAsync(orderSync);
             }
         }
         catch (Exception exception)
@@ -150,9 +150,9 @@ public partial class SageAccountingService : ISageAccountingService
         refund.LastError = CommonHelper.EnsureMaximumLength(reason, 4000);
         refund.NextAttemptOnUtc = null;
 
-        await o.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
-        await n.LogAsync(settings, refund.StoreId, SageLogType.CreditNote, SageLogLevel.Warning,
+        await _logService.LogAsync(settings, refund.StoreId, SageLogType.CreditNote, SageLogLevel.Warning,
             $"{DescribeRefund(refund, order)}: {reason}", null, refund.OrderId);
     }
 
@@ -167,11 +167,11 @@ public partial class SageAccountingService : ISageAccountingService
 
         refund.Status = abandoned ? SageRefundStatus.Abandoned : SageRefundStatus.Failed;
 
-        await o.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
         var description = DescribeRefund(refund, order);
 
-        await n.LogAsync(settings, refund.StoreId, SageLogType.CreditNote,
+        await _logService.LogAsync(settings, refund.StoreId, SageLogType.CreditNote,
             SageLogLevel.Error,
             $"{description} failed (attempt {refund.Attempts} of {maxAttempts}): {error}", details, refund.OrderId);
 
@@ -187,9 +187,9 @@ public partial class SageAccountingService : ISageAccountingService
         refund.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
         refund.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
 
-        await o.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
-        await n.LogAsync(settings, refund.StoreId, SageLogType.Order, SageLogLevel.Error,
+        await _logService.LogAsync(settings, refund.StoreId, SageLogType.CreditNote, SageLogLevel.Error,
             $"Postponed the refund ({error}) until {refund.NextAttemptOnUtc:yyyy-MM-dd HH:mm:ss} UTC.", null, refund.OrderId);
     }
 
@@ -215,10 +215,10 @@ public partial class SageAccountingService : ISageAccountingService
         refund.NextAttemptOnUtc = null;
         refund.CompletedOnUtc = DateTime.UtcNow;
 
-        await o.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
-        await n.LogAsync(settings, refund.StoreId, SageLogType.CreditNote,
-            string.IsNullOrEmpty(warning) ? SageLogLevel.Info : SageLogLevel.Warning,
+        await _logService.LogAsync(settings, refund.StoreId, SageLogType.CreditNote,
+            string.IsNullOrEmpty(warning) ? SageLogLevel.Success : SageLogLevel.Warning,
             message + (string.IsNullOrEmpty(warning) ? string.Empty : $" {warning}"), details, refund.OrderId);
 
         await AddOrderNoteAsync(refund.OrderId, message);
@@ -226,7 +226,7 @@ public partial class SageAccountingService : ISageAccountingService
 
     protected virtual async Task RequeueSkippedRefundsAsync(int orderId)
     {
-        var refunds = await o.GetRefundsByOrderIdAsync(orderId);
+        var refunds = await _orderSyncService.GetRefundsByOrderIdAsync(orderId);
 
         foreach (var refund in refunds)
         {
@@ -237,7 +237,7 @@ public partial class SageAccountingService : ISageAccountingService
                 refund.Attempts = 0;
                 refund.NextAttemptOnUtc = null;
 
-                await o.UpdateRefundAsync(refund);
+                await _orderSyncService.UpdateRefundAsync(refund);
             }
         }
     }
@@ -249,12 +249,12 @@ public partial class SageAccountingService : ISageAccountingService
         var status = invoice.StatusId;
 
         // The invoice was already voided from nopCommerce or directly in Sage.
-        if (status == SageInvoiceStatuses.Voided)
+        if (status == SageAccountingDefaults.StatusVoid)
         {
             record.Status = SageSyncStatus.Voided;
             record.InvoiceStatus = status;
 
-            await o.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
             await CompleteRefundAsync(refund, order, settings,
                 $"Invoice {record.InvoiceNumber} is voided in Sage.", null);
@@ -266,7 +266,7 @@ public partial class SageAccountingService : ISageAccountingService
         var hasPaidAmount = invoice.TotalPaid.GetValueOrDefault() > 0
             || (invoice.PaymentsAllocations?.Any() ?? false);
 
-        if (status == SageInvoiceStatuses.Paid || status == SageInvoiceStatuses.PartPaid || hasPaidAmount)
+        if (status == SageAccountingDefaults.StatusPaid || status == SageAccountingDefaults.StatusPartPaid || hasPaidAmount)
         {
             await SkipRefundAsync(refund, order, settings,
                 $"Invoice {record.InvoiceNumber} cannot be voided in Sage while it has a completed payment. A credit note can be issued instead.");
@@ -274,9 +274,9 @@ public partial class SageAccountingService : ISageAccountingService
             return (null, false);
         }
 
-        var isDraft = status == SageInvoiceStatuses.Draft;
+        var isDraft = status == SageAccountingDefaults.StatusDraft;
 
-        var response = await s.VoidSalesInvoiceAsync(connection, record.InvoiceId,
+        var response = await _sageHttpClient.VoidSalesInvoiceAsync(connection, record.InvoiceId,
             isDraft ? null : "Voided after order refund");
 
         if (!response.IsSuccess)
@@ -294,9 +294,9 @@ public partial class SageAccountingService : ISageAccountingService
         }
 
         record.Status = SageSyncStatus.Voided;
-        record.InvoiceStatus = SageInvoiceStatuses.Voided;
+        record.InvoiceStatus = SageAccountingDefaults.StatusVoid;
 
-        await o.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         refund.BusinessId = connection.BusinessId;
 

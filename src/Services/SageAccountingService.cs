@@ -48,6 +48,7 @@ public partial class SageAccountingService : ISageAccountingService
     private readonly TestDataPlugin _vsn;
     private bool? _showDebugInfo;
     private bool _zeroTaxRateSuggested;
+    private bool _itemCatalogUnavailable;
 
     #endregion
 
@@ -120,7 +121,7 @@ public partial class SageAccountingService : ISageAccountingService
     /// <returns>Semaphore slim instance.</returns>
     protected static SemaphoreSlim GetStoreLock(int storeId)
     {
-        return a.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
+        return CustomerSyncLocks.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
     }
 
     /// <summary>
@@ -137,6 +138,14 @@ public partial class SageAccountingService : ISageAccountingService
         }
 
         return null;
+    }
+
+    /// <summary>
+    /// Gets the plug-in's locale resource text for a key.
+    /// </summary>
+    protected static string Loc(string key)
+    {
+        return Tbc._(key);
     }
 
     /// <summary>

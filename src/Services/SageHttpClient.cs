@@ -177,7 +177,7 @@ public class SageHttpClient
 
             if (!response.IsSuccessStatusCode)
             {
-                var (_, errorMessage, errorCode) = ParseError((int)response.StatusCode, body);
+                var (errorMessage, errorCode) = ParseError((int)response.StatusCode, body);
                 await LogMessageAsync($"Sage | {grantType} | POST {SageAccountingDefaults.TokenUrl} | Client={clientId} " + Environment.NewLine + $"Error={errorMessage}");
 
                 return (null, errorMessage, errorCode);
@@ -303,7 +303,7 @@ public class SageHttpClient
             url += (url.Contains('?') ? "&" : "?") + "order_by=-date";
 
         if (!url.Contains("items_per_page", StringComparison.InvariantCultureIgnoreCase))
-            url += "&items_per_page=" + SageAccountingDefaults.PageSize.ToString(CultureInfo.InvariantCulture);
+            url += "&items_per_page=" + SageAccountingDefaults.ItemsPerPage.ToString(CultureInfo.InvariantCulture);
 
         return url;
     }
@@ -381,7 +381,7 @@ public class SageHttpClient
     {
         var code = country?.Trim().ToLowerInvariant();
 
-        return SageAccountingDefaults.AuthorizationCountries.Any(item => item.Code == code) ? code : SageAccountingDefaults.South_African;
+        return SageAccountingDefaults.AuthorizationCountries.Any(item => item.Code == code) ? code : SageAccountingDefaults.DefaultAuthorizationCountry;
     }
 
     public static string BuildAuthorizationUrl(string clientId, string redirectUri, string state, string country)
@@ -397,7 +397,7 @@ public class SageHttpClient
             new("country_id", NormalizeCountry(country))
         };
 
-        return SageAccountingDefaults.AuthUrl + BuildQuery(query);
+        return SageAccountingDefaults.AuthorizeUrl + BuildQuery(query);
     }
 
     /// <summary>
@@ -584,7 +584,7 @@ public class SageHttpClient
         if (string.IsNullOrWhiteSpace(refreshToken))
             return null;
 
-        using var request = new HttpRequestMessage(HttpMethod.Post, SageAccountingDefaults.RevokeUrl)
+        using var request = new HttpRequestMessage(HttpMethod.Post, SageAccountingDefaults.RevocationUrl)
         {
             Content = new FormUrlEncodedContent(new List<KeyValuePair<string, string>>
             {
@@ -879,7 +879,7 @@ public class SageHttpClient
     {
         var parameters = (query ?? Array.Empty<KeyValuePair<string, string>>()).Where(parameter => parameter.Key != "items_per_page" && parameter.Key != "order_by").ToList();
 
-        parameters.Add(new KeyValuePair<string, string>("items_per_page", SageAccountingDefaults.PageSize.ToString(CultureInfo.InvariantCulture)));
+        parameters.Add(new KeyValuePair<string, string>("items_per_page", SageAccountingDefaults.ItemsPerPage.ToString(CultureInfo.InvariantCulture)));
         parameters.Add(new KeyValuePair<string, string>("order_by", "-date"));
 
         var url = SageAccountingDefaults.Version + "/" + path + BuildQuery(parameters);

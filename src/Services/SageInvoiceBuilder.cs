@@ -107,7 +107,7 @@ public class SageInvoiceBuilder
             return string.Empty;
 
         var text = TagsRegex.Replace(html, " ");
-        text = WhitespaceRegex.Replace(text, string.Empty);
+        text = WhitespaceRegex.Replace(text, " ");
         text = WebUtility.HtmlDecode(text);
 
         return string.Join(" ", text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
@@ -742,7 +742,7 @@ public class SageInvoiceBuilder
             var sku = await _productService.FormatSkuAsync(product, orderItem.AttributesXml);
             var attributes = ToPlainText(orderItem.AttributeDescription);
             var description = product.Name
-                + (settings.ItemSyncMode == ItemSyncMode.Line && !string.IsNullOrWhiteSpace(sku) ? $" ({sku.Trim()})" : string.Empty)
+                + (settings.ItemSyncMode == ItemSyncMode.DescriptionOnly && !string.IsNullOrWhiteSpace(sku) ? $" ({sku.Trim()})" : string.Empty)
                 + (string.IsNullOrWhiteSpace(attributes) ? string.Empty : Environment.NewLine + attributes);
 
             var line = PrepareLine(settings, description, orderItem.Quantity, amountExclTax, amountInclTax,
@@ -750,7 +750,7 @@ public class SageInvoiceBuilder
 
             lines.Add(line);
 
-            if (settings.ItemSyncMode != ItemSyncMode.Line)
+            if (settings.ItemSyncMode != ItemSyncMode.DescriptionOnly)
             {
                 var itemCode = await GetItemCodeAsync(settings, product, orderItem.AttributesXml);
                 if (string.IsNullOrWhiteSpace(itemCode))
