@@ -13,5 +13,5 @@ public static class SageSettingsDefaults
     /// <summary>
     /// Value of the "no bank account" choice
     /// </summary>
-    public const string NoPaymentBankAccountId = "0";
+    public const string NoPaymentBankAccountId = "";
 }
