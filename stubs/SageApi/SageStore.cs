@@ -175,7 +175,8 @@ public sealed class SageStore
 
         var priceType = data.Of("product_sales_price_types")[0];
         var standard = data.Of("tax_rates")[0];
-        foreach (var (code, description, quantity, price) in new[] { ("SAGE-STOCK-1", "Stock item one", 25m, 10m), ("SAGE-STOCK-2", "Stock item two", 3m, 42.5m) })
+        // Stock the business already keeps, under item codes the demo shop uses as SKUs
+        foreach (var (code, description, quantity, price) in new[] { ("MUG-01", "Coffee mug", 87m, 10m), ("TSHIRT-BLUE-M", "Blue T-shirt M", 15m, 12.5m), ("BOOK-01", "Paperback book", 33m, 9.49m) })
         {
             var item = Ref(NewId(), description, "stock_items");
             item["item_code"] = code;
