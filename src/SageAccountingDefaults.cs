@@ -28,16 +28,21 @@ public static class SageAccountingDefaults
 
     #region Sage endpoints
 
-    public const string AuthorizeUrl = "https://www.sageone.com/oauth2/auth/central";
-    public const string TokenUrl = "https://oauth.accounting.sage.com/token";
-    public const string RevocationUrl = "https://oauth.accounting.sage.com/revoke";
-    public const string ApiBaseUrl = "https://api.accounting.sage.com/v3.1/";
+    /// <summary>Address standing in for every Sage address below (configuration key Sage:BaseUrl); empty = the real Sage addresses.</summary>
+    public static string SageBaseUrl { get; set; }
+
+    private static string At(string url) => string.IsNullOrWhiteSpace(SageBaseUrl) ? url : SageBaseUrl.Trim().TrimEnd('/') + new Uri(url).AbsolutePath;
+
+    public static string AuthorizeUrl => At("https://www.sageone.com/oauth2/auth/central");
+    public static string TokenUrl => At("https://oauth.accounting.sage.com/token");
+    public static string RevocationUrl => At("https://oauth.accounting.sage.com/revoke");
+    public static string ApiBaseUrl => At("https://api.accounting.sage.com/v3.1/");
 
     /// <summary>Host of the Sage API.</summary>
     public const string ApiHost = "api.accounting.sage.com";
 
     /// <summary>Address the API paths (<see cref="Version"/>/resource) are relative to.</summary>
-    public const string BaseUrl = "https://" + ApiHost + "/";
+    public static string BaseUrl => At("https://" + ApiHost + "/");
     public const string Version = "v3.1";
 
     public const string GrantTypeAuthorizationCode = "authorization_code";
