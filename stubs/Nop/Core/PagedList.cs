@@ -50,6 +50,10 @@ namespace System.Linq
             Linq.Expressions.Expression<Func<TSource, bool>> predicate = null) =>
             predicate == null ? LinqToDB.Async.AsyncExtensions.FirstOrDefaultAsync(source) : LinqToDB.Async.AsyncExtensions.FirstOrDefaultAsync(source, predicate);
 
+        public static Task<int> CountAsync<TSource>(this IQueryable<TSource> source,
+            Linq.Expressions.Expression<Func<TSource, bool>> predicate = null) =>
+            predicate == null ? LinqToDB.Async.AsyncExtensions.CountAsync(source) : LinqToDB.Async.AsyncExtensions.CountAsync(source, predicate);
+
         public static Task<List<TSource>> ToListAsync<TSource>(this IQueryable<TSource> source) =>
             LinqToDB.Async.AsyncExtensions.ToListAsync(source);
 
