@@ -1,9 +1,9 @@
 // Stands in for the nopCommerce host: Nop.Data.Mapping (table/column names and the entity → table mapping that the
 // repositories (linq2db) and the migrations (FluentMigrator, TableFor<T>) share).
-using System.Collections.Concurrent;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Reflection;
 using LinqToDB.Mapping;
+using LinqToDB.Metadata;
 
 namespace Nop.Data.Mapping;
 
@@ -36,44 +36,36 @@ public static partial class EntityMapping
     public static IList<PropertyInfo> GetColumns(Type type) =>
         type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(IsMapped)
             .OrderBy(p => p.Name == nameof(Core.BaseEntity.Id) ? 0 : 1).ToList();
+}
 
-    private static readonly ConcurrentDictionary<Type, bool> _mapped = new();
-    private static readonly object _lock = new();
+/// <summary>linq2db mapping of every entity: table name, Id identity primary key, the mapped properties as columns
+/// (enums as int, nullable where the property is), every other property not a column</summary>
+public partial class EntityMetadataReader : IMetadataReader
+{
+    private static bool IsEntity(Type type) => typeof(Core.BaseEntity).IsAssignableFrom(type) && !type.IsAbstract;
 
-    /// <summary>Maps the entity for linq2db once: table name, Id identity primary key, columns, the rest not mapped</summary>
-    public static void EnsureMapped(MappingSchema mappingSchema, Type type)
+    public MappingAttribute[] GetAttributes(Type type) =>
+        IsEntity(type) ? [new LinqToDB.Mapping.TableAttribute(NameCompatibilityManager.GetTableName(type))] : [];
+
+    public MappingAttribute[] GetAttributes(Type type, MemberInfo memberInfo)
     {
-        if (_mapped.ContainsKey(type))
-            return;
+        if (!IsEntity(type) || memberInfo is not PropertyInfo)
+            return [];
 
-        lock (_lock)
+        var property = type.GetProperty(memberInfo.Name, BindingFlags.Public | BindingFlags.Instance);
+        if (property == null || !EntityMapping.IsMapped(property))
+            return [new NotColumnAttribute()];
+
+        var column = new LinqToDB.Mapping.ColumnAttribute(NameCompatibilityManager.GetColumnName(type, property.Name))
         {
-            if (_mapped.ContainsKey(type))
-                return;
-
-            var builder = new FluentMappingBuilder(mappingSchema);
-            builder.HasAttribute(type, new LinqToDB.Mapping.TableAttribute(NameCompatibilityManager.GetTableName(type)));
-            foreach (var property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
-            {
-                if (!IsMapped(property))
-                {
-                    builder.HasAttribute(property, new NotColumnAttribute());
-                    continue;
-                }
-
-                builder.HasAttribute(property, new LinqToDB.Mapping.ColumnAttribute(NameCompatibilityManager.GetColumnName(type, property.Name))
-                {
-                    CanBeNull = IsNullable(property.PropertyType)
-                });
-                if (property.Name == nameof(Core.BaseEntity.Id))
-                {
-                    builder.HasAttribute(property, new PrimaryKeyAttribute());
-                    builder.HasAttribute(property, new IdentityAttribute());
-                }
-            }
-
-            builder.Build();
-            _mapped[type] = true;
-        }
+            CanBeNull = EntityMapping.IsNullable(property.PropertyType)
+        };
+        return property.Name == nameof(Core.BaseEntity.Id)
+            ? [column, new PrimaryKeyAttribute(), new IdentityAttribute()]
+            : [column];
     }
+
+    public MemberInfo[] GetDynamicColumns(Type type) => [];
+
+    public string GetObjectID() => nameof(EntityMetadataReader);
 }

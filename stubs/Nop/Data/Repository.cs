@@ -13,6 +13,7 @@ namespace Nop.Data
     /// <summary>The one SQLite file of the host, reached through linq2db with Microsoft.Data.Sqlite</summary>
     public partial class NopDataProvider
     {
+
         private readonly MappingSchema _mappingSchema = new();
 
         public NopDataProvider(string dataFilePath)
@@ -24,6 +25,7 @@ namespace Nop.Data
                 Mode = SqliteOpenMode.ReadWriteCreate,
                 DefaultTimeout = 60
             }.ToString();
+            _mappingSchema.AddMetadataReader(new EntityMetadataReader());
             Options = new DataOptions().UseSQLite(ConnectionString, SQLiteProvider.Microsoft).UseMappingSchema(_mappingSchema);
         }
 
@@ -35,21 +37,17 @@ namespace Nop.Data
 
         public MappingSchema MappingSchema => _mappingSchema;
 
-        public void EnsureMapped<TEntity>() => EntityMapping.EnsureMapped(_mappingSchema, typeof(TEntity));
-
         /// <summary>A connection for one unit of work (dispose it)</summary>
         public DataConnection CreateDataConnection() => new(Options);
 
         /// <summary>A query over the entity's table; the connection opens and closes with each query</summary>
         public IQueryable<TEntity> GetTable<TEntity>() where TEntity : class
         {
-            EnsureMapped<TEntity>();
             return new DataContext(Options).GetTable<TEntity>();
         }
 
         public async Task CreateTableIfNotExistsAsync<TEntity>() where TEntity : class
         {
-            EnsureMapped<TEntity>();
             await using var db = CreateDataConnection();
             await db.CreateTableAsync<TEntity>(tableOptions: TableOptions.CreateIfNotExists);
         }
@@ -108,7 +106,6 @@ namespace Nop.Data
         public virtual async Task InsertAsync(TEntity entity, bool publishEvent = true)
         {
             ArgumentNullException.ThrowIfNull(entity);
-            dataProvider.EnsureMapped<TEntity>();
             await using var db = dataProvider.CreateDataConnection();
             entity.Id = await db.InsertWithInt32IdentityAsync(entity);
         }
@@ -116,7 +113,6 @@ namespace Nop.Data
         public virtual async Task InsertAsync(IList<TEntity> entities, bool publishEvent = true)
         {
             ArgumentNullException.ThrowIfNull(entities);
-            dataProvider.EnsureMapped<TEntity>();
             await using var db = dataProvider.CreateDataConnection();
             await using var transaction = await db.BeginTransactionAsync();
             foreach (var entity in entities)
@@ -127,7 +123,6 @@ namespace Nop.Data
         public virtual async Task UpdateAsync(TEntity entity, bool publishEvent = true)
         {
             ArgumentNullException.ThrowIfNull(entity);
-            dataProvider.EnsureMapped<TEntity>();
             await using var db = dataProvider.CreateDataConnection();
             await db.UpdateAsync(entity);
         }
@@ -135,7 +130,6 @@ namespace Nop.Data
         public virtual async Task DeleteAsync(TEntity entity, bool publishEvent = true)
         {
             ArgumentNullException.ThrowIfNull(entity);
-            dataProvider.EnsureMapped<TEntity>();
             await using var db = dataProvider.CreateDataConnection();
             await db.DeleteAsync(entity);
         }
@@ -150,7 +144,6 @@ namespace Nop.Data
         public virtual async Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate)
         {
             ArgumentNullException.ThrowIfNull(predicate);
-            dataProvider.EnsureMapped<TEntity>();
             await using var db = dataProvider.CreateDataConnection();
             return await db.GetTable<TEntity>().Where(predicate).DeleteAsync();
         }
