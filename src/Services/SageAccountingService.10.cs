@@ -21,7 +21,6 @@ using Nop.Services.ScheduleTasks;
 using Nop.Services.Security;
 using Nop.Services.Stores;
 using Nop.Services.Tax;
-using Nop.Web.Framework;
 using MelveVo.Plugin.Misc.SageAccounting.Api;
 using MelveVo.Plugin.Misc.SageAccounting.Domain;
 

@@ -1,6 +1,5 @@
 using MelveVo.Plugin.Misc.SageAccounting.Api;
 using MelveVo.Plugin.Misc.SageAccounting.Domain;
-using MelveVo.Plugin.Misc.SageAccounting.Models;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;

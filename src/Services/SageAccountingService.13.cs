@@ -3,7 +3,6 @@ using System.Net.Mail;
 using System.Threading;
 using Microsoft.AspNetCore.Http;
 using MelveVo.Plugin.Misc.SageAccounting.Api;
-using MelveVo.Plugin.Misc.SageAccounting.Data;
 using MelveVo.Plugin.Misc.SageAccounting.Domain;
 using Nop.Core;
 using Nop.Core.Domain.Common;
@@ -24,7 +23,6 @@ using Nop.Services.Payments;
 using Nop.Services.Plugins;
 using Nop.Services.Stores;
 using Nop.Services.Tax;
-using Nop.Web.Areas.Admin.Models.Orders;
 
 namespace MelveVo.Plugin.Misc.SageAccounting.Services;
 

@@ -187,8 +187,8 @@ public partial class SageAccountingService : ISageAccountingService
                 ? order.AuthorizationTransactionId.Trim()
                 : "WEB" + order.CustomOrderNumber;
 
-        var outcome = await CreateReceiptAsync(order, settings, connection, record, invoice, bankAccountId, outstanding,
+        var paymentOutcome = await CreateReceiptAsync(order, settings, connection, record, invoice, bankAccountId, outstanding,
             reference, _sageInvoiceBuilder.ToStoreDate(order.PaidDateUtc ?? DateTime.UtcNow));
-        await ApplyPaymentOutcomeAsync(record, order, settings, outcome, result);
+        await ApplyPaymentOutcomeAsync(record, order, settings, paymentOutcome, result);
     }
 }
