@@ -1,0 +1,55 @@
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Data.Sqlite;
+
+// the host stand-in keeps one static engine context, so the hosts the tests start run one at a time
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MelveVo.Plugin.Misc.SageAccounting.Tests;
+
+public class HostInstallTests
+{
+    private static long Count(string dataFile, string sql)
+    {
+        using var connection = new SqliteConnection($"Data Source={dataFile};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        return (long)command.ExecuteScalar()!;
+    }
+
+    [Fact]
+    public async Task FirstStartInstallsThePluginAndThePluginListUninstallsIt()
+    {
+        var dataFile = Path.Combine(Path.GetTempPath(), $"nophost-{Guid.NewGuid():N}.db");
+        await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
+            .UseSetting("Host:DataFile", dataFile).UseSetting("SageApi:Enabled", "false"));
+        var client = factory.CreateClient();
+
+        var list = await client.GetStringAsync("/Admin/Plugin/List");
+        Assert.Contains("/Admin/SageAccountingSettings/Configure", list);
+        long Tables() => Count(dataFile, "select count(*) from sqlite_master where type = 'table' and name in " +
+            "('SageOrderSync', 'SageRefundSync', 'SageLog', 'SageTaxMapping', 'SageAccountingState')");
+        long Settings() => Count(dataFile, "select count(*) from Setting where Name like 'sageaccountingsettings.%'");
+        long Resources() => Count(dataFile, "select count(*) from LocaleStringResource where ResourceName like '%sageaccounting%'");
+        long Tasks() => Count(dataFile, "select count(*) from ScheduleTask where Type like '%SageAccounting%' or Type like '%SageStockTask%'");
+        Assert.Equal(5, Tables());
+        Assert.True(Settings() > 0);
+        Assert.True(Resources() > 0);
+        Assert.Equal(2, Tasks());
+
+        var token = Regex.Match(list, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var systemName = Regex.Match(list, "name=\"systemName\" value=\"([^\"]+)\"").Groups[1].Value;
+        var response = await client.PostAsync("/Admin/Plugin/Uninstall", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["systemName"] = systemName, ["__RequestVerificationToken"] = token
+        }));
+        response.EnsureSuccessStatusCode();
+
+        Assert.Equal(0, Tables());
+        Assert.Equal(0, Settings());
+        Assert.Equal(0, Resources());
+        Assert.Equal(0, Tasks());
+        Assert.DoesNotContain("/Admin/SageAccountingSettings/Configure", await response.Content.ReadAsStringAsync());
+    }
+}
