@@ -17,7 +17,9 @@ namespace NopHost;
 
 public static class DemoShop
 {
-    public static readonly IList<string> PaymentMethods = ["Payments.CheckMoneyOrder", "Payments.Manual"];
+    /// <summary>The shop's payment methods (system name, friendly name)</summary>
+    public static readonly IList<(string SystemName, string FriendlyName)> PaymentMethods =
+        [("Payments.CheckMoneyOrder", "Check / Money Order"), ("Payments.Manual", "Credit Card (manual)")];
 
     private sealed class HostPermissions : IPermissionConfigManager
     {
@@ -122,10 +124,10 @@ public static class DemoShop
             await Get<IRepository<Order>>().UpdateAsync(order, false);
         }
 
-        await PlaceAsync(new() { CustomerId = alice.Id, ProductId = mug.Id, Quantity = 2, CurrencyCode = "GBP", PaymentMethodSystemName = PaymentMethods[0] }, true);
-        await PlaceAsync(new() { CustomerId = bruno.Id, ProductId = shirt.Id, CombinationId = shirtCombinations[1].Id, Quantity = 3, CurrencyCode = "GBP", PaymentMethodSystemName = PaymentMethods[1], Discount = 5m, Shipping = 4.5m }, true);
-        await PlaceAsync(new() { CustomerId = carla.Id, ProductId = book.Id, Quantity = 3, CurrencyCode = "EUR", PaymentMethodSystemName = PaymentMethods[0] }, false);
-        await PlaceAsync(new() { CustomerId = alice.Id, ProductId = shirt.Id, CombinationId = shirtCombinations[2].Id, Quantity = 4, CurrencyCode = "GBP", PaymentMethodSystemName = PaymentMethods[1], GiftCardCode = "GIFT-25" }, true);
+        await PlaceAsync(new() { CustomerId = alice.Id, ProductId = mug.Id, Quantity = 2, CurrencyCode = "GBP", PaymentMethodSystemName = PaymentMethods[0].SystemName }, true);
+        await PlaceAsync(new() { CustomerId = bruno.Id, ProductId = shirt.Id, CombinationId = shirtCombinations[1].Id, Quantity = 3, CurrencyCode = "GBP", PaymentMethodSystemName = PaymentMethods[1].SystemName, Discount = 5m, Shipping = 4.5m }, true);
+        await PlaceAsync(new() { CustomerId = carla.Id, ProductId = book.Id, Quantity = 3, CurrencyCode = "EUR", PaymentMethodSystemName = PaymentMethods[0].SystemName }, false);
+        await PlaceAsync(new() { CustomerId = alice.Id, ProductId = shirt.Id, CombinationId = shirtCombinations[2].Id, Quantity = 4, CurrencyCode = "GBP", PaymentMethodSystemName = PaymentMethods[1].SystemName, GiftCardCode = "GIFT-25" }, true);
 
         await Get<IPermissionService>().InsertPermissionsAsync(new HostPermissions());
 

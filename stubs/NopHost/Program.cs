@@ -22,6 +22,8 @@ builder.Configuration["Sage:BaseUrl"] ??= sageUrl;
 
 builder.Services.AddNopStandIn(dataFile);
 builder.Services.AddScoped<OrderProcessing>();
+foreach (var (systemName, friendlyName) in DemoShop.PaymentMethods)
+    builder.Services.AddNopPaymentMethod(systemName, friendlyName);
 
 var pluginAssemblies = LoadPluginAssemblies(AppContext.BaseDirectory);
 var pluginTypes = pluginAssemblies.SelectMany(assembly => assembly.GetExportedTypes())

@@ -59,7 +59,7 @@ public class OrderController(OrderProcessing orderProcessing, IRepository<Order>
     public IActionResult List() => View(new OrderListModel(
         orderRepository.Table.Where(order => !order.Deleted).OrderByDescending(order => order.Id).ToList(),
         customerRepository.Table.ToList(), productRepository.Table.ToList(), combinationRepository.Table.ToList(),
-        currencyRepository.Table.ToList(), DemoShop.PaymentMethods));
+        currencyRepository.Table.ToList(), DemoShop.PaymentMethods.Select(method => method.SystemName).ToList()));
 
     public async Task<IActionResult> Edit(int id)
     {
