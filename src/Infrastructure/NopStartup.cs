@@ -1,4 +1,3 @@
-using MelveVo.Plugin.Misc.SageAccounting.Logger;
 using MelveVo.Plugin.Misc.SageAccounting.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
