@@ -1,8 +1,11 @@
+using MelveVo.Plugin.Misc.SageAccounting.Logger;
 using MelveVo.Plugin.Misc.SageAccounting.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Orders;
 using Nop.Core.Infrastructure;
+using Nop.Services.Events;
 
 namespace MelveVo.Plugin.Misc.SageAccounting.Infrastructure;
 
@@ -13,8 +16,23 @@ public class NopStartup : INopStartup
 {
     public void ConfigureServices(IServiceCollection services, IConfiguration configuration)
     {
+        //every Sage address points at this one when it is set
+        SageAccountingDefaults.SageBaseUrl = configuration["Sage:BaseUrl"];
+
+        services.AddHttpClient<SageHttpClient>(client => client.BaseAddress = new Uri(SageAccountingDefaults.BaseUrl));
+
+        services.AddScoped<ZENDATRALogger>();
         services.AddScoped<TestDataPlugin>();
+        services.AddScoped<SageInvoiceBuilder>();
         services.AddScoped<ISageAccountingStateService, SageAccountingStateService>();
+
+        services.AddScoped<IConsumer<OrderPlacedEvent>, OrderEventConsumer>();
+        services.AddScoped<IConsumer<OrderPaidEvent>, OrderEventConsumer>();
+        services.AddScoped<IConsumer<OrderRefundedEvent>, OrderEventConsumer>();
+        services.AddScoped<IConsumer<OrderStatusChangedEvent>, OrderEventConsumer>();
+
+        services.AddScoped<SageAccountingTask>();
+        services.AddScoped<SageStockTask>();
     }
 
     public void Configure(IApplicationBuilder application)
