@@ -16,12 +16,13 @@ public partial interface IEngine
 /// <summary>Resolves from the current request's services, else from a scope kept for work outside requests</summary>
 public partial class NopEngine(IServiceProvider serviceProvider) : IEngine
 {
+    private static readonly HttpContextAccessor _httpContextAccessor = new();
     private readonly Lazy<IServiceScope> _backgroundScope = new(serviceProvider.CreateScope);
 
     public IServiceProvider ServiceProvider { get; } = serviceProvider;
 
     protected IServiceProvider GetServiceProvider() =>
-        ServiceProvider.GetService<IHttpContextAccessor>()?.HttpContext?.RequestServices ?? _backgroundScope.Value.ServiceProvider;
+        _httpContextAccessor.HttpContext?.RequestServices ?? _backgroundScope.Value.ServiceProvider;
 
     public T Resolve<T>() where T : class => (T)Resolve(typeof(T));
 
