@@ -10,6 +10,7 @@ using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Tax;
 using Nop.Data;
 using Nop.Services.Configuration;
+using Nop.Services.Localization;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
 
@@ -130,6 +131,17 @@ public static class DemoShop
         await PlaceAsync(new() { CustomerId = alice.Id, ProductId = shirt.Id, CombinationId = shirtCombinations[2].Id, Quantity = 4, CurrencyCode = "GBP", PaymentMethodSystemName = PaymentMethods[1].SystemName, GiftCardCode = "GIFT-25" }, true);
 
         await Get<IPermissionService>().InsertPermissionsAsync(new HostPermissions());
+        await Get<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>
+        {
+            ["Admin.AccessDenied.Description"] = "You are not allowed to do this.",
+            ["Admin.Common.All"] = "All",
+            ["Admin.Common.Any"] = "Any",
+            ["Admin.Common.Select"] = "Select",
+            ["Admin.Orders.Shipments.NoShipmentsSelected"] = "Nothing selected",
+            ["Admin.Plugins.Saved"] = "Saved",
+            ["Admin.Plugins.Deleted"] = "Deleted",
+            ["Admin.System.ScheduleTasks.RunNow.Done"] = "The task has been run"
+        });
 
         var pluginService = Get<IPluginService>();
         foreach (var descriptor in await pluginService.GetPluginDescriptorsAsync<IPlugin>())
