@@ -8,6 +8,8 @@ using Nop.Web.Framework.Mvc.Routing;
 using NopHost;
 
 var builder = WebApplication.CreateBuilder(args);
+// as under `dotnet run`, a plug-in service is built when first resolved (tests run in Development, which checks all at start)
+builder.Host.UseDefaultServiceProvider(options => options.ValidateOnBuild = false);
 
 var hostUrl = $"http://127.0.0.1:{builder.Configuration.GetValue("Host:Port", 5080)}";
 builder.WebHost.UseUrls(hostUrl);
