@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Infrastructure;
 using Nop.Services.Events;
+using Nop.Web.Areas.Admin.Models.Common;
 
 namespace MelveVo.Plugin.Misc.SageAccounting.Infrastructure;
 
@@ -30,6 +31,7 @@ public class NopStartup : INopStartup
         services.AddScoped<IConsumer<OrderPaidEvent>, OrderEventConsumer>();
         services.AddScoped<IConsumer<OrderRefundedEvent>, OrderEventConsumer>();
         services.AddScoped<IConsumer<OrderStatusChangedEvent>, OrderEventConsumer>();
+        services.AddScoped<IConsumer<SystemWarningCreatedEvent>, SystemWarningCreatedEventConsumer>();
 
         services.AddScoped<SageAccountingTask>();
         services.AddScoped<SageStockTask>();
