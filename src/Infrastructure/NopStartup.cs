@@ -26,6 +26,9 @@ public class NopStartup : INopStartup
         services.AddScoped<TestDataPlugin>();
         services.AddScoped<SageInvoiceBuilder>();
         services.AddScoped<ISageAccountingStateService, SageAccountingStateService>();
+        services.AddScoped<ISageOrderSyncService, SageOrderSyncService>();
+        services.AddScoped<ISageLogService, SageLogService>();
+        services.AddScoped<ISageTaxMappingService, SageTaxMappingService>();
 
         services.AddScoped<IConsumer<OrderPlacedEvent>, OrderEventConsumer>();
         services.AddScoped<IConsumer<OrderPaidEvent>, OrderEventConsumer>();

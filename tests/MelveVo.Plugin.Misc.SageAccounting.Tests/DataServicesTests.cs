@@ -1,5 +1,7 @@
 using MelveVo.Plugin.Misc.SageAccounting.Domain;
+using MelveVo.Plugin.Misc.SageAccounting.Infrastructure;
 using MelveVo.Plugin.Misc.SageAccounting.Services;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
@@ -10,7 +12,7 @@ using Nop.Services.Configuration;
 
 namespace MelveVo.Plugin.Misc.SageAccounting.Tests;
 
-/// <summary>The Nop stand-in on a temp SQLite file with the plug-in's migrations applied.</summary>
+/// <summary>The Nop stand-in on a temp SQLite file, the plug-in's startup and its migrations applied.</summary>
 public sealed class DataServicesHost : IAsyncLifetime
 {
     public ServiceProvider Services { get; private set; } = null!;
@@ -18,9 +20,7 @@ public sealed class DataServicesHost : IAsyncLifetime
     public async Task InitializeAsync()
     {
         var services = new ServiceCollection().AddNopStandIn(Path.Combine(Path.GetTempPath(), $"nop-data-services-{Guid.NewGuid():N}.db"));
-        services.AddScoped<ISageOrderSyncService, SageOrderSyncService>();
-        services.AddScoped<ISageLogService, SageLogService>();
-        services.AddScoped<ISageTaxMappingService, SageTaxMappingService>();
+        new NopStartup().ConfigureServices(services, new ConfigurationBuilder().Build());
         Services = services.BuildServiceProvider();
         await Services.InitializeNopStandInAsync();
         Services.GetRequiredService<IMigrationManager>().ApplyUpMigrations(typeof(SageOrderSync).Assembly);
