@@ -49,6 +49,7 @@ public class ZENDATRALogger(bool showDebugInfo = false)
                 {
                     fileInfo.Delete();
                 }
+                Directory.CreateDirectory(fileInfo.DirectoryName!);
                 await using var fs = new FileStream(fileInfo.FullName, FileMode.Append, FileAccess.Write, FileShare.Read);
                 await using var sw = new StreamWriter(fs);
                 await sw.WriteLineAsync(message);
