@@ -22,13 +22,15 @@ public class NopStartup : INopStartup
 
         services.AddHttpClient<SageHttpClient>(client => client.BaseAddress = new Uri(SageAccountingDefaults.BaseUrl));
 
-        services.AddScoped<ZENDATRALogger>();
+        //the callers write only while showDebugInfo is on, so the logger itself writes what it is given
+        services.AddScoped(_ => new ZENDATRALogger(true));
         services.AddScoped<TestDataPlugin>();
         services.AddScoped<SageInvoiceBuilder>();
         services.AddScoped<ISageAccountingStateService, SageAccountingStateService>();
         services.AddScoped<ISageOrderSyncService, SageOrderSyncService>();
         services.AddScoped<ISageLogService, SageLogService>();
         services.AddScoped<ISageTaxMappingService, SageTaxMappingService>();
+        services.AddScoped<ISageAccountingService, SageAccountingService>();
 
         services.AddScoped<IConsumer<OrderPlacedEvent>, OrderEventConsumer>();
         services.AddScoped<IConsumer<OrderPaidEvent>, OrderEventConsumer>();
