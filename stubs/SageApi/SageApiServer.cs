@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Console;
 
 namespace SageApi;
 
@@ -26,7 +27,7 @@ public static class SageApiServer
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ApplicationName = typeof(SageApiServer).Assembly.GetName().Name });
         if (configuration != null)
             builder.Configuration.AddConfiguration(configuration);
-        builder.Logging.ClearProviders().AddSimpleConsole().SetMinimumLevel(LogLevel.Warning);
+        builder.Logging.ClearProviders().AddSimpleConsole().AddFilter<ConsoleLoggerProvider>(null, LogLevel.Warning);
         builder.WebHost.UseUrls(url);
 
         var store = new SageStore(builder.Configuration["SageApi:ClientId"] ?? DefaultClientId, builder.Configuration["SageApi:ClientSecret"] ?? DefaultClientSecret);
