@@ -1,32 +1,29 @@
 using MelveVo.Plugin.Misc.SageAccounting.Domain;
-using MelveVo.Plugin.Misc.SageAccounting.Infrastructure;
 using MelveVo.Plugin.Misc.SageAccounting.Services;
-using Microsoft.Extensions.Configuration;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
-using Nop.Core.Infrastructure;
 using Nop.Data;
-using Nop.Data.Migrations;
 using Nop.Services.Configuration;
 
 namespace MelveVo.Plugin.Misc.SageAccounting.Tests;
 
-/// <summary>The Nop stand-in on a temp SQLite file, the plug-in's startup and its migrations applied.</summary>
+/// <summary>The host on a temp SQLite file, the plug-in installed by its first start.</summary>
 public sealed class DataServicesHost : IAsyncLifetime
 {
-    public ServiceProvider Services { get; private set; } = null!;
+    public WebApplicationFactory<Program> Factory { get; private set; } = null!;
 
-    public async Task InitializeAsync()
+    public Task InitializeAsync()
     {
-        var services = new ServiceCollection().AddNopStandIn(Path.Combine(Path.GetTempPath(), $"nop-data-services-{Guid.NewGuid():N}.db"));
-        new NopStartup().ConfigureServices(services, new ConfigurationBuilder().Build());
-        Services = services.BuildServiceProvider();
-        await Services.InitializeNopStandInAsync();
-        Services.GetRequiredService<IMigrationManager>().ApplyUpMigrations(typeof(SageOrderSync).Assembly);
+        var dataFile = Path.Combine(Path.GetTempPath(), $"nophost-data-services-{Guid.NewGuid():N}.db");
+        Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
+            .UseSetting("Host:DataFile", dataFile).UseSetting("SageApi:Enabled", "false"));
+        Factory.CreateClient();
+        return Task.CompletedTask;
     }
 
-    public async Task DisposeAsync() => await Services.DisposeAsync();
+    public async Task DisposeAsync() => await Factory.DisposeAsync();
 }
 
 public class DataServicesTests(DataServicesHost host) : IClassFixture<DataServicesHost>
@@ -35,7 +32,7 @@ public class DataServicesTests(DataServicesHost host) : IClassFixture<DataServic
 
     private async Task<T> UseAsync<T>(Func<IServiceProvider, Task<T>> action)
     {
-        using var scope = host.Services.CreateScope();
+        using var scope = host.Factory.Services.CreateScope();
         return await action(scope.ServiceProvider);
     }
 
