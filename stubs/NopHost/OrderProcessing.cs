@@ -37,10 +37,10 @@ public class OrderProcessing(IRepository<Order> orderRepository, IRepository<Ord
     {
         var customer = await customerRepository.GetByIdAsync(request.CustomerId)
             ?? throw new ArgumentException($"No customer {request.CustomerId}");
-        var product = await productRepository.GetByIdAsync(request.ProductId)
-            ?? throw new ArgumentException($"No product {request.ProductId}");
         var combination = request.CombinationId is > 0
             ? await combinationRepository.GetByIdAsync(request.CombinationId) : null;
+        var product = await productRepository.GetByIdAsync(combination?.ProductId ?? request.ProductId)
+            ?? throw new ArgumentException($"No product {request.ProductId}");
         var currency = currencyRepository.Table.FirstOrDefault(c => c.CurrencyCode == request.CurrencyCode)
             ?? currencyRepository.Table.OrderBy(c => c.DisplayOrder).First();
 
