@@ -1,10 +1,8 @@
 using System.Globalization;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using MelveVo.Plugin.Misc.SageAccounting.Services;
 using Nop.Services.Configuration;
-
-// the host stand-in keeps one static engine context, so the hosts the tests start run one at a time
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MelveVo.Plugin.Misc.SageAccounting.Tests;
 
@@ -20,5 +18,25 @@ public class LicenceTests
         var warnings = await factory.CreateClient().GetStringAsync("/Admin/Common/Warnings");
 
         Assert.Contains($"{PluginLog.SystemName}=> Trial period: 30 day(s) left, it ends on {DateTime.UtcNow.AddDays(30):yyyy-MM-dd}.", warnings);
+    }
+
+    [Fact]
+    public async Task TrialStartMovedBackPastThePeriodStopsExportsAndStockDownload()
+    {
+        await using var factory = StartHost();
+        factory.CreateClient();
+        using var scope = factory.Services.CreateScope();
+        var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
+        var settings = await settingService.LoadSettingAsync<SageAccountingSettings>();
+        settings.DownloadStock = true;
+        await settingService.SaveSettingAsync(settings);
+        var service = scope.ServiceProvider.GetRequiredService<ISageAccountingService>();
+        Assert.Empty((await service.ExportOrdersAsync()).Errors);
+
+        await settingService.SetSettingAsync(TestDataPlugin.TrialStartSettingKey, DateTime.UtcNow.AddDays(-31).ToString("o", CultureInfo.InvariantCulture));
+
+        var expected = $"The 30-day trial period ended on {DateTime.UtcNow.AddDays(-1):yyyy-MM-dd}. Exports to Sage are stopped.";
+        Assert.Equal(expected, Assert.Single((await service.ExportOrdersAsync()).Errors));
+        Assert.Equal(expected, await service.DownloadStockAsync());
     }
 }
