@@ -103,7 +103,7 @@ public class InvoiceBuilderTests(DataServicesHost host) : IClassFixture<DataServ
     [Fact]
     public async Task InvoiceCarriesTaxShippingDiscountRoundingAndTheTemplates()
     {
-        using var scope = host.Services.CreateScope();
+        using var scope = host.Factory.Services.CreateScope();
         var services = scope.ServiceProvider;
         var address = new Address { FirstName = "Ann", LastName = "Lee", Email = "ann@example.com", Address1 = "1 Road", City = "Leeds" };
         await services.GetRequiredService<IRepository<Address>>().InsertAsync(address);
@@ -151,10 +151,6 @@ public class InvoiceBuilderTests(DataServicesHost host) : IClassFixture<DataServ
     }
 }
 
-[CollectionDefinition(nameof(ExportTaskHostTests), DisableParallelization = true)]
-public class ExportTaskHostCollection;
-
-[Collection(nameof(ExportTaskHostTests))]
 public class ExportTaskHostTests
 {
     [Fact]
