@@ -146,7 +146,7 @@ public class InvoiceBuilderTests(DataServicesHost host) : IClassFixture<DataServ
         Assert.Equal(draft.ExpectedTotal, lines.Sum(line => line.Quantity * line.UnitPrice - (line.DiscountAmount ?? 0) + line.TaxAmount));
         Assert.Equal("Mug (MUG-1)" + Environment.NewLine + "Colour: Blue Size: Large", lines[0].Description);
         Assert.Equal("Demo 1001", draft.Invoice.Reference);
-        Assert.Equal($"Paid by Payments.Manual (TX-9) for ann@example.com, order {order.Id}", draft.Invoice.Notes);
+        Assert.Equal($"Paid by Credit Card (manual) (TX-9) for ann@example.com, order {order.Id}", draft.Invoice.Notes);
         Assert.Equal(("01-06-2026", "15-06-2026"), (draft.Invoice.Date, draft.Invoice.DueDate));
     }
 }
