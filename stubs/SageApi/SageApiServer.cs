@@ -78,11 +78,11 @@ public static class SageApiServer
 
         var query = new Dictionary<string, string?>();
         if (Q("client_id") != store.ClientId)
-            (query["error"], query["error_description"]) = ("unauthorized_client", "The client id is not known to Sage.");
+            (query["error"], query["error_description"]) = ("unauthorized_client", "The client id is not known to Sage");
         else if (Q("response_type") != "code")
-            (query["error"], query["error_description"]) = ("unsupported_response_type", "Only response_type=code is supported.");
+            (query["error"], query["error_description"]) = ("unsupported_response_type", "Only response_type=code is supported");
         else if (Q("scope") is not ("full_access" or "readonly"))
-            (query["error"], query["error_description"]) = ("invalid_scope", "The scope must be full_access or readonly.");
+            (query["error"], query["error_description"]) = ("invalid_scope", "The scope must be full_access or readonly");
         else
         {
             var code = NewToken();
