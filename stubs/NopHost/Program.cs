@@ -64,7 +64,7 @@ foreach (var routeProvider in pluginTypes.Where(typeof(IRouteProvider).IsAssigna
 // the Sage stand-in runs in-process on its own port
 if (builder.Configuration.GetValue("SageApi:Enabled", true))
 {
-    var sageApi = await SageApi.SageApiServer.StartAsync(sageUrl);
+    var sageApi = await SageApi.SageApiServer.StartAsync(sageUrl, default, builder.Configuration);
     app.Lifetime.ApplicationStopping.Register(() => sageApi.StopAsync().GetAwaiter().GetResult());
 }
 

@@ -25,8 +25,9 @@ public static class SageApiServer
     public static async Task<WebApplication> StartAsync(string url, CancellationToken ct = default, IConfiguration? configuration = null)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ApplicationName = typeof(SageApiServer).Assembly.GetName().Name });
+        // A copy of the caller's SageApi settings: writing to a chained configuration would write to the caller's
         if (configuration != null)
-            builder.Configuration.AddConfiguration(configuration);
+            builder.Configuration.AddInMemoryCollection(configuration.GetSection("SageApi").AsEnumerable());
         builder.Logging.ClearProviders().AddSimpleConsole().AddFilter<ConsoleLoggerProvider>(null, LogLevel.Warning);
         builder.WebHost.UseUrls(url);
 
