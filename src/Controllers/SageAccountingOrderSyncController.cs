@@ -114,6 +114,14 @@ public class SageAccountingOrderSyncController(IDateTimeHelper dateTimeHelper, I
                 .ToListAsync();
 
             model.RefundsSummary = string.Join(", ", summary);
+            model.Refunds = refundList.Select(refund => new SageRefundModel
+            {
+                Id = refund.Id,
+                RefundType = refund.RefundType.ToString(),
+                StatusId = refund.StatusId,
+                Amount = refund.RefundType != SageRefundType.Void ? refund.Amount.ToString(SageAccountingDefaults.Numbers.FormatString) : null,
+                CanSend = refund.Status != SageRefundStatus.Created && refund.Status != SageRefundStatus.Pending
+            }).ToList();
         }
         else
             model.RefundsSummary = null;
