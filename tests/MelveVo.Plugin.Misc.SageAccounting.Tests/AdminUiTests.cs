@@ -42,8 +42,8 @@ public class AdminUiTests(AdminUiHost host) : IClassFixture<AdminUiHost>
     }
 
     private async Task<HttpResponseMessage> PostAsync(string url, string token, params (string Key, string Value)[] form) =>
-        await host.Client.PostAsync(url, new FormUrlEncodedContent(form.Append(("__RequestVerificationToken", token))
-            .Select(pair => new KeyValuePair<string, string>(pair.Key, pair.Value))));
+        await host.Client.PostAsync(url, new FormUrlEncodedContent(form.Select(pair => new KeyValuePair<string, string>(pair.Key, pair.Value))
+            .Append(new("__RequestVerificationToken", token))));
 
     private async Task<T> UseAsync<T>(Func<IServiceProvider, Task<T>> action)
     {
