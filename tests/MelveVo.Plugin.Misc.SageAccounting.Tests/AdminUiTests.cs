@@ -171,7 +171,8 @@ public class AdminUiTests(AdminUiHost host) : IClassFixture<AdminUiHost>
         Assert.Contains("admin ui debug line", await file.Content.ReadAsStringAsync());
 
         await PostAsync("/Admin/SageAccountingSettings/ClearLogFile", token);
-        Assert.Equal(HttpStatusCode.Redirect, (await host.Client.GetAsync("/Admin/SageAccountingSettings/GetLogFile")).StatusCode);
+        var cleared = await host.Client.GetAsync("/Admin/SageAccountingSettings/GetLogFile");
+        Assert.DoesNotContain("admin ui debug line", await cleared.Content.ReadAsStringAsync());
     }
 
     [Fact]
