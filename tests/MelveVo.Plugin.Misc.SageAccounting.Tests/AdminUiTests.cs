@@ -10,9 +10,6 @@ using Nop.Data;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 
-// the engine (EngineContext.Current) and the debug log file are one per process: hosts must not run side by side
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace MelveVo.Plugin.Misc.SageAccounting.Tests;
 
 /// <summary>The host on a temp SQLite file (the plug-in installed by its first start) and a client that keeps cookies.</summary>
