@@ -233,12 +233,12 @@ public static class SageAccountingDefaults
 
     #region Payment methods
 
-    /// <summary>Preference order used when working out which Sage bank account a payment belongs in.</summary>
+    /// <summary>Preference order of the Sage payment method (its id in Sage) given to receipts and refund payments.</summary>
     public static string[] PreferredPaymentMethods { get; } =
     {
-        StripePaymentPlugin.SystemName,
-        PayPalPlugin.SystemName,
-        SafeCashCounterPaymentPlugin.SystemName,
+        "CREDIT_DEBIT",
+        "BANK_TRANSFER",
+        "CASH",
     };
 
     /// <summary>Picks the HTTPS web link from a list of Sage links.</summary>
