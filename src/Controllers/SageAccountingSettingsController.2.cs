@@ -44,7 +44,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Controllers
                     else
                     {
                        
-                        msg = string.Format(await localizationService.GetResourceAsync("Admin.System.ScheduleTasks.RunNow.Done"),
+                        msg = string.Format(await localizationService.GetResourceAsync("Plugins.Misc.SageAccounting.RunNow.Done"),
                             runResult.Processed, runResult.Succeeded, runResult.Failed, runResult.Skipped, runResult.PaymentsCreated, runResult.RefundsCreated);
 
                         if (runResult.IsBusy)

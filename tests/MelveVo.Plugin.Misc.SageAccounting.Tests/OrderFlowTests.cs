@@ -150,7 +150,7 @@ public class OrderFlowTests(OrderFlowHost host) : IClassFixture<OrderFlowHost>
         var paid = await host.PlaceAsync(Order(1));
         var cancelled = await host.PlaceAsync(Order(3));
         Assert.Equal(SageSyncStatus.Pending, (await host.RecordAsync(paid.Id)).Status);
-        await host.RunNowAsync();
+        Assert.Matches("Orders processed: [2-9][0-9]*, uploaded: [2-9]", await host.RunNowAsync());
         Assert.Equal(SageSyncStatus.Uploaded, (await host.RecordAsync(cancelled.Id)).Status);
 
         await host.ChangeOrderAsync(paid.Id, "MarkAsPaid");
