@@ -343,6 +343,25 @@ public class OrderFlowTests(OrderFlowHost host) : IClassFixture<OrderFlowHost>
     }
 
     [Fact]
+    public async Task RateLimitedBusinessStopsTheRunAndLeavesTheOrderQueued()
+    {
+        var order = await host.PlaceAsync(Order(3));
+        await AskAsync(host.Settings.BusinessId, () => new HttpResponseMessage(HttpStatusCode.TooManyRequests) { Headers = { { "Retry-After", "66" } } });
+        try
+        {
+            Assert.Contains("Sage rate limit reached", await host.RunNowAsync());
+            var record = await host.RecordAsync(order.Id);
+            Assert.Equal((SageSyncStatus.Pending, 0, null), (record.Status, record.Attempts, record.InvoiceId));
+        }
+        finally
+        {
+            ((System.Collections.Concurrent.ConcurrentDictionary<string, DateTime>)typeof(SageHttpClient)
+                .GetField("_rateLimited", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!)
+                .TryRemove(host.Settings.BusinessId, out _);
+        }
+    }
+
+    [Fact]
     public async Task SageResponsesAreToldApartAsValidationErrorRateLimitAndConnectionProblem()
     {
         var (invalid, invalidCase) = await AskAsync("case-invalid", () => new HttpResponseMessage(HttpStatusCode.UnprocessableEntity)
