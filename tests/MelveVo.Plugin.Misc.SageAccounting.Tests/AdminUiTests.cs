@@ -191,4 +191,37 @@ public class AdminUiTests(AdminUiHost host) : IClassFixture<AdminUiHost>
         await PostAsync("/Admin/SageAccountingSettings/RestoreDefaultResources", token);
         Assert.Contains(">Connect to Sage<", (await GetPageAsync("/Admin/SageAccountingSettings/Configure")).Html);
     }
+
+    [Fact]
+    public async Task AtAStoreScopeOnlyOverriddenSettingsAndChangedBankAccountsAreStoredForTheStore()
+    {
+        var (html, token) = await GetPageAsync("/Admin/SageAccountingSettings/Configure");
+        await PostAsync("/Admin/SageAccountingSettings/Configure", token, ("save", ""), ("DueDays", "10"), ("MaxUploadAttempts", "3"),
+            ("PaymentBankAccount_Payments.Manual", "bank-shared"));
+        await PostAsync("/Admin/Common/SetStoreScope", token, ("storeId", "2"), ("returnUrl", "/"));
+        try
+        {
+            (html, token) = await GetPageAsync("/Admin/SageAccountingSettings/Configure");
+            Assert.Contains("name=\"DueDays_OverrideForStore\"", html);
+            await PostAsync("/Admin/SageAccountingSettings/Configure", token, ("save", ""), ("DueDays", "20"), ("DueDays_OverrideForStore", "true"),
+                ("MaxUploadAttempts", "7"), ("PaymentBankAccount_Payments.Manual", "bank-shared"), ("PaymentBankAccount_Payments.CheckMoneyOrder", "bank-store"));
+        }
+        finally
+        {
+            await PostAsync("/Admin/Common/SetStoreScope", token, ("storeId", "0"), ("returnUrl", "/"));
+        }
+
+        await UseAsync(async services =>
+        {
+            var settingService = services.GetRequiredService<ISettingService>();
+            var store = await settingService.LoadSettingAsync<SageAccountingSettings>(2);
+            var shared = await settingService.LoadSettingAsync<SageAccountingSettings>();
+            Assert.Equal((20, 3), (store.DueDays, store.MaxUploadAttempts));
+            Assert.Equal((10, 3), (shared.DueDays, shared.MaxUploadAttempts));
+            Assert.Null(await settingService.GetSettingAsync(SageAccountingDefaults.PaymentAccountSettingPrefix + "Payments.Manual", 2));
+            Assert.Equal("bank-store", await settingService.GetSettingByKeyAsync<string>(
+                SageAccountingDefaults.PaymentAccountSettingPrefix + "Payments.CheckMoneyOrder", string.Empty, 2));
+            return 0;
+        });
+    }
 }
