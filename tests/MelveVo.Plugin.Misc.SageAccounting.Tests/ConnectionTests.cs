@@ -143,6 +143,27 @@ public class ConnectionTests : IDisposable
     }
 
     [Fact]
+    public async Task TestConnection_AfterTheAccessTokenExpired_RenewsItAndStoresTheRotatedRefreshToken()
+    {
+        await ConnectAsync();
+        var issued = (await SettingsAsync()).RefreshToken!;
+        // the access token's lifetime is over, at Sage and in the plug-in's cache
+        lock (SageStandIn.Store.Sync)
+            SageStandIn.Store.AccessTokens.Clear();
+        SageHttpClient.ClearAccessTokens();
+
+        await PostConfigureAsync("testconnection");
+
+        Assert.Contains("Melve Trading Ltd", await NextPageAsync());
+        var stored = (await SettingsAsync()).RefreshToken!;
+        lock (SageStandIn.Store.Sync)
+        {
+            Assert.Equal(stored, SageStandIn.Store.RefreshTokens[issued].ReplacedBy);
+            Assert.Null(SageStandIn.Store.RefreshTokens[stored].ReplacedBy);
+        }
+    }
+
+    [Fact]
     public async Task ReloadLists_ClearsTheCachedSageLists()
     {
         await ConnectAsync();
