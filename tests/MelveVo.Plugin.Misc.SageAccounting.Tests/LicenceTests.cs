@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using MelveVo.Plugin.Misc.SageAccounting.Services;
@@ -38,5 +39,32 @@ public class LicenceTests
         var expected = $"The 30-day trial period ended on {DateTime.UtcNow.AddDays(-1):yyyy-MM-dd}. Exports to Sage are stopped.";
         Assert.Equal(expected, Assert.Single((await service.ExportOrdersAsync()).Errors));
         Assert.Equal(expected, await service.DownloadStockAsync());
+    }
+
+    [Fact]
+    public async Task ConfigurePageShowsLicenceStatusStoreUrlAndTrialEnd()
+    {
+        await using var factory = StartHost();
+        var html = await factory.CreateClient().GetStringAsync("/Admin/SageAccountingSettings/Configure");
+
+        Assert.Contains($"<span id=\"license-status\">{LicenseStatus.Unregistered}</span>", html);
+        Assert.Contains("<span id=\"store-url\">http://127.0.0.1:", html);
+        Assert.Contains($"<span id=\"trial-end\">{DateTime.UtcNow.AddDays(30):yyyy-MM-dd}</span>", html);
+    }
+
+    [Fact]
+    public async Task ExtendTrialAnswersWithTheLicenceServersRefusal()
+    {
+        await using var factory = StartHost();
+        var client = factory.CreateClient();
+        var html = await client.GetStringAsync("/Admin/SageAccountingSettings/Configure");
+        var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+
+        var response = await client.PostAsync("/Admin/SageAccountingSettings/ExtendTrial",
+            new FormUrlEncodedContent([new("__RequestVerificationToken", token)]));
+
+        html = await response.Content.ReadAsStringAsync();
+        Assert.Contains("The licence server refused to renew the trial period.", html);
+        Assert.Contains($"<span id=\"trial-end\">{DateTime.UtcNow.AddDays(30):yyyy-MM-dd}</span>", html);
     }
 }
