@@ -56,18 +56,32 @@ public class ConnectionTests : IDisposable
     /// <summary>The notifications the host layout shows on the next page.</summary>
     private async Task<string> NextPageAsync() => WebUtility.HtmlDecode(await _client.GetStringAsync("/Admin/Plugin/List"));
 
-    private async Task<SageAccountingSettings> SettingsAsync()
+    private async Task<SageAccountingSettings> SettingsAsync(int storeId = 0)
     {
         using var scope = _host.Services.CreateScope();
-        var settings = await scope.ServiceProvider.GetRequiredService<ISettingService>().LoadSettingAsync<SageAccountingSettings>(0);
-        settings.RefreshToken = await scope.ServiceProvider.GetRequiredService<ISageAccountingStateService>().GetValueAsync(SageStateKeys.RefreshToken, 0);
+        var settings = await scope.ServiceProvider.GetRequiredService<ISettingService>().LoadSettingAsync<SageAccountingSettings>(storeId);
+        settings.RefreshToken = await scope.ServiceProvider.GetRequiredService<ISageAccountingStateService>().GetValueAsync(SageStateKeys.RefreshToken, storeId);
         return settings;
+    }
+
+    private async Task StoreScopeAsync(int storeId)
+    {
+        var page = await _client.GetStringAsync(ConfigureUrl);
+        await _client.PostAsync("/Admin/Common/SetStoreScope", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["storeId"] = storeId.ToString(), ["returnUrl"] = ConfigureUrl,
+            ["__RequestVerificationToken"] = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value
+        }));
     }
 
     /// <summary>Connect on the configure page, let the stand-in approve the sign-in and come back through the callback.</summary>
     private async Task<string> ConnectAsync(string country = "gb")
     {
-        var connect = await PostConfigureAsync("connect", new() { ["ClientId"] = SageApiServer.DefaultClientId, ["ClientSecret"] = SageApiServer.DefaultClientSecret, ["AuthorizationCountry"] = country });
+        var connect = await PostConfigureAsync("connect", new()
+        {
+            ["ClientId"] = SageApiServer.DefaultClientId, ["ClientSecret"] = SageApiServer.DefaultClientSecret, ["AuthorizationCountry"] = country,
+            ["ClientId_OverrideForStore"] = "true", ["ClientSecret_OverrideForStore"] = "true", ["AuthorizationCountry_OverrideForStore"] = "true"
+        });
         Assert.StartsWith(SageStandIn.Url + "/oauth2/auth/central?", connect.Headers.Location!.ToString());
 
         using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
@@ -194,5 +208,28 @@ public class ConnectionTests : IDisposable
         Assert.True(string.IsNullOrEmpty(settings.BusinessId));
         lock (SageStandIn.Store.Sync)
             Assert.True(SageStandIn.Store.RefreshTokens[refreshToken].Revoked);
+    }
+
+    [Fact]
+    public async Task Disconnect_AtAStoreScope_RefusesTheSharedConnectionAndRevokesOnlyTheStoresOwn()
+    {
+        await ConnectAsync();
+        var shared = (await SettingsAsync()).RefreshToken!;
+        await StoreScopeAsync(1);
+
+        await PostConfigureAsync("disconnect");
+        Assert.Contains("saved for all stores", await NextPageAsync());
+
+        await ConnectAsync("de");
+        var own = (await SettingsAsync(1)).RefreshToken!;
+        await PostConfigureAsync("disconnect");
+
+        Assert.Contains("Disconnected from Sage", await NextPageAsync());
+        Assert.Equal(SageStandIn.Store.Businesses[0].Id, (await SettingsAsync(1)).BusinessId);
+        lock (SageStandIn.Store.Sync)
+        {
+            Assert.True(SageStandIn.Store.RefreshTokens[own].Revoked);
+            Assert.False(SageStandIn.Store.RefreshTokens[shared].Revoked);
+        }
     }
 }
