@@ -33,6 +33,8 @@ public partial class SageAccountingSettingsController : BaseAdminController
         {
             var storeScope = await GetActiveStoreScopeConfigurationAsync();
             await SaveSettingsAsync(storeScope, model, form);
+            await vsn.RefreshRegisterAsync();
+            notificationService.SuccessNotification(await localizationService.GetResourceAsync("Admin.Plugins.Saved"));
         }
 
         return await Configure();

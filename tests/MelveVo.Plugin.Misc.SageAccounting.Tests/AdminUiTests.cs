@@ -62,6 +62,7 @@ public class AdminUiTests(AdminUiHost host) : IClassFixture<AdminUiHost>
             ("ClientId", " my-client "), ("DueDays", "500"), ("ExportTriggerId", "20"), ("Enabled", "true"),
             ("ExportFromDateUtc", "2026-01-02T03:04"), ("PaymentBankAccount_Payments.Manual", "bank-7"));
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Saved", await response.Content.ReadAsStringAsync());
 
         await UseAsync(async services =>
         {
