@@ -150,6 +150,15 @@ public partial class SageAccountingService : ISageAccountingService
         if (record.Attempts > 0 || !string.IsNullOrWhiteSpace(record.LastError))
         {
             var existing = await _sageHttpClient.FindContactPaymentsAsync(connection, contactId!, SageAccountingDefaults.CustomerReceipt, date.AddDays(-1));
+            if (!existing.IsSuccess)
+            {
+                outcome.Details = existing.FormatDetails();
+                outcome.StopRun = existing.IsConnectionProblem;
+                outcome.RetryAtUtc = existing.RetryAtUtc;
+                outcome.Error = "Could not look up existing Sage receipts: " + existing.Error;
+                return outcome;
+            }
+
             var artifact = existing.Data?.FirstOrDefault(payment =>
                 string.Equals(payment.Reference?.Trim(), reference, StringComparison.InvariantCulture) &&
                 payment.TotalAmount == amount &&

@@ -93,7 +93,7 @@ public partial class SageAccountingService : ISageAccountingService
                 return;
             }
 
-            if (settings.ExportTrigger == default(ExportTrigger) || order.CreatedOnUtc < settings.ExportFromDateUtc)
+            if (settings.ExportTrigger != ExportTrigger.OrderPaid || order.CreatedOnUtc < settings.ExportFromDateUtc)
                 return;
 
             if (orderSync is null)

@@ -6,9 +6,11 @@ using MelveVo.Plugin.Misc.SageAccounting.Logger;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Security;
 using Nop.Data;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
+using Nop.Services.Security;
 
 namespace MelveVo.Plugin.Misc.SageAccounting.Tests;
 
@@ -78,6 +80,26 @@ public class AdminUiTests(AdminUiHost host) : IClassFixture<AdminUiHost>
             return 0;
         });
         Assert.Contains("value=\"bank-7\" selected", (await GetPageAsync("/Admin/SageAccountingSettings/Configure")).Html);
+
+        // without the permission to manage settings the form is refused and changes nothing
+        await UseAsync(async services =>
+        {
+            var permissions = services.GetRequiredService<IRepository<PermissionRecord>>();
+            var manageSettings = permissions.Table.Single(permission => permission.SystemName == StandardPermission.Configuration.MANAGE_SETTINGS);
+            await permissions.DeleteAsync(manageSettings);
+            try
+            {
+                var refused = await PostAsync("/Admin/SageAccountingSettings/Configure", token, ("save", ""), ("ClientId", "other-client"));
+                Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+            }
+            finally
+            {
+                await permissions.InsertAsync(manageSettings);
+            }
+
+            Assert.Equal("my-client", (await services.GetRequiredService<ISettingService>().LoadSettingAsync<SageAccountingSettings>()).ClientId);
+            return 0;
+        });
     }
 
     [Fact]

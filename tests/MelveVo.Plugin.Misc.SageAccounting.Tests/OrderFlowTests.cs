@@ -170,6 +170,19 @@ public class OrderFlowTests(OrderFlowHost host) : IClassFixture<OrderFlowHost>
         Assert.Equal(3m, D(host.Sage_("sales_credit_notes", refund.CreditNoteId)["total_amount"]));
         Assert.Equal(SageSyncStatus.Voided, (await host.RecordAsync(cancelled.Id)).Status);
         Assert.Equal("VOID", (string)host.Sage_("sales_invoices", (await host.RecordAsync(cancelled.Id)).InvoiceId)["status"]!["id"]!);
+
+        // placed while the plug-in was off and paid under the "order placed" trigger: the payment doesn't queue it
+        var untracked = await host.UseAsync(async services =>
+        {
+            var settingService = services.GetRequiredService<ISettingService>();
+            await settingService.SetSettingAsync("sageaccountingsettings.enabled", false);
+            var order = await services.GetRequiredService<OrderProcessing>().PlaceOrderAsync(Order(1));
+            await settingService.SetSettingAsync("sageaccountingsettings.enabled", true);
+            return order;
+        });
+        await host.ChangeOrderAsync(untracked.Id, "MarkAsPaid");
+        Assert.False(await host.UseAsync(services => Task.FromResult(
+            services.GetRequiredService<IRepository<SageOrderSync>>().Table.Any(sync => sync.OrderId == untracked.Id))));
     }
 
     [Fact]
@@ -332,14 +345,43 @@ public class OrderFlowTests(OrderFlowHost host) : IClassFixture<OrderFlowHost>
         }
     }
 
+    private static SageHttpClient SageClient(IServiceProvider services, SageCase sageCase) =>
+        new(services.GetRequiredService<ZENDATRALogger>(), new HttpClient(sageCase) { BaseAddress = new Uri(SageAccountingDefaults.BaseUrl) },
+            services.GetRequiredService<Nop.Services.Logging.ILogger>(), services.GetRequiredService<ISettingService>());
+
+    private static SageConnection Connection(string businessId) =>
+        new() { ClientId = "c", ClientSecret = "s", RefreshToken = businessId, BusinessId = businessId };
+
     private async Task<(SageResponse<List<SageBankAccount>> Response, SageCase Case)> AskAsync(string businessId, Func<HttpResponseMessage> answer)
     {
         var sageCase = new SageCase(answer);
-        var response = await host.UseAsync(services => new SageHttpClient(services.GetRequiredService<ZENDATRALogger>(),
-                new HttpClient(sageCase) { BaseAddress = new Uri(SageAccountingDefaults.BaseUrl) },
-                services.GetRequiredService<Nop.Services.Logging.ILogger>(), services.GetRequiredService<ISettingService>())
-            .GetBankAccountsAsync(new SageConnection { ClientId = "c", ClientSecret = "s", RefreshToken = businessId, BusinessId = businessId }));
+        var response = await host.UseAsync(services => SageClient(services, sageCase).GetBankAccountsAsync(Connection(businessId)));
         return (response, sageCase);
+    }
+
+    /// <summary>Reaches the service's receipt step, which needs nothing but the Sage client when the settings aren't connected.</summary>
+    private sealed class Receipts(SageHttpClient client) : SageAccountingService(null!, null!, null!, null!, null!, null!, null!, null!, null!,
+        null!, null!, null!, null!, null!, null!, null!, null!, client, null!, null!)
+    {
+        public async Task<(SagePaymentStatus Status, string Error)> RetryAsync(string businessId)
+        {
+            var outcome = await CreateReceiptAsync(new Order { StoreId = 1 }, new SageAccountingSettings(), Connection(businessId),
+                new SageOrderSync { Attempts = 1, ContactId = "contact-1" }, new SageSalesInvoice { Id = "invoice-1" }, "bank-1", 10m, "TX-1", DateTime.UtcNow);
+            return (outcome.Status, outcome.Error);
+        }
+    }
+
+    [Fact]
+    public async Task ReceiptRetryWhoseLookupOfEarlierReceiptsFailsCreatesNoReceipt()
+    {
+        var calls = 0;
+        var sageCase = new SageCase(() => ++calls == 1 ? new HttpResponseMessage(HttpStatusCode.BadRequest)
+            : new HttpResponseMessage(HttpStatusCode.Created) { Content = new StringContent("{\"id\":\"receipt-2\"}") });
+        var (status, error) = await host.UseAsync(services => new Receipts(SageClient(services, sageCase)).RetryAsync("case-receipt"));
+
+        Assert.Equal(SagePaymentStatus.Failed, status);
+        Assert.StartsWith("Could not look up existing Sage receipts: HTTP 400", error);
+        Assert.Equal(1, sageCase.ApiCalls);
     }
 
     [Fact]
