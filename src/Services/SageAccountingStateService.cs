@@ -30,8 +30,8 @@ public class SageAccountingStateService : ISageAccountingStateService
             throw new ArgumentException(@"Must not be null, empty or whitespace.", nameof(name));
 
         name = name.Trim();
-        if (name.Length > 200)
-            throw new ArgumentException($@"Must not exceed {200} chars.", nameof(name));
+        if (name.Length > SageAccountingDefaults.MaxStateNameLength)
+            throw new ArgumentException($@"Must not exceed {SageAccountingDefaults.MaxStateNameLength} chars.", nameof(name));
 
         return name;
     }

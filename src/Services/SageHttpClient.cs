@@ -32,7 +32,7 @@ public class SageHttpClient
     };
 
     /// <summary>
-    /// OAuth access tokens cached per store and refresh token
+    /// OAuth access tokens cached per client id and refresh token
     /// </summary>
     private static readonly ConcurrentDictionary<string, (string AccessToken, DateTime ExpiresAtUtc, DateTime RenewedAtUtc, string RefreshToken)> _accessTokens = new();
 
@@ -697,7 +697,7 @@ public class SageHttpClient
                 request.Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
             // Each attempt times out after 60 seconds
-            using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(SageAccountingDefaults.RequestTimeoutSeconds));
 
             HttpResponseMessage response = null;
             var retry = false;
@@ -835,7 +835,7 @@ public class SageHttpClient
 
             response?.Dispose();
 
-            if (!retry || attempt >= 3)
+            if (!retry || attempt >= SageAccountingDefaults.MaxAttemptsPerRequest)
             {
                 // Remember the rate limit so that later requests for this business fail fast
                 if (result.IsRateLimited)
@@ -875,7 +875,7 @@ public class SageHttpClient
     /// <summary>
     /// Gets all pages of a collection, following the next page url returned by Sage
     /// </summary>
-    public virtual async Task<SageResponse<List<TItem>>> GetAllPagesAsync<TItem>(SageConnection connection, string path, IEnumerable<KeyValuePair<string, string>> query = null, int maxPages = 50, bool sendBusiness = true)
+    public virtual async Task<SageResponse<List<TItem>>> GetAllPagesAsync<TItem>(SageConnection connection, string path, IEnumerable<KeyValuePair<string, string>> query = null, int maxPages = SageAccountingDefaults.MaxPages, bool sendBusiness = true)
     {
         var parameters = (query ?? Array.Empty<KeyValuePair<string, string>>()).Where(parameter => parameter.Key != "items_per_page" && parameter.Key != "order_by").ToList();
 
@@ -907,7 +907,7 @@ public class SageHttpClient
 
     public virtual Task<SageResponse<List<SageBusiness>>> GetBusinessesAsync(SageConnection connection)
     {
-        return GetAllPagesAsync<SageBusiness>(connection, SageAccountingDefaults.BusinessesResource, null, 50, false);
+        return GetAllPagesAsync<SageBusiness>(connection, SageAccountingDefaults.BusinessesResource, null, SageAccountingDefaults.MaxPages, false);
     }
 
     public virtual Task<SageResponse<SageBusiness>> GetBusinessAsync(SageConnection connection)

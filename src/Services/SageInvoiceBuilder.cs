@@ -186,11 +186,11 @@ public class SageInvoiceBuilder
     /// <returns>Amounts, aligned with the weights</returns>
     protected static decimal[] SplitProportionally(decimal amount, IList<decimal> weights)
     {
-        var remainders = new decimal[weights.Count];
+        var amounts = new decimal[weights.Count];
 
         var cents = (long)Math.Round(Round2(amount) * 100);
         if (cents <= 0 || weights.Count == 0)
-            return remainders;
+            return amounts;
 
         var weightValues = weights.Select(weight => Math.Max(0, weight)).ToList();
         var totalWeight = weightValues.Sum();
@@ -218,10 +218,10 @@ public class SageInvoiceBuilder
             leftover--;
         }
 
-        for (var i = 0; i < remainders.Length; i++)
-            remainders[i] = values[i] / 100m;
+        for (var i = 0; i < amounts.Length; i++)
+            amounts[i] = values[i] / 100m;
 
-        return remainders;
+        return amounts;
     }
 
     #endregion
@@ -374,7 +374,7 @@ public class SageInvoiceBuilder
 
         var line = new SageLineRequest
         {
-            Description = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(description) ? "-" : description.Trim(), 500),
+            Description = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(description) ? "-" : description.Trim(), SageAccountingDefaults.MaxLineDescriptionLength),
             LedgerAccountId = ledgerAccountId,
             Quantity = quantity,
             UnitPrice = unitPrice,
@@ -516,20 +516,20 @@ public class SageInvoiceBuilder
 
         var billingAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
 
-        var preset = template
+        var text = template
             .Replace(SageConstants.OrderNumberToken, order.CustomOrderNumber ?? order.Id.ToString(), StringComparison.InvariantCultureIgnoreCase)
             .Replace(SageConstants.OrderIdToken, order.Id.ToString(), StringComparison.InvariantCultureIgnoreCase)
             .Replace(SageConstants.StoreNameToken, store?.Name ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
             .Replace(SageConstants.CustomerEmailToken, billingAddress?.Email ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
             .Replace(SageConstants.TransactionIdToken, order.CaptureTransactionId ?? order.AuthorizationTransactionId ?? string.Empty, StringComparison.InvariantCultureIgnoreCase);
 
-        if (preset.Contains(SageConstants.PaymentMethodToken, StringComparison.InvariantCultureIgnoreCase))
+        if (text.Contains(SageConstants.PaymentMethodToken, StringComparison.InvariantCultureIgnoreCase))
         {
-            preset = preset.Replace(SageConstants.PaymentMethodToken, await GetPaymentMethodNameAsync(order),
+            text = text.Replace(SageConstants.PaymentMethodToken, await GetPaymentMethodNameAsync(order),
                 StringComparison.InvariantCultureIgnoreCase);
         }
 
-        return preset.Trim();
+        return text.Trim();
     }
 
     /// <summary>
@@ -540,7 +540,7 @@ public class SageInvoiceBuilder
     /// <returns>Reference</returns>
     public static string EnsureReference(string text, string orderNumber)
     {
-        const int max = 25;
+        const int max = SageAccountingDefaults.MaxReferenceLength;
         text = text?.Trim() ?? string.Empty;
 
         if (string.IsNullOrWhiteSpace(orderNumber))
@@ -651,7 +651,7 @@ public class SageInvoiceBuilder
                 Amount = Round2(usage.UsedValue * rate),
                 Reference = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(giftCard?.GiftCardCouponCode)
                     ? SageConstants.GiftCardFallbackReference
-                    : $"{SageConstants.GiftCardReferenceLabel} {giftCard.GiftCardCouponCode.Trim()}", 25),
+                    : $"{SageConstants.GiftCardReferenceLabel} {giftCard.GiftCardCouponCode.Trim()}", SageAccountingDefaults.MaxReferenceLength),
                 BankAccountId = giftCardAccount
             });
         }
@@ -665,7 +665,7 @@ public class SageInvoiceBuilder
                 {
                     Key = $"{SageConstants.TransactionIdPrefix}RewardPointsHistory.{entry.Id}",
                     Amount = Round2(entry.UsedAmount * rate),
-                    Reference = CommonHelper.EnsureMaximumLength($"{SageConstants.RewardPointsReference} {Math.Abs(entry.Points)} {SageConstants.RewardPointsUsed}", 25),
+                    Reference = CommonHelper.EnsureMaximumLength($"{SageConstants.RewardPointsReference} {Math.Abs(entry.Points)} {SageConstants.RewardPointsUsed}", SageAccountingDefaults.MaxReferenceLength),
                     BankAccountId = rewardPointsAccount
                 });
             }
@@ -727,7 +727,7 @@ public class SageInvoiceBuilder
 
             if (string.IsNullOrWhiteSpace(taxRateId) && Round2(amountInclTax - amountExclTax) != 0)
             {
-                draft.Error = $"{string.Format(SageConstants.ErrorNoTaxMatch, product.Name)}";
+                draft.Error = string.Format(SageConstants.ErrorNoTaxMatch, product.Name);
                 draft.FailedStep = SageLogType.Tax;
                 draft.Sku = product.Sku;
                 return draft;
@@ -755,11 +755,11 @@ public class SageInvoiceBuilder
                 var itemCode = await GetItemCodeAsync(settings, product, orderItem.AttributesXml);
                 if (string.IsNullOrWhiteSpace(itemCode))
                 {
-                    draft.Warnings.Add($"{string.Format(SageConstants.WarningNoProductKey, product.Name, settings.ProductKey)}");
+                    draft.Warnings.Add(string.Format(SageConstants.WarningNoProductKey, product.Name, settings.ProductKey));
                 }
-                else if (itemCode.Length > 50)
+                else if (itemCode.Length > SageAccountingDefaults.MaxItemCodeLength)
                 {
-                    draft.Warnings.Add($"{string.Format(SageConstants.WarningProductKeyTooLong, itemCode, product.Name, 50)}");
+                    draft.Warnings.Add(string.Format(SageConstants.WarningProductKeyTooLong, itemCode, product.Name, SageAccountingDefaults.MaxItemCodeLength));
                 }
                 else
                 {
@@ -767,7 +767,7 @@ public class SageInvoiceBuilder
                     {
                         Line = line.Line,
                         Code = itemCode,
-                        Description = CommonHelper.EnsureMaximumLength(product.Name, 255),
+                        Description = CommonHelper.EnsureMaximumLength(product.Name, SageAccountingDefaults.MaxItemDescriptionLength),
                         UnitPrice = Round2(orderItem.UnitPriceExclTax)
                     });
                 }
@@ -793,14 +793,14 @@ public class SageInvoiceBuilder
         else if (Round2(attributesExclTax) < 0 || Round2(attributesInclTax) < 0)
         {
             //a negative attribute value is spread over the lines as a discount
-            var attributeExclTax = Round2(attributesExclTax - attributesInclTax);
-            var attributeInclTax = IsInclusive(settings) ? Round2(-attributesInclTax) : Round2(-attributesExclTax);
+            var attributeTax = Round2(attributesExclTax - attributesInclTax);
+            var attributeDiscount = IsInclusive(settings) ? Round2(-attributesInclTax) : Round2(-attributesExclTax);
 
-            var remaining = SpreadDiscount(lines, attributeInclTax);
-            ReduceTax(lines, attributeExclTax);
+            var remaining = SpreadDiscount(lines, attributeDiscount);
+            ReduceTax(lines, attributeTax);
 
             if (remaining > 0)
-                draft.Warnings.Add($"{string.Format(SageConstants.WarningOrderAttributesNotFullyApplied, remaining, currency.Code)}");
+                draft.Warnings.Add(string.Format(SageConstants.WarningOrderAttributesNotFullyApplied, remaining, currency.Code));
         }
 
         #endregion
@@ -854,12 +854,12 @@ public class SageInvoiceBuilder
             var loweredAmount = IsInclusive(settings) ? Round2(amountInclTax) : Round2(amountExclTax);
 
             var targets = lines.Where(line => line.Discountable).ToList();
-            var reduction = SpreadDiscount(targets, loweredAmount);
-            reduction = SpreadDiscount(lines, reduction);
+            var remaining = SpreadDiscount(targets, loweredAmount);
+            remaining = SpreadDiscount(lines, remaining);
             ReduceTax(targets.Any() ? targets : lines, loweredTax);
 
-            if (reduction > 0)
-                draft.Warnings.Add($"{string.Format(SageConstants.WarningPaymentFeeNotFullyApplied, reduction, currency.Code)}");
+            if (remaining > 0)
+                draft.Warnings.Add(string.Format(SageConstants.WarningPaymentFeeNotFullyApplied, remaining, currency.Code));
         }
 
         #endregion
@@ -874,16 +874,16 @@ public class SageInvoiceBuilder
         {
             var amountExclTax = order.OrderSubTotalDiscountExclTax * rate;
             var amountInclTax = order.OrderSubTotalDiscountInclTax * rate;
-            var totalAmountExclTax = Round2(amountInclTax - amountExclTax);
-            var totalAmountInclTax = IsInclusive(settings) ? Round2(amountInclTax) : Round2(amountExclTax);
+            var discountTax = Round2(amountInclTax - amountExclTax);
+            var discountAmount = IsInclusive(settings) ? Round2(amountInclTax) : Round2(amountExclTax);
 
-            var remaining = SpreadDiscount(discountLines, totalAmountInclTax);
+            var remaining = SpreadDiscount(discountLines, discountAmount);
             remaining = SpreadDiscount(lines, remaining);
-            var remainingTax = ReduceTax(discountLines, totalAmountExclTax);
+            var remainingTax = ReduceTax(discountLines, discountTax);
             remainingTax = ReduceTax(lines, remainingTax);
 
             if (remaining > 0 || remainingTax > 0)
-                draft.Warnings.Add($"{string.Format(SageConstants.WarningDiscountNotFullyApplied, remaining, currency.Code, remainingTax, currency.Code)}");
+                draft.Warnings.Add(string.Format(SageConstants.WarningDiscountNotFullyApplied, remaining, currency.Code, remainingTax, currency.Code));
         }
 
         if (order.OrderDiscount > 0)
@@ -892,7 +892,7 @@ public class SageInvoiceBuilder
             remaining = SpreadDiscount(lines, remaining);
 
             if (remaining > 0)
-                draft.Warnings.Add($"{string.Format(SageConstants.WarningTotalDiscountNotFullyApplied, remaining, currency.Code)}");
+                draft.Warnings.Add(string.Format(SageConstants.WarningTotalDiscountNotFullyApplied, remaining, currency.Code));
         }
 
         #endregion
@@ -930,9 +930,9 @@ public class SageInvoiceBuilder
         if (difference != 0)
         {
             //only a difference above one unit gets a warning
-            var large = Math.Abs(difference) > 1.00m;
+            var large = Math.Abs(difference) > SageAccountingDefaults.RoundingTolerance;
             if (large)
-                draft.Warnings.Add($"{string.Format(SageConstants.WarningTotalMismatch, draft.ExpectedTotal, currency.Code, linesTotal, difference)}");
+                draft.Warnings.Add(string.Format(SageConstants.WarningTotalMismatch, draft.ExpectedTotal, currency.Code, linesTotal, difference));
 
             if (difference > 0)
             {
@@ -946,7 +946,7 @@ public class SageInvoiceBuilder
                 remaining = SpreadDiscount(lines, remaining);
 
                 if (remaining > 0)
-                    draft.Warnings.Add($"{string.Format(SageConstants.WarningTotalDifferenceNotApplied, difference, currency.Code, remaining, currency.Code)}");
+                    draft.Warnings.Add(string.Format(SageConstants.WarningTotalDifferenceNotApplied, difference, currency.Code, remaining, currency.Code));
             }
         }
 
@@ -976,7 +976,7 @@ public class SageInvoiceBuilder
             Date = SageHttpClient.FormatDate(invoiceDate),
             DueDate = SageHttpClient.FormatDate(invoiceDate.AddDays(Math.Max(0, settings.DueDays))),
             Reference = await FormatReferenceAsync(settings, order, store),
-            Notes = string.IsNullOrWhiteSpace(notes) ? null : CommonHelper.EnsureMaximumLength(notes, 2000),
+            Notes = string.IsNullOrWhiteSpace(notes) ? null : CommonHelper.EnsureMaximumLength(notes, SageAccountingDefaults.MaxNotesLength),
             StatusId = settings.InvoiceStatus == SageInvoiceStatus.Draft ? SageConstants.InvoiceStatusDraft : null,
             CurrencyId = currency.IsForeign ? currency.Code : null,
             ExchangeRate = currency.IsForeign ? currency.ExchangeRate : null,
@@ -1034,14 +1034,14 @@ public class SageInvoiceBuilder
 
         return new SageContactRequest
         {
-            Name = CommonHelper.EnsureMaximumLength(name, 255),
+            Name = CommonHelper.EnsureMaximumLength(name, SageAccountingDefaults.MaxContactNameLength),
             ContactTypeIds = new List<string> { SageConstants.ContactTypeCustomer },
             TaxNumber = !string.IsNullOrWhiteSpace(vat) && TaxNumberRegex.IsMatch(vat) ? vat : null,
             MainAddress = mainAddress,
             DeliveryAddress = deliveryAddress,
             MainContactPerson = new SageContactPerson
             {
-                Name = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(personName) ? name : personName, 255),
+                Name = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(personName) ? name : personName, SageAccountingDefaults.MaxContactNameLength),
                 Email = string.IsNullOrWhiteSpace(email) ? null : CommonHelper.EnsureMaximumLength(email, 100),
                 Telephone = string.IsNullOrWhiteSpace(billingAddress?.PhoneNumber) ? null : CommonHelper.EnsureMaximumLength(billingAddress.PhoneNumber.Trim(), 50),
                 IsMainContact = true,
