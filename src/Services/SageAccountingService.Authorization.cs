@@ -49,7 +49,7 @@ public partial class SageAccountingService : ISageAccountingService
         SageHttpClient.RememberAccessToken(connection, tokenResponse);
 
         var businessesResponse = await _sageHttpClient.GetBusinessesAsync(connection);
-        var businesses = (businessesResponse.Data ?? []).Where(item => !string.IsNullOrWhiteSpace(item.Id)).ToList() ?? [];
+        var businesses = (businessesResponse.Data ?? []).Where(item => !string.IsNullOrWhiteSpace(item.Id)).ToList();
 
         if (!businessesResponse.IsSuccess || businesses.Count == 0)
         {

@@ -97,7 +97,7 @@ public partial class SageAccountingService : ISageAccountingService
                 refund.Attempts = 0;
             refund.Status = SageRefundStatus.Pending;
 
-            var ok = (await SendRefundAsync(refund, settings, CreateConnection(settings, refund.StoreId), UploadSource.Manual)).Item1;
+            var ok = (await SendRefundAsync(refund, settings, CreateConnection(settings, refund.StoreId), UploadSource.Manual)).Succeeded;
             return (refund, ok == true ? null : refund.LastError ?? Tbc._("Plugins.Misc.SageAccounting.UploadFailed"));
         }
         finally

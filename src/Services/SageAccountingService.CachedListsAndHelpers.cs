@@ -24,7 +24,7 @@ using Nop.Services.Orders;
 namespace MelveVo.Plugin.Misc.SageAccounting.Services;
 
 /// <summary>
-/// Pushes orders into Sage Accounting
+/// Cached Sage reference lists, and the helpers shared by the export
 /// </summary>
 public partial class SageAccountingService : ISageAccountingService
 {
@@ -280,7 +280,7 @@ public partial class SageAccountingService : ISageAccountingService
     protected virtual async Task ResolveTaxRegionAsync(SageInvoiceDraft draft, SageAccountingSettings settings, int storeId)
     {
         if (!SageInvoiceBuilder.IsCanada(settings) ||
-            !string.Equals(draft.TaxAddressCountryCode, "CA", StringComparison.InvariantCultureIgnoreCase))
+            !string.Equals(draft.TaxAddressCountryCode, SageAccountingDefaults.CanadaCountryCode, StringComparison.InvariantCultureIgnoreCase))
             return;
 
         var (code, stateName) = draft.TaxAddressState;
@@ -288,7 +288,7 @@ public partial class SageAccountingService : ISageAccountingService
         if (string.IsNullOrWhiteSpace(code) && string.IsNullOrWhiteSpace(stateName))
             return;
 
-        var (regions, error, _) = await GetAddressRegionsAsync(settings, storeId, "CA");
+        var (regions, error, _) = await GetAddressRegionsAsync(settings, storeId, SageAccountingDefaults.CanadaCountryCode);
 
         if (!string.IsNullOrEmpty(error))
         {

@@ -24,7 +24,7 @@ public partial class SageAccountingService : ISageAccountingService
                 ? "Guest" : settings.SingleContactName.Trim();
             prepared = new SageContactRequest
             {
-                Name = CommonHelper.EnsureMaximumLength(name, 255),
+                Name = CommonHelper.EnsureMaximumLength(name, SageAccountingDefaults.MaxContactNameLength),
                 ContactTypeIds = new List<string> { "customer" }
             };
             outcome.CacheKey = $"name:{prepared.Name.ToLowerInvariant()}";
@@ -144,7 +144,7 @@ public partial class SageAccountingService : ISageAccountingService
         var outcome = new PaymentOutcome();
         var contactId = invoice.Contact?.Id ?? record.ContactId;
         // Sage rejects reference > 25 characters
-        reference = CommonHelper.EnsureMaximumLength(reference, 25);
+        reference = CommonHelper.EnsureMaximumLength(reference, SageAccountingDefaults.MaxReferenceLength);
 
         // Duplicate-receipt prevention: never create a second receipt while a previous run may already have.
         if (record.Attempts > 0 || !string.IsNullOrWhiteSpace(record.LastError))
@@ -159,15 +159,15 @@ public partial class SageAccountingService : ISageAccountingService
                 return outcome;
             }
 
-            var artifact = existing.Data?.FirstOrDefault(payment =>
+            var existingReceipt = existing.Data?.FirstOrDefault(payment =>
                 string.Equals(payment.Reference?.Trim(), reference, StringComparison.InvariantCulture) &&
                 payment.TotalAmount == amount &&
                 payment.AllocatedArtefacts != null &&
                 payment.AllocatedArtefacts.Any(artefact => string.Equals(artefact.Artefact?.Id, invoice.Id, StringComparison.InvariantCultureIgnoreCase)));
-            if (artifact != null && !string.IsNullOrWhiteSpace(artifact.Id))
+            if (existingReceipt != null && !string.IsNullOrWhiteSpace(existingReceipt.Id))
             {
                 outcome.Status = SagePaymentStatus.Created;
-                outcome.PaymentId = artifact.Id;
+                outcome.PaymentId = existingReceipt.Id;
                 outcome.Details = existing.FormatDetails();
                 return outcome;
             }

@@ -59,7 +59,7 @@ public partial class SageAccountingService : ISageAccountingService
                 Date = SageHttpClient.FormatDate(_sageInvoiceBuilder.ToStoreDate(DateTime.UtcNow)),
                 OriginalInvoiceDate = invoice.Date,
                 Reference = GetCreditNoteReference(refund, order, record),
-                Notes = CommonHelper.EnsureMaximumLength($"Refund for nopCommerce order {order.CustomOrderNumber} ({record.InvoiceNumber})", 2000),
+                Notes = CommonHelper.EnsureMaximumLength($"Refund for nopCommerce order {order.CustomOrderNumber} ({record.InvoiceNumber})", SageAccountingDefaults.MaxNotesLength),
                 CurrencyId = foreign ? currencyCode : null,
                 ExchangeRate = foreign ? invoice.ExchangeRate ?? (record.ExchangeRate > 0 ? record.ExchangeRate : null) : null,
                 InverseExchangeRate = foreign && (invoice.ExchangeRate ?? record.ExchangeRate) > 0
@@ -133,8 +133,8 @@ public partial class SageAccountingService : ISageAccountingService
                 created = createdResponse.Data;
             }
 
-            refund.CreditNoteId = CommonHelper.EnsureMaximumLength(created.Id, 100);
-            refund.CreditNoteNumber = CommonHelper.EnsureMaximumLength(created.Number, 255);
+            refund.CreditNoteId = CommonHelper.EnsureMaximumLength(created.Id, SageAccountingDefaults.MaxIdLength);
+            refund.CreditNoteNumber = CommonHelper.EnsureMaximumLength(created.Number, SageAccountingDefaults.MaxInvoiceNumberLength);
             refund.CreditNoteUrl = SageAccountingDefaults.GetWebLink(created.Links);
             refund.BusinessId = connection.BusinessId;
             await _orderSyncService.UpdateRefundAsync(refund);
@@ -185,7 +185,7 @@ public partial class SageAccountingService : ISageAccountingService
             details.Add(allocated.FormatDetails());
             if (allocated.IsSuccess)
             {
-                refund.AllocationId = CommonHelper.EnsureMaximumLength(allocated.Data?.Id ?? "LEGACY-ALLOCATED", 100);
+                refund.AllocationId = CommonHelper.EnsureMaximumLength(allocated.Data?.Id ?? "LEGACY-ALLOCATED", SageAccountingDefaults.MaxIdLength);
                 await _orderSyncService.UpdateRefundAsync(refund);
                 remainingCredit -= allocation;
             }
@@ -232,7 +232,7 @@ public partial class SageAccountingService : ISageAccountingService
                     PaymentMethodId = await GetPaymentMethodIdAsync(settings, order.StoreId),
                     Date = date,
                     TotalAmount = payout,
-                    Reference = CommonHelper.EnsureMaximumLength($"Refund {order.CustomOrderNumber}", 25),
+                    Reference = CommonHelper.EnsureMaximumLength($"Refund {order.CustomOrderNumber}", SageAccountingDefaults.MaxReferenceLength),
                     CurrencyId = foreign ? currencyCode : null,
                     ExchangeRate = foreign ? invoice.ExchangeRate ?? (record.ExchangeRate > 0 ? record.ExchangeRate : null) : null,
                     AllocatedArtefacts = new List<SageAllocatedArtefactRequest> { new() { ArtefactId = refund.CreditNoteId, Amount = payout } }
@@ -250,7 +250,7 @@ public partial class SageAccountingService : ISageAccountingService
                     return (false, false);
                 }
 
-                refund.RefundPaymentId = CommonHelper.EnsureMaximumLength(paid.Data.Id, 100);
+                refund.RefundPaymentId = CommonHelper.EnsureMaximumLength(paid.Data.Id, SageAccountingDefaults.MaxIdLength);
             }
         }
 

@@ -16,7 +16,7 @@ public partial class SageAccountingService : ISageAccountingService
         if (storeScope > 0 && businessIdStore == 0 && refreshTokenStore == 0)
             return (false, $"The refresh token is saved for all stores, please log-out from the plugins configuration page first.");
 
-        var revocationError = (string)null;
+        string revocationError = null;
         var revokeRefreshToken = storeScope == 0 || refreshTokenStore == storeScope;
         if (revokeRefreshToken && !string.IsNullOrWhiteSpace(settings.RefreshToken))
         {

@@ -248,7 +248,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services
 
             record.InvoiceStatus = invoice.StatusId;
 
-            if (invoice.StatusId == "PAID")
+            if (invoice.StatusId == SageAccountingDefaults.StatusPaid)
             {
                 outcome.Error = $"Invoice {record.InvoiceNumber} is already marked as paid in Sage.";
 
@@ -291,7 +291,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Services
                     osIds: orderStatusIds,
                     psIds: paymentStatusIds,
                     pageIndex: pageIndex,
-                    pageSize: 200);
+                    pageSize: SageAccountingDefaults.ScanPageSize);
 
                 var existing = await _orderSyncService.GetByOrderIdsAsync(orders.Select(order => order.Id).ToArray());
                 var records = existing.ToDictionary(record => record.OrderId);

@@ -45,12 +45,12 @@ public partial class SageAccountingService : ISageAccountingService
                 await ScanOrdersAsync(store, settings);
 
             if (settings.CreatePayments)
-                await _orderSyncService.QueueMissingPaymentsAsync(store.Id, 50);
+                await _orderSyncService.QueueMissingPaymentsAsync(store.Id, SageAccountingDefaults.QueueBatchSize);
 
             var utcNow = DateTime.UtcNow;
-            var dueRecords = await _orderSyncService.GetDueAsync(store.Id, utcNow, 50);
-            var duePayments = await _orderSyncService.GetDuePaymentsAsync(store.Id, utcNow, 50);
-            var dueRefunds = await _orderSyncService.GetDueRefundsAsync(store.Id, utcNow, 50);
+            var dueRecords = await _orderSyncService.GetDueAsync(store.Id, utcNow, SageAccountingDefaults.QueueBatchSize);
+            var duePayments = await _orderSyncService.GetDuePaymentsAsync(store.Id, utcNow, SageAccountingDefaults.QueueBatchSize);
+            var dueRefunds = await _orderSyncService.GetDueRefundsAsync(store.Id, utcNow, SageAccountingDefaults.QueueBatchSize);
             if (!dueRecords.Any() && !duePayments.Any() && !dueRefunds.Any())
                 return;
 
@@ -62,25 +62,25 @@ public partial class SageAccountingService : ISageAccountingService
 
             var connection = CreateConnection(settings, store.Id);
 
-            SageUploadResult response;
+            SageUploadResult result;
 
             foreach (var record in dueRecords)
             {
                 runResult.Processed++;
                 try
                 {
-                    response = await ExportRecordAsync(record, null, settings, UploadSource.Scheduled, store, connection);
+                    result = await ExportRecordAsync(record, null, settings, UploadSource.Scheduled, store, connection);
                 }
                 catch (Exception exception)
                 {
-                    response = await FailUploadAsync(record, null, settings, exception.Message, exception.ToString(),
+                    result = await FailUploadAsync(record, null, settings, exception.Message, exception.ToString(),
                         SageLogType.OrderUpload, true);
                 }
 
-                CountUploadResult(runResult, response);
-                if (response.StopRun)
+                CountUploadResult(runResult, result);
+                if (result.StopRun)
                 {
-                    StopStore(runResult, store, settings, response.ErrorMessage);
+                    StopStore(runResult, store, settings, result.ErrorMessage);
                     return;
                 }
             }
@@ -89,22 +89,22 @@ public partial class SageAccountingService : ISageAccountingService
             {
                 try
                 {
-                    response = await CreatePaymentForRecordAsync(record, null, settings, UploadSource.Scheduled, connection);
+                    result = await CreatePaymentForRecordAsync(record, null, settings, UploadSource.Scheduled, connection);
                 }
                 catch (Exception exception)
                 {
-                    response = GetExistingResult(record);
+                    result = GetExistingResult(record);
                     await ApplyPaymentOutcomeAsync(record, null, settings, new PaymentOutcome
                     {
                         Error = exception.Message,
                         Details = exception.ToString()
-                    }, response);
+                    }, result);
                 }
 
-                CountPaymentResult(runResult, response);
-                if (response.StopRun)
+                CountPaymentResult(runResult, result);
+                if (result.StopRun)
                 {
-                    StopStore(runResult, store, settings, response.ErrorMessage ?? response.PaymentError);
+                    StopStore(runResult, store, settings, result.ErrorMessage ?? result.PaymentError);
                     return;
                 }
             }

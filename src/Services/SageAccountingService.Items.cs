@@ -59,15 +59,13 @@ public partial class SageAccountingService : ISageAccountingService
 
                 return products.Convert(catalogItems);
             });
-        var items = itemsResult.Item1;
-
         return
         (
-            items.Where(item => !string.IsNullOrWhiteSpace(item.ItemCode) && !string.IsNullOrWhiteSpace(item.Id) && item.Active != false)
+            itemsResult.Items.Where(item => !string.IsNullOrWhiteSpace(item.ItemCode) && !string.IsNullOrWhiteSpace(item.Id) && item.Active != false)
                 .GroupBy(item => item.ItemCode.Trim(), StringComparer.InvariantCultureIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First(), StringComparer.InvariantCultureIgnoreCase),
-            itemsResult.Item2,
-            itemsResult.Item3
+            itemsResult.Error,
+            itemsResult.Response
         );
     }
     protected virtual async Task ResolveItemsAsync(SageInvoiceDraft draft, SageAccountingSettings settings, SageConnection connection, Order order)
@@ -111,7 +109,7 @@ public partial class SageAccountingService : ISageAccountingService
         var purchaseAccountId = settings.ProductPurchaseAccountId?.Trim();
         if (string.IsNullOrWhiteSpace(purchaseAccountId))
         {
-            var businessSettings = (await GetBusinessSettingsAsync(settings, order.StoreId)).Item1;
+            var businessSettings = (await GetBusinessSettingsAsync(settings, order.StoreId)).Item;
             purchaseAccountId = businessSettings?.DefaultLedgerAccounts?.ProductPurchaseLedgerAccount?.Id
                 ?? businessSettings?.DefaultLedgerAccounts?.PurchaseLedgerAccount?.Id;
         }
@@ -122,7 +120,7 @@ public partial class SageAccountingService : ISageAccountingService
             return;
         }
 
-        var priceTypes = (await GetPriceTypesAsync(settings, order.StoreId)).Item1;
+        var priceTypes = (await GetPriceTypesAsync(settings, order.StoreId)).Items;
         var priceType = priceTypes.FirstOrDefault(type => !string.IsNullOrWhiteSpace(type.Id));
         var created = new List<string>();
 

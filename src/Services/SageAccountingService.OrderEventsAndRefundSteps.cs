@@ -196,10 +196,10 @@ public partial class SageAccountingService : ISageAccountingService
     protected static string GetCreditNoteReference(SageRefundSync refund, Order order, SageOrderSync record)
     {
         var reference = $"NOP-RF-{refund.Id}-{order.CustomOrderNumber}-{record.InvoiceNumber}";
-        if (reference.Length <= 25)
+        if (reference.Length <= SageAccountingDefaults.MaxReferenceLength)
             return reference;
 
-        return CommonHelper.EnsureMaximumLength($"NOP-RF-{refund.Id}-{order.CustomOrderNumber}", 25);
+        return CommonHelper.EnsureMaximumLength($"NOP-RF-{refund.Id}-{order.CustomOrderNumber}", SageAccountingDefaults.MaxReferenceLength);
     }
 
     #endregion

@@ -27,11 +27,11 @@ using Nop.Services.Tax;
 namespace MelveVo.Plugin.Misc.SageAccounting.Services;
 
 /// <summary>
-/// Orchestrates Sage synchronization runs.
+/// Outcomes of the Sage calls, and the per-store locks.
 /// </summary>
 public partial class SageAccountingService : ISageAccountingService
 {
-    private static readonly ConcurrentDictionary<int, SemaphoreSlim> CustomerSyncLocks = new();
+    private static readonly ConcurrentDictionary<int, SemaphoreSlim> StoreLocks = new();
 
     /// <summary>
     /// Outcome of pushing a single payment to Sage Accounting.
@@ -111,7 +111,7 @@ public partial class SageAccountingService : ISageAccountingService
     }
 
     /// <summary>
-    /// Result of looking up a candidate Sage invoice, including whether it matched and why.
+    /// Result of looking up an existing Sage invoice for an order.
     /// </summary>
     protected class InvoiceLookup
     {
@@ -126,7 +126,7 @@ public partial class SageAccountingService : ISageAccountingService
         public string Error { get; set; }
 
         /// <summary>
-        /// Gets or sets the full request and response diagnostic, populated in both success and failure paths.
+        /// Gets or sets the full request and response diagnostic when the lookup request failed.
         /// </summary>
         public string Details { get; set; }
 
@@ -152,7 +152,7 @@ public partial class SageAccountingService : ISageAccountingService
         public SageInvoiceCurrency Currency { get; set; }
 
         /// <summary>
-        /// Gets or sets the warning message explaining why a currency row was skipped; <c>null</c> otherwise.
+        /// Gets or sets the warning about the currency chosen (the primary currency as fallback, or a missing exchange rate); <c>null</c> otherwise.
         /// </summary>
         public string Warning { get; set; }
 

@@ -6,7 +6,7 @@ using Nop.Core.Domain.Orders;
 namespace MelveVo.Plugin.Misc.SageAccounting.Services;
 
 /// <summary>
-/// Core implementation: export, delete, customer/order find-or-create, data migration.
+/// Applies payment outcomes to the sync records, and the payments that follow an export.
 /// </summary>
 public partial class SageAccountingService : ISageAccountingService
 {
@@ -89,7 +89,7 @@ public partial class SageAccountingService : ISageAccountingService
         // a money event and must never be silently dropped.
         var redemptions = await GetPendingRedemptionsAsync(order, settings, record);
 
-        // 2. A resolved invoice with nothing owed needs no receipt; and with no payment asked for
+        // A resolved invoice with nothing owed needs no receipt; and with no payment asked for
         //    there is nothing else to do.
         var outstanding = invoice.OutstandingAmount ?? invoice.TotalAmount ?? 0;
         var receiptOwed = settings.CreatePayments && IsPaid(order);
@@ -104,8 +104,8 @@ public partial class SageAccountingService : ISageAccountingService
             return;
         }
 
-        // 3. Promotion redemptions and the payment method's bank account may route to different
-        //    trusts, so the two do not share a single receipt (which would carry the wrong trust
+        // Promotion redemptions and the payment method's bank account may route to different
+        //    bank accounts, so the two do not share a single receipt (which would carry the wrong bank account
         //    and split the payment records).
         if (redemptions.Any())
         {
@@ -123,7 +123,7 @@ public partial class SageAccountingService : ISageAccountingService
                     redemption.BankAccountId, amount, redemption.Reference, _sageInvoiceBuilder.ToStoreDate(order.CreatedOnUtc));
                 if (outcome.Status != SagePaymentStatus.Created)
                 {
-                    record.RedemptionPaymentIds = CommonHelper.EnsureMaximumLength(FormatRedemptionIds(done), 400);
+                    record.RedemptionPaymentIds = CommonHelper.EnsureMaximumLength(FormatRedemptionIds(done), SageAccountingDefaults.MaxRedemptionIdsLength);
                     outcome.Error = $"{redemption.Reference}: {outcome.Error}";
                     await ApplyPaymentOutcomeAsync(record, order, settings, outcome, result);
                     return;
@@ -131,7 +131,7 @@ public partial class SageAccountingService : ISageAccountingService
 
                 done[redemption.Key] = outcome.PaymentId!;
                 outstanding -= amount;
-                record.RedemptionPaymentIds = CommonHelper.EnsureMaximumLength(FormatRedemptionIds(done), 400);
+                record.RedemptionPaymentIds = CommonHelper.EnsureMaximumLength(FormatRedemptionIds(done), SageAccountingDefaults.MaxRedemptionIdsLength);
                 await _orderSyncService.UpdateAsync(record);
 
                 await _logService.LogAsync(settings, record.StoreId, SageLogType.Payment, SageLogLevel.Success,
@@ -141,11 +141,11 @@ public partial class SageAccountingService : ISageAccountingService
                     $"Sage promotion receipt for {redemption.Reference} created against {record.InvoiceNumber} ({outcome.PaymentId}).");
             }
 
-            record.RedemptionPaymentIds = CommonHelper.EnsureMaximumLength(FormatRedemptionIds(done), 400);
+            record.RedemptionPaymentIds = CommonHelper.EnsureMaximumLength(FormatRedemptionIds(done), SageAccountingDefaults.MaxRedemptionIdsLength);
             await _orderSyncService.UpdateAsync(record);
         }
 
-        // 4. Nothing left to pay, or the admin asked for no payment writes: settle the status from
+        // Nothing left to pay, or the admin asked for no payment writes: settle the status from
         //    what the record already holds.
         if (!receiptOwed || outstanding <= 0)
         {
@@ -168,7 +168,7 @@ public partial class SageAccountingService : ISageAccountingService
             return;
         }
 
-        // 5. The payment itself. With no paying account configured it is skipped.
+        // The payment itself. With no paying account configured it is skipped.
         var bankAccountId = await GetPaymentBankAccountIdAsync(order, settings);
         if (string.IsNullOrWhiteSpace(bankAccountId))
         {

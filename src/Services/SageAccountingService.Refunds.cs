@@ -146,7 +146,7 @@ public partial class SageAccountingService : ISageAccountingService
         }
     }
 
-    protected virtual async Task<int> GetQuantityNotInSageAsync(Dictionary<int, List<(string Code, int Quantity)>> quantities, Product product, ProductAttributeCombination? combination)
+    protected virtual async Task<int> GetQuantityNotInSageAsync(Dictionary<int, List<(string AttributesXml, int Quantity)>> quantities, Product product, ProductAttributeCombination? combination)
     {
         if (!quantities.TryGetValue(product.Id, out var productQuantities))
             return 0;
@@ -157,7 +157,7 @@ public partial class SageAccountingService : ISageAccountingService
         var quantity = 0;
         foreach (var line in productQuantities)
         {
-            var lineCombination = await _productAttributeParser.FindProductAttributeCombinationAsync(product, line.Code, true);
+            var lineCombination = await _productAttributeParser.FindProductAttributeCombinationAsync(product, line.AttributesXml, true);
             if (lineCombination?.Id == combination.Id)
                 quantity += line.Quantity;
         }

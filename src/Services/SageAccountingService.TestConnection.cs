@@ -64,7 +64,7 @@ public partial class SageAccountingService : ISageAccountingService
         if (!string.IsNullOrWhiteSpace(settings.ZeroTaxRateId) || !IsConnected(settings))
             return;
 
-        var (taxRates, error) = await GetTaxRatesAsync(settings, storeScope);
+        var (taxRates, _) = await GetTaxRatesAsync(settings, storeScope);
 
         var taxRate = taxRates.Where(taxRate => !string.IsNullOrWhiteSpace(taxRate.Id) && taxRate.Percentage == 0 && taxRate.IsVisible != false)
             .OrderBy(taxRate => !taxRate.Id.EndsWith("-EC", StringComparison.InvariantCultureIgnoreCase) ? 1 : 0)
@@ -73,10 +73,10 @@ public partial class SageAccountingService : ISageAccountingService
         if (taxRate == null)
             return;
 
-        var businessId = await GetSettingStoreAsync(settings, x => x.BusinessId, storeScope);
+        var businessIdStore = await GetSettingStoreAsync(settings, x => x.BusinessId, storeScope);
 
         settings.ZeroTaxRateId = taxRate.Id;
-        await _settingService.SaveSettingAsync(settings, x => x.ZeroTaxRateId, businessId, false);
+        await _settingService.SaveSettingAsync(settings, x => x.ZeroTaxRateId, businessIdStore, false);
         await _settingService.ClearCacheAsync();
 
         await _logService.LogAsync(settings, storeScope, SageLogType.Tax, SageLogLevel.Success,

@@ -40,8 +40,8 @@ public partial class SageAccountingService : ISageAccountingService
         SageResponse<SageSalesInvoice> response)
     {
         record.Status = SageSyncStatus.Uploaded;
-        record.InvoiceId = CommonHelper.EnsureMaximumLength(invoice.Id, 100);
-        record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.Number, 255);
+        record.InvoiceId = CommonHelper.EnsureMaximumLength(invoice.Id, SageAccountingDefaults.MaxIdLength);
+        record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.Number, SageAccountingDefaults.MaxInvoiceNumberLength);
         record.InvoiceStatus = invoice.StatusId;
         record.InvoiceTotal = invoice.TotalAmount ?? draft.ExpectedTotal;
         record.CurrencyCode = invoice.Currency?.Id ?? draft.Currency.Code;
@@ -49,7 +49,7 @@ public partial class SageAccountingService : ISageAccountingService
             ? invoice.ExchangeRate ?? draft.Currency.ExchangeRate ?? 1M
             : 1M;
         record.InvoiceUrl = SageAccountingDefaults.GetWebLink(invoice.Links);
-        record.ContactId = CommonHelper.EnsureMaximumLength(invoice.Contact?.Id ?? draft.Invoice.ContactId, 100);
+        record.ContactId = CommonHelper.EnsureMaximumLength(invoice.Contact?.Id ?? draft.Invoice.ContactId, SageAccountingDefaults.MaxIdLength);
         record.ContactUrl = SageAccountingDefaults.GetWebLink(invoice.Contact?.Links) ?? contact?.ContactUrl;
         record.BusinessId = connection.BusinessId;
         record.UploadedOnUtc = DateTime.UtcNow;
@@ -66,7 +66,7 @@ public partial class SageAccountingService : ISageAccountingService
         if (draft.Currency.IsForeign && invoice.BaseCurrencyTotalAmount.HasValue &&
             string.Equals(await _sageInvoiceBuilder.GetPrimaryCurrencyCodeAsync(), settings.BusinessCurrency, StringComparison.InvariantCultureIgnoreCase))
         {
-            if (Math.Abs(invoice.BaseCurrencyTotalAmount.Value - draft.ExpectedPrimaryTotal) > 0.05M)
+            if (Math.Abs(invoice.BaseCurrencyTotalAmount.Value - draft.ExpectedPrimaryTotal) > SageAccountingDefaults.BaseTotalTolerance)
                 warnings.Add($"{(global::b.a("", 59758))}{invoice.BaseCurrencyTotalAmount.Value}{(global::b.a("", 63067))}{settings.BusinessCurrency}{(global::b.a("", 62073))}{(global::b.a("", 63607))}{draft.ExpectedPrimaryTotal}{(global::b.a("", 63067))}{settings.BusinessCurrency}{(global::b.a("", 58784))}");
         }
 
@@ -121,8 +121,8 @@ public partial class SageAccountingService : ISageAccountingService
             invoice = response.Data;
 
         record.Status = SageSyncStatus.Uploaded;
-        record.InvoiceId = CommonHelper.EnsureMaximumLength(invoice.Id, 100);
-        record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.Number, 255);
+        record.InvoiceId = CommonHelper.EnsureMaximumLength(invoice.Id, SageAccountingDefaults.MaxIdLength);
+        record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.Number, SageAccountingDefaults.MaxInvoiceNumberLength);
         record.InvoiceStatus = invoice.StatusId;
         record.InvoiceTotal = invoice.TotalAmount ?? default;
         record.CurrencyCode = invoice.Currency?.Id ?? draft.Currency.Code;
@@ -130,7 +130,7 @@ public partial class SageAccountingService : ISageAccountingService
             ? invoice.ExchangeRate ?? draft.Currency.ExchangeRate ?? 1M
             : 1M;
         record.InvoiceUrl = SageAccountingDefaults.GetWebLink(invoice.Links);
-        record.ContactId = CommonHelper.EnsureMaximumLength(invoice.Contact?.Id ?? draft.Invoice.ContactId, 100);
+        record.ContactId = CommonHelper.EnsureMaximumLength(invoice.Contact?.Id ?? draft.Invoice.ContactId, SageAccountingDefaults.MaxIdLength);
         record.ContactUrl = SageAccountingDefaults.GetWebLink(invoice.Contact?.Links) ?? contact?.ContactUrl;
         record.BusinessId = connection.BusinessId;
         record.UploadedOnUtc = record.UploadedOnUtc ?? DateTime.UtcNow;

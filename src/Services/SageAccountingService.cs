@@ -47,7 +47,6 @@ public partial class SageAccountingService : ISageAccountingService
     private readonly SageInvoiceBuilder _sageInvoiceBuilder;
     private readonly TestDataPlugin _vsn;
     private bool? _showDebugInfo;
-    private bool _zeroTaxRateSuggested;
     private bool _itemCatalogUnavailable;
 
     #endregion
@@ -115,13 +114,13 @@ public partial class SageAccountingService : ISageAccountingService
     }
 
     /// <summary>
-    /// Gets a per-store lock used to serialise OAuth token refresh for that store.
+    /// Gets a per-store lock so that only one export or upload runs for a store at a time.
     /// </summary>
     /// <param name="storeId">Store identifier.</param>
     /// <returns>Semaphore slim instance.</returns>
     protected static SemaphoreSlim GetStoreLock(int storeId)
     {
-        return CustomerSyncLocks.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
+        return StoreLocks.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
     }
 
     /// <summary>
@@ -178,9 +177,7 @@ public partial class SageAccountingService : ISageAccountingService
         Expression<Func<SageAccountingSettings, TPropType>> keySelector,
         int storeId)
     {
-        var storeScope = storeId > 0 && await _settingService.SettingExistsAsync(settings, keySelector, storeId) ? storeId : 0;
-
-        return storeScope;
+        return storeId > 0 && await _settingService.SettingExistsAsync(settings, keySelector, storeId) ? storeId : 0;
     }
 
     /// <summary>
@@ -218,7 +215,7 @@ public partial class SageAccountingService : ISageAccountingService
         var cacheParameters = new[] { settings.BusinessId?.Trim() }
             .Concat(keyParameters ?? Array.Empty<object>()).ToArray();
         var key = _staticCacheManager.PrepareKeyForDefaultCache(cacheKey, cacheParameters);
-        key.CacheTime = 10;
+        key.CacheTime = SageAccountingDefaults.ListCacheMinutes;
         var cached = await _staticCacheManager.GetAsync(key, (List<T>)null);
         if (cached != null)
         {
@@ -251,7 +248,7 @@ public partial class SageAccountingService : ISageAccountingService
         }
 
         var key = _staticCacheManager.PrepareKeyForDefaultCache(cacheKey, settings.BusinessId?.Trim());
-        key.CacheTime = 10;
+        key.CacheTime = SageAccountingDefaults.ListCacheMinutes;
         var cached = await _staticCacheManager.GetAsync(key, (T)null);
         if (cached != null)
         {
