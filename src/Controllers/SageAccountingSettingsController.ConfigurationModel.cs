@@ -37,7 +37,7 @@ public partial class SageAccountingSettingsController : BaseAdminController
         var settings = await sageAccountingService.LoadSettingsAsync(storeScope);
         var globalSettings = storeScope > 0 ? await settingService.LoadSettingAsync<SageAccountingSettings>() : settings;
 
-        var lists_error = await localizationService.GetResourceAsync("Plugins.MelveVo.SageAccounting.Config.ListsError");
+        var listsError = await localizationService.GetResourceAsync("Plugins.MelveVo.SageAccounting.Config.ListsError");
 
         //prepare model
         var model = new ConfigurationModel
@@ -181,11 +181,11 @@ public partial class SageAccountingSettingsController : BaseAdminController
         EnsureSelectedAccounts(model.AvailableBankAccounts, settings.GiftCardBankAccountId);
         EnsureSelectedAccounts(model.AvailableBankAccounts, settings.RewardPointsBankAccountId);
 
-        model.AvailableSalesAccounts = PrependPleaseSelect(availableLedgerAccounts, lists_error);
-        model.AvailableOptionalSalesAccounts = PrependPleaseSelect(availableLedgerAccounts, lists_error);
-        model.AvailableOptionalAccounts = PrependPleaseSelect(availableAccounts, lists_error);
-        model.AvailableOptionalTaxRates = PrependPleaseSelect(model.AvailableTaxRates, lists_error);
-        model.AvailableTaxRates = PrependPleaseSelect(model.AvailableTaxRates, lists_error);
+        model.AvailableSalesAccounts = PrependPleaseSelect(availableLedgerAccounts, listsError);
+        model.AvailableOptionalSalesAccounts = PrependPleaseSelect(availableLedgerAccounts, listsError);
+        model.AvailableOptionalAccounts = PrependPleaseSelect(availableAccounts, listsError);
+        model.AvailableOptionalTaxRates = PrependPleaseSelect(model.AvailableTaxRates, listsError);
+        model.AvailableTaxRates = PrependPleaseSelect(model.AvailableTaxRates, listsError);
         
         var bankAccountOptions = model.AvailableBankAccounts
             .ToList();
@@ -207,7 +207,7 @@ public partial class SageAccountingSettingsController : BaseAdminController
             });
         }
         
-        model.AvailableBankAccounts = PrependPleaseSelect(bankAccountOptions, lists_error);
+        model.AvailableBankAccounts = PrependPleaseSelect(bankAccountOptions, listsError);
         
         if (loadErrors.Any())
             model.ListsError = string.Join(" ", loadErrors.Distinct());

@@ -60,8 +60,8 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Controllers
                     return Json(new { success = !runResult.Errors.Any(), message = msg });
                 }
 
-                var r = await sageAccountingService.DownloadStockAsync();
-                return Json(new { success = true, message = r });
+                var message = await sageAccountingService.DownloadStockAsync();
+                return Json(new { success = true, message });
             }
             catch (Exception ex)
             {

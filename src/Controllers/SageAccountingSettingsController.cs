@@ -38,8 +38,8 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Controllers
         Nop.Core.IWorkContext workContext,
         TestDataPlugin vsn) : BaseAdminController
     {
-        private static string GetViewPath(string v) => 
-            SageAccountingDefaults.PluginViewsPath + v + ".cshtml";
+        private static string GetViewPath(string viewName) => 
+            SageAccountingDefaults.PluginViewsPath + viewName + ".cshtml";
 
 
         private IActionResult RedirectToPluginList() =>
@@ -59,16 +59,15 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Controllers
 
         private static void EnsureSelectedAccounts(IList<SelectListItem> items, string value)
         {
-            var code = value;
-            if (string.IsNullOrWhiteSpace(code) || items.Any(item => string.Equals(item.Value, code, StringComparison.InvariantCultureIgnoreCase)))
+            if (string.IsNullOrWhiteSpace(value) || items.Any(item => string.Equals(item.Value, value, StringComparison.InvariantCultureIgnoreCase)))
                 return;
 
-            items.Add(new SelectListItem(code + " (configured)", code));
+            items.Add(new SelectListItem(value + " (configured)", value));
         }
 
-        private static IList<SelectListItem> PrependPleaseSelect(IEnumerable<SelectListItem> v, string placeholder)
+        private static IList<SelectListItem> PrependPleaseSelect(IEnumerable<SelectListItem> options, string placeholder)
         {
-            var items = v.Select(item => new SelectListItem(item.Text, item.Value)).ToList();
+            var items = options.Select(item => new SelectListItem(item.Text, item.Value)).ToList();
             items.Insert(0, new SelectListItem(placeholder, string.Empty));
 
             return items;
@@ -110,7 +109,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Controllers
         {
             var customer = await workContext.GetCurrentCustomerAsync();
             var savedState = await genericAttributeService.GetAttributeAsync<string>(customer, "ZENDATRA.SageAccounting.OAuthState");
-            await genericAttributeService.SaveAttributeAsync<string>(customer, "ZENDATRA.SageAccounting.OAuthState", (string?)null);
+            await genericAttributeService.SaveAttributeAsync<string>(customer, "ZENDATRA.SageAccounting.OAuthState", null);
             if (!string.IsNullOrWhiteSpace(error))
             {
                 notificationService.ErrorNotification(string.Format(await localizationService.GetResourceAsync("Plugins.ZENDATRA.SageAccounting.Connection.Failed"), string.IsNullOrWhiteSpace(error_description) ? error : error + ": " + error_description + "."));
@@ -125,7 +124,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Controllers
                 return RedirectToPluginList();
             }
 
-            var store = ((storeScope > 0 ? await storeService.GetStoreByIdAsync(storeScope) : null)) ?? await storeContext.GetCurrentStoreAsync();
+            var store = (storeScope > 0 ? await storeService.GetStoreByIdAsync(storeScope) : null) ?? await storeContext.GetCurrentStoreAsync();
             try
             {
                 var (succeeded, message) = await sageAccountingService.CompleteAuthorizationAsync(storeScope, store, code);
