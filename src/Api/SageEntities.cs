@@ -156,7 +156,7 @@ public class SageApiError
 }
 
 /// <summary>
-/// An OAuth2 token response from <c>/oauth2/token</c>.
+/// An OAuth2 token response from the token endpoint (<see cref="SageAccountingDefaults.TokenUrl"/>).
 /// </summary>
 public class SageTokenResponse
 {
@@ -954,7 +954,7 @@ public class SageLineRequest
     public decimal Quantity { get; set; }
 
     /// <summary>
-    /// Unit price excluding tax.
+    /// Unit price; includes tax when <see cref="UnitPriceIncludesTax"/> is true.
     /// </summary>
     [JsonProperty("unit_price")]
     public decimal UnitPrice { get; set; }
@@ -1285,7 +1285,7 @@ public class SageLine
     public decimal? Quantity { get; set; }
 
     /// <summary>
-    /// Unit price excluding tax.
+    /// Unit price; includes tax when <see cref="UnitPriceIncludesTax"/> is true.
     /// </summary>
     [JsonProperty("unit_price"), JsonConverter(typeof(SageDecimalConverter))]
     public decimal? UnitPrice { get; set; }
