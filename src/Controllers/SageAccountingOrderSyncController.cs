@@ -48,18 +48,18 @@ public class SageAccountingOrderSyncController(IDateTimeHelper dateTimeHelper, I
     {
         searchModel.SetGridPageSize();
 
-        var allStores = await localizationService.GetResourceAsync("Admin.Common.All");
-        searchModel.AvailableStores.Add(new SelectListItem(allStores, 0.ToString()));
+        var allText = await localizationService.GetResourceAsync("Admin.Common.All");
+        searchModel.AvailableStores.Add(new SelectListItem(allText, 0.ToString()));
         foreach (var store in await storeService.GetAllStoresAsync())
             searchModel.AvailableStores.Add(new SelectListItem(store.Name, store.Id.ToString()));
 
         searchModel.AvailableStatuses = (await SageSyncStatus.Pending.ToSelectListAsync(false))
             .Select(item => new SelectListItem(item.Text, item.Value)).ToList();
-        searchModel.AvailableStatuses.Insert(0, new SelectListItem(allStores, 0.ToString()));
+        searchModel.AvailableStatuses.Insert(0, new SelectListItem(allText, 0.ToString()));
 
         searchModel.AvailablePaymentStatuses = (await SagePaymentStatus.None.ToSelectListAsync(false))
             .Select(item => new SelectListItem(item.Text, item.Value)).ToList();
-        searchModel.AvailablePaymentStatuses.Insert(0, new SelectListItem(allStores, (-1).ToString()));
+        searchModel.AvailablePaymentStatuses.Insert(0, new SelectListItem(allText, (-1).ToString()));
         searchModel.PaymentStatusId = -1;
     }
 

@@ -37,7 +37,7 @@ public partial class SageAccountingSettingsController : BaseAdminController
         var settings = await sageAccountingService.LoadSettingsAsync(storeScope);
         var globalSettings = storeScope > 0 ? await settingService.LoadSettingAsync<SageAccountingSettings>() : settings;
 
-        var listsError = await localizationService.GetResourceAsync("Plugins.MelveVo.SageAccounting.Config.ListsError");
+        var selectPlaceholder = await localizationService.GetResourceAsync("Plugins.MelveVo.SageAccounting.Config.ListsError");
 
         //prepare model
         var model = new ConfigurationModel
@@ -167,38 +167,36 @@ public partial class SageAccountingSettingsController : BaseAdminController
                 .OrderBy(taxRate => taxRate.ListText).Select(taxRate => new SelectListItem(taxRate.ListText, taxRate.Id)).ToList();
         }
 
-        EnsureSelectedAccounts(availableLedgerAccounts, settings.SalesAccountId);
-        EnsureSelectedAccounts(availableLedgerAccounts, settings.ShippingAccountId);
-        EnsureSelectedAccounts(availableLedgerAccounts, settings.PaymentFeeAccountId);
+        EnsureSelectedOption(availableLedgerAccounts, settings.SalesAccountId);
+        EnsureSelectedOption(availableLedgerAccounts, settings.ShippingAccountId);
+        EnsureSelectedOption(availableLedgerAccounts, settings.PaymentFeeAccountId);
         
         foreach (var selectedAccountId in new[]{ settings.RoundingAccountId, settings.RefundAccountId, settings.ProductPurchaseAccountId })
-            EnsureSelectedAccounts(availableAccounts, selectedAccountId);
+            EnsureSelectedOption(availableAccounts, selectedAccountId);
         
-        EnsureSelectedAccounts(model.AvailableTaxRates, settings.DefaultTaxRateId);
-        EnsureSelectedAccounts(model.AvailableTaxRates, settings.ShippingTaxRateId);
-        EnsureSelectedAccounts(model.AvailableTaxRates, settings.ZeroTaxRateId);
-        EnsureSelectedAccounts(model.AvailableBankAccounts, settings.DefaultPaymentBankAccountId);
-        EnsureSelectedAccounts(model.AvailableBankAccounts, settings.GiftCardBankAccountId);
-        EnsureSelectedAccounts(model.AvailableBankAccounts, settings.RewardPointsBankAccountId);
+        EnsureSelectedOption(model.AvailableTaxRates, settings.DefaultTaxRateId);
+        EnsureSelectedOption(model.AvailableTaxRates, settings.ShippingTaxRateId);
+        EnsureSelectedOption(model.AvailableTaxRates, settings.ZeroTaxRateId);
+        EnsureSelectedOption(model.AvailableBankAccounts, settings.DefaultPaymentBankAccountId);
+        EnsureSelectedOption(model.AvailableBankAccounts, settings.GiftCardBankAccountId);
+        EnsureSelectedOption(model.AvailableBankAccounts, settings.RewardPointsBankAccountId);
 
-        model.AvailableSalesAccounts = PrependPleaseSelect(availableLedgerAccounts, listsError);
-        model.AvailableOptionalSalesAccounts = PrependPleaseSelect(availableLedgerAccounts, listsError);
-        model.AvailableOptionalAccounts = PrependPleaseSelect(availableAccounts, listsError);
-        model.AvailableOptionalTaxRates = PrependPleaseSelect(model.AvailableTaxRates, listsError);
-        model.AvailableTaxRates = PrependPleaseSelect(model.AvailableTaxRates, listsError);
+        model.AvailableSalesAccounts = PrependPleaseSelect(availableLedgerAccounts, selectPlaceholder);
+        model.AvailableOptionalSalesAccounts = PrependPleaseSelect(availableLedgerAccounts, selectPlaceholder);
+        model.AvailableOptionalAccounts = PrependPleaseSelect(availableAccounts, selectPlaceholder);
+        model.AvailableOptionalTaxRates = PrependPleaseSelect(model.AvailableTaxRates, selectPlaceholder);
+        model.AvailableTaxRates = PrependPleaseSelect(model.AvailableTaxRates, selectPlaceholder);
         
         var bankAccountOptions = model.AvailableBankAccounts
             .ToList();
         
-        var paymentMethods = await paymentPluginManager.LoadAllPluginsAsync();
-        
-        foreach (var paymentMethod in paymentMethods)
+        foreach (var paymentMethod in await paymentPluginManager.LoadAllPluginsAsync())
         {
             var systemName = paymentMethod.PluginDescriptor.SystemName;
             
             var selectedBankAccountId = await settingService.GetSettingByKeyAsync(SageAccountingDefaults.PaymentAccountSettingPrefix + systemName, string.Empty, storeScope, true);
             
-            EnsureSelectedAccounts(bankAccountOptions, selectedBankAccountId);
+            EnsureSelectedOption(bankAccountOptions, selectedBankAccountId);
             model.PaymentMethods.Add(new ConfigurationModel.PaymentMethodModel
             {
                 SystemName = systemName,
@@ -207,7 +205,7 @@ public partial class SageAccountingSettingsController : BaseAdminController
             });
         }
         
-        model.AvailableBankAccounts = PrependPleaseSelect(bankAccountOptions, listsError);
+        model.AvailableBankAccounts = PrependPleaseSelect(bankAccountOptions, selectPlaceholder);
         
         if (loadErrors.Any())
             model.ListsError = string.Join(" ", loadErrors.Distinct());

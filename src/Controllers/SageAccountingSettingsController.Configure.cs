@@ -22,7 +22,7 @@ public partial class SageAccountingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Configure()
     {
-        return View("~/Plugins/Misc.SageAccounting/Views/Configure.cshtml", await PrepareConfigureModelAsync());
+        return View(GetViewPath("Configure"), await PrepareConfigureModelAsync());
     }
 
     [HttpPost]
@@ -138,8 +138,7 @@ public partial class SageAccountingSettingsController : BaseAdminController
         foreach (var paymentMethod in await paymentPluginManager.LoadAllPluginsAsync())
         {
             var key = SageAccountingDefaults.PaymentAccountSettingPrefix + paymentMethod.PluginDescriptor.SystemName;
-            var values = form[$"PaymentBankAccount_{paymentMethod.PluginDescriptor.SystemName}"];
-            var value = (values.ToString()?.Trim() ?? string.Empty);
+            var value = form[$"PaymentBankAccount_{paymentMethod.PluginDescriptor.SystemName}"].ToString()?.Trim() ?? string.Empty;
 
             if (storeScope > 0)
             {

@@ -57,7 +57,7 @@ namespace MelveVo.Plugin.Misc.SageAccounting.Controllers
         private static async Task<IList<SelectListItem>> GetEnumSelectListAsync<T>(T value) where T : struct, Enum =>
             (await value.ToSelectListAsync()).ToList();
 
-        private static void EnsureSelectedAccounts(IList<SelectListItem> items, string value)
+        private static void EnsureSelectedOption(IList<SelectListItem> items, string value)
         {
             if (string.IsNullOrWhiteSpace(value) || items.Any(item => string.Equals(item.Value, value, StringComparison.InvariantCultureIgnoreCase)))
                 return;

@@ -131,7 +131,7 @@
 
         private async Task<SageTaxMappingModel> PrepareTaxMappingModelAsync(SageTaxMapping entity, string anyText, IList<SelectListItem> accounts)
         {
-            var model = new SageTaxMappingModel
+            return new SageTaxMappingModel
             {
                 Id = entity.Id,
                 StoreId = entity.StoreId,
@@ -148,8 +148,6 @@
                 AccountName = string.IsNullOrWhiteSpace(entity.AccountId) ? "Custom" : accounts?.FirstOrDefault(item => string.Equals(item.Value, entity.AccountId, StringComparison.InvariantCultureIgnoreCase))?.Text ?? entity.AccountId,
                 DisplayOrder = entity.DisplayOrder,
             };
-
-            return model;
         }
 
         private async Task PrepareTaxMappingEntityAsync(SageTaxMapping entity, SageTaxMappingModel model)
